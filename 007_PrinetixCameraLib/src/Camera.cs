@@ -1392,7 +1392,7 @@ namespace Prinetix.CameraLib
                         readoutMode = _uReadoutMode
                     };
 
-                for (var j = 0; j < _sGrabInfo.height; j++)
+                for (var j = 0; j < _sGrabInfo.height && err == CameraError.NO_ERROR; j++)
                 {
                     _dGrabPercent = (double)(j + 1) / (double)_sGrabInfo.height;
                     err = ReadoutLine(rlp, false, j, _sGrabInfo.width, image.PixelData);
@@ -1512,11 +1512,11 @@ namespace Prinetix.CameraLib
                     _sGrabInfo.hBin = _sGrabInfo.vBin = (ushort)(_sGrabInfo.rm + 1);
                 else if (_sGrabInfo.rm < 6)
                 {
-                    _sGrabInfo.hBin = (ushort)(_sGrabInfo.rm - 5);
+                    _sGrabInfo.hBin = (ushort)(_sGrabInfo.rm - 2);
                     _sGrabInfo.vBin = _sGrabInfo.vertNBinning;
                 }
                 else if (_sGrabInfo.rm < 9)
-                    _sGrabInfo.hBin = _sGrabInfo.vBin = (ushort)(_sGrabInfo.rm - 8);
+                    _sGrabInfo.hBin = _sGrabInfo.vBin = (ushort)(_sGrabInfo.rm - 5);
                 else if (_sGrabInfo.rm == 9)
                     _sGrabInfo.hBin = _sGrabInfo.vBin = 9;
                 else if (_sGrabInfo.rm == 10)
@@ -1619,6 +1619,16 @@ namespace Prinetix.CameraLib
                 throw new CameraException("Error in StartReadout method.", SBIGUniversalDriver.LastError);
 
             return SBIGUniversalDriver.LastError;
+        }
+
+        //	ReadoutLine method - reads one line into pixels[line * width], subtracting the line already there when darkSubtract
+        protected unsafe CameraError ReadoutLine(ReadoutLineParams rlp, bool darkSubtract, int line, int width, ushort[] pixels)
+        {
+            if (!CheckLink())
+                return SBIGUniversalDriver.LastError;
+
+            fixed (ushort* pLine = &pixels[line * width])
+                return SBIGUniversalDriver.DriverReadoutCommand(darkSubtract ? CameraCommand.CC_READ_SUBTRACT_LINE : CameraCommand.CC_READOUT_LINE, rlp, pLine);
         }
 
         //	EndReadout command

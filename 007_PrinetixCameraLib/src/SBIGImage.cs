@@ -501,6 +501,18 @@ namespace Prinetix.CameraLib
 
         public void SaveUncompressedImage(string pFullPath, string pHeader)
         {
+            string sbigHeader = CreateSBIGHeader(pHeader, false);
+
+            using (BinaryWriter writer = new BinaryWriter(File.Open(pFullPath, FileMode.Create)))
+            {
+                writer.Write(sbigHeader.ToCharArray());
+                writer.Flush();
+                while (writer.BaseStream.Length < HEADER_LEN)
+                    writer.Write((byte)0);
+                // Image data - row by row, little-endian as ReadUncompressedImage reads it
+                for (int i = 0; i < _nHeight * _nWidth; i++)
+                    writer.Write(_ImageData[i]);
+            }
         }
 
 
@@ -649,7 +661,7 @@ namespace Prinetix.CameraLib
                             string tmpStr = paramVal; // Exclude common default values
                             if ((tmpStr.Length > 1) && (tmpStr[0] != '-'))
                             {
-                                _CameraModel = "";
+                                _CameraModel = tmpStr;
                             }
                             break;
                         case "Filter":
@@ -827,7 +839,7 @@ namespace Prinetix.CameraLib
             text.Append(String.Format("{0}{1}\n\r", HEADER_KEYWORDS[(int)SBIGHeaderHeading.HH_TRACK_TIME],
                 _dTrackExposure < 0.01 ? 0 : (Int64)((_dTrackExposure * 100.0) + 0.5)));
             text.Append(String.Format("{0}{1}\n\r", HEADER_KEYWORDS[(int)SBIGHeaderHeading.HH_SAT_LEVEL], _uSaturationLevel));
-            text.Append(String.Format("{0}\n\r{1}", HEADER_KEYWORDS[(int)SBIGHeaderHeading.HH_END], 26));
+            text.Append(String.Format("{0}\n\r{1}", HEADER_KEYWORDS[(int)SBIGHeaderHeading.HH_END], (char)26));
             return text.ToString();
         }
 
@@ -1041,7 +1053,7 @@ namespace Prinetix.CameraLib
             if (range < 64) range = 64;
             else if (range > 65536) range = 65536;
             Int64 background = (16 * adu20) - range / 10;
-            if (adu20 >= 16 * 255) background = (16 * 255) - range;
+            if (adu20 >= 16 * 255) background = (16 * 4080) - range;
             _lBackground = background;
             _lRange = range;
         }

@@ -170,7 +170,7 @@ namespace Prinetix.CameraLib
         /// <returns>CameraError code identifying the return status of calling the Universal Driver. The results of the call
         /// are placed in CommandResults.
         /// </returns>
-        public static CameraError DriverCommand(CameraCommand command, Object Params, Type ResultsType)
+        public static CameraError DriverCommand(CameraCommand command, Object Params = null, Type ResultsType = null)
         {
             _eLastCommand = command;
             _eLastError = CameraError.NO_ERROR;
@@ -275,9 +275,12 @@ namespace Prinetix.CameraLib
                 Marshal.StructureToPtr(Params, ParamPtr, false);
 
                 UInt16[] safeImageBuffer;
-                // The driver writes into a pinned managed array first, then pixels are copied out,
-                // so pixelLength sizes both buffers.
+                // The driver works in a pinned managed array that starts as a copy of the caller's
+                // pixels (a subtract-line readout needs the dark already read), then pixels are
+                // copied out, so pixelLength sizes both buffers.
                 safeImageBuffer = new ushort[Params.pixelLength];
+                for (int i = 0; i < Params.pixelLength; i++)
+                    safeImageBuffer[i] = pImageBuffer[i];
 
                 fixed (UInt16* ptr = safeImageBuffer)
                 {
