@@ -10,7 +10,6 @@ using dotFurther.Imaging.Interfaces;
 
 using SELVEZA.Image;
 using SELVEZA.Image.Operations;
-using SELVEZA.Image.FileFormat;
 
 using Prinetix.Interfaces;
 using Prinetix.CameraLib;

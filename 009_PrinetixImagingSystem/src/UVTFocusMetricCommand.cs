@@ -6,6 +6,7 @@ using Prinetix.CommandLib;
 using Prinetix.CameraLib;
 using Prinetix.Imaging.Processing;
 using SELVEZA.Image;
+using Image = SELVEZA.Image.Image;
 
 namespace Prinetix.ImagingSystem
 {

@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 using System.Runtime.Serialization;
 
 using FreeImageAPI;
-using Prinetix.SharedLibrary.General.Helpers;
 using SELVEZA.Image.Exceptions;
 
 namespace SELVEZA.Image
@@ -211,7 +210,7 @@ namespace SELVEZA.Image
             Height = newSize.Height;
 
             // The header is re-read after rescaling because the old one still describes the
-            // previous size, and ResetZero and clones take the buffer size from it.
+            // previous size, and clones copy it.
             bitmapInfoHeader = fib.InfoHeader;
             bufferExists = true;
 
@@ -275,9 +274,8 @@ namespace SELVEZA.Image
         /// </summary>
         public virtual unsafe void ResetZero()
         {
-            // The number of bytes cleared comes from the cached header. That header must therefore
-            // be refreshed whenever the bitmap is reallocated or rescaled.
-            uint uiSize = bitmapInfoHeader.biSizeImage;
+            // The whole buffer, padding included, is cleared.
+            uint uiSize = BufferSize;
             byte *pBuffer = (byte *)Scan0.ToPointer();
             for (int i = 0; i < uiSize; i++)
                 pBuffer[i] = 0;

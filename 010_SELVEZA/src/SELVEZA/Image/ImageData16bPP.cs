@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using FreeImageAPI;
 
-using Prinetix.SharedLibrary.General.Helpers;
 using Prinetix.SharedLibrary.General.WindowsAPIs;
 using SELVEZA.Image.Exceptions;
 
@@ -290,9 +289,9 @@ namespace SELVEZA.Image
                         case 24:
                             for (int col = 0; col < width; col++)
                             {
-                                *ptrDestByte++ = (byte)(*ptrSrcComponent);
-                                *ptrDestByte++ = (byte)(*ptrSrcComponent);
-                                *ptrDestByte++ = (byte)(*ptrSrcComponent++);
+                                *ptrDestByte++ = (byte)((*ptrSrcComponent) >> 8);
+                                *ptrDestByte++ = (byte)((*ptrSrcComponent) >> 8);
+                                *ptrDestByte++ = (byte)((*ptrSrcComponent++) >> 8);
                             }
                             break;
                         default:

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SELVEZA.Image;
 using System.Windows.Interop;
+using Image = System.Drawing.Image;
 
 namespace Prinetix.GelGirl.ViewModels
 {
