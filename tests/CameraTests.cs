@@ -7,7 +7,8 @@ using Xunit;
 namespace Prinetix.Tests
 {
     // Runs Camera against the SBIG driver stand-in (stubs/SBIGUDrv), which simulates one STF-8300-class camera
-    // of 240 x 180 pixels: bias 1000, dark 20 ADU/s, light flux(x, y) ADU/s per unbinned pixel.
+    // of 3552 x 2532 pixels whose last 200 columns are overscan: bias 1000, dark 20 ADU/s, light flux(x, y) ADU/s
+    // per unbinned pixel.
     public class CameraTests : IDisposable
     {
         readonly Camera _camera = new Camera();
@@ -58,12 +59,12 @@ namespace Prinetix.Tests
             string info;
             Assert.Equal(CameraError.NO_ERROR, _camera.GetFormattedCameraInfo(out info));
             Assert.Contains("STF-8300 with ABG", info);
-            Assert.Contains("Number of Pixels:\t\t240 x 180", info);
+            Assert.Contains("Number of Pixels:\t\t3552 x 2532", info);
             Assert.Contains("SBIGCam Class:", info);
             int width, height;
             _camera.ReadoutMode = 0x020A;
             _camera.GetFullFrame(out width, out height);
-            Assert.Equal(new[] { 240, 90 }, new[] { width, height });
+            Assert.Equal(new[] { 3552, 1266 }, new[] { width, height });
 
             _camera.Dispose();
             Assert.Equal(CameraError.DRIVER_NOT_OPEN, _camera.CloseDriver());
@@ -79,8 +80,8 @@ namespace Prinetix.Tests
         public void GrabImage_LightFrameLevelsFollowExposureAndBinning()
         {
             SBIGImage shortImage = Grab(SBIGDarkFrame.LIGHT_ONLY, 0.05, 0);
-            Assert.Equal(240, shortImage.Height);
-            Assert.Equal(180, shortImage.Width);
+            Assert.Equal(3552, shortImage.Height);
+            Assert.Equal(2532, shortImage.Width);
             Assert.Equal(Adu(1000 + 20 * 0.05 + Flux(5, 7) * 0.05), SensorPixel(shortImage, 7, 5));
             Assert.Equal("SBIG STF-8300M", shortImage.CameraModel.TrimEnd('\0'));
             Assert.Equal(0.0054, shortImage.PixelWidth, 6);
@@ -89,8 +90,9 @@ namespace Prinetix.Tests
             Assert.True(longImage.GetAveragePixelValue() > shortImage.GetAveragePixelValue() + 50);
 
             SBIGImage binned = Grab(SBIGDarkFrame.LIGHT_ONLY, 0.05, 0x030A);
-            Assert.Equal(80, binned.Height);
-            Assert.Equal(60, binned.Width);
+            Assert.Equal(1184, binned.Height);
+            Assert.Equal(844, binned.Width);
+            Assert.Equal(1000, binned.PixelData[0]);
             Assert.Equal(0x030A, binned.ReadoutMode);
             Assert.Equal(Adu(1000 + 20 * 0.05 + Flux(6, 3) * 9 * 0.05), SensorPixel(binned, 1, 2));
         }
@@ -130,7 +132,7 @@ namespace Prinetix.Tests
         [Fact]
         public void BadReadoutModeAndCallsWithoutDriverFail()
         {
-            _camera.SetSubFrame(0, 0, 200, 100);
+            _camera.SetSubFrame(0, 0, 2000, 100);
             var ex = Assert.Throws<CameraException>(() => Grab(SBIGDarkFrame.LIGHT_ONLY, 0.05, 2));
             Assert.Equal(CameraError.BAD_PARAMETER, ex.CameraError);
             _camera.ReadoutMode = 11;

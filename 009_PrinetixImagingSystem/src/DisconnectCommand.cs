@@ -4,7 +4,6 @@ using System.Threading;
 using System.Windows.Controls;
 using Prinetix.CameraLib;
 using Prinetix.CommandLib;
-using torveVia.Logging.ObjectModel;
 using System.Windows.Threading;
 
 namespace Prinetix.ImagingSystem

@@ -2,7 +2,8 @@
  * Stand-in for the SBIG Universal Driver (libSBIGUDrv.so): not SBIG's driver.
  * It simulates one USB camera so that Prinetix.CameraLib runs without the device: driver and device
  * open/close, link, CCD info with readout modes 0-10, exposures whose pixel values follow from the exposure
- * time, the binned frame and the shutter (bias only when the shutter is closed), line readout, temperature
+ * time, the binned frame and the shutter (bias and dark current only when the shutter is closed, bias only in the
+ * overscan columns at the end of each line), line readout, temperature
  * regulation that moves the CCD toward its setpoint, a filter wheel, shutter, relays and AO tip/tilt.
  * Structures use the SDK layouts with 32-bit unsigned long fields, as the C# side marshals them.
  */
@@ -53,10 +54,11 @@ typedef struct { uint16_t xDeflection, yDeflection; } AOTipTiltParams;
 typedef struct { uint16_t cfwModel, cfwCommand; uint32_t cfwParam1, cfwParam2; uint16_t outLength; void *outPtr; uint16_t inLength; void *inPtr; } CFWParams;
 typedef struct { uint16_t cfwModel, cfwPosition, cfwStatus, cfwError; uint32_t cfwResult1, cfwResult2; } CFWResults;
 
-/* The simulated camera: an STF-8300-class sensor, kept small so that readout is quick. */
+/* The simulated camera: an STF-8300-class sensor whose lines end in overscan columns. */
 #define CAMERA_TYPE   21
-#define SENSOR_W      240
-#define SENSOR_H      180
+#define SENSOR_W      3552
+#define SENSOR_H      2532
+#define OVERSCAN      200         /* unbinned columns at the end of each line that no charge reaches */
 #define READOUT_MODES 11
 #define BIAS          1000.0      /* A/D units of a zero-length dark frame */
 #define DARK_RATE     20.0        /* A/D units per second with the shutter closed */
@@ -146,6 +148,8 @@ static double flux(int x, int y)
 
 static double pixelValue(int col, int row, int hBin, int vBin)
 {
+    if (col >= SENSOR_W / hBin - OVERSCAN / hBin)
+        return BIAS;
     double v = BIAS + DARK_RATE * integrated;
     if (exposure.openShutter == 1)
         v += flux(col * hBin, row * vBin) * hBin * vBin * integrated;
