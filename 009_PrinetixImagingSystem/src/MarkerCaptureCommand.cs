@@ -1236,7 +1236,7 @@ namespace Prinetix.ImagingSystem
                         imageFrame.Metadata.CameraManufacturer = "Prinetix";
                         imageFrame.Metadata.CameraModel = _Camera.CameraType.ToString();
                         imageFrame.Metadata.DateTaken = DateTime.Now.ToString();
-                        imageFrame.Metadata.Comment = string.Format("Exposure = {0:F3}[sec], Fraction = {1:F3},  Max Counts = {2}", exposureTime, fraction, imageChannStats.b());
+                        imageFrame.Metadata.Comment = string.Format("Exposure = {0:F3}[sec], Fraction = {1:F3},  Max Counts = {2}", exposureTime, fraction, imageChannStats.MaximumIntensity());
 
                         currentImageFile.AddImageFrame(imageFrame);
 
@@ -1261,7 +1261,7 @@ namespace Prinetix.ImagingSystem
                     imageFrame.Metadata.CameraManufacturer = "Prinetix";
                     imageFrame.Metadata.CameraModel = _Camera.CameraType.ToString();
                     imageFrame.Metadata.DateTaken = DateTime.Now.ToString();
-                    imageFrame.Metadata.Comment = string.Format("Exposure = {0:F3}[sec], Max Counts = {1}", exposureTime, imageChannStats.b());
+                    imageFrame.Metadata.Comment = string.Format("Exposure = {0:F3}[sec], Max Counts = {1}", exposureTime, imageChannStats.MaximumIntensity());
 
                     currentImageFile.AddImageFrame(imageFrame);
                     
