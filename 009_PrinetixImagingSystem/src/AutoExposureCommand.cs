@@ -274,9 +274,8 @@ namespace Prinetix.ImagingSystem
             _Camera.ExposureTime = exposureTime;
 
             SBIGImage grabbedImage = new SBIGImage() ;
-            // The readout mode is always taken from the first channel, whatever channel is
-            // current.
-            ImagingSystemHelper.SetCameraReadOutMode(_ImageChannels[0], _Camera);
+            // The readout mode follows the auto-exposure binning, which low-signal mode raises.
+            _Camera.ReadoutMode = (ushort)(0x0A + 0x100 * autoExpBinFactor.VerticalBins);
 
             if (_OwningMediator.Logger != null)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Threading;
 
-using Prinetix.Interfaces;
 using Prinetix.Imaging.Processing;
 using Prinetix.CameraLib;
 using Prinetix.CommandLib;

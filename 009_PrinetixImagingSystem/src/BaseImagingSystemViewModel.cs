@@ -633,6 +633,7 @@ namespace Prinetix.ImagingSystem
                 _BinFactorOptions.Add(binfactorType);
             }
 
+            _SysConfigSettingsViewModel.MasterGenerationBinningModes.Clear();
             foreach (BinFactorType binFactor in _BinFactorOptions)
             {
                 _SysConfigSettingsViewModel.MasterGenerationBinningModes.Add(binFactor.VerticalBins.ToString() + "x" + binFactor.HorizontalBins.ToString());
@@ -838,7 +839,7 @@ namespace Prinetix.ImagingSystem
             if(IsSimulationMode)
                 _IsStandAloneMode = false;
 
-            if(_IsStandAloneMode)
+            if(_IsStandAloneMode || IsSimulationMode)
                 _HasControllerBoard = false;
 
             LoadConfigurationExtras(nav);

@@ -2,7 +2,6 @@ using System.Xml.Serialization;
 
 using Prinetix.WPF.Framework;
 using Prinetix.WPF.Framework.Patterns;
-using Prinetix.WPF.Framework.SerialLib;
 
 namespace Prinetix.ImagingSystem
 {

@@ -9,6 +9,14 @@ namespace Prinetix.ImagingSystem
 		/// Normal is the default value of this enum.
 		/// </summary>
 		Normal,
-		Simple
+		Simple,
+		/// <summary>
+		/// Names the capture commands and applications use: full correction is Normal, and defect
+		/// correction only (no gain map) is Simple.
+		/// </summary>
+		NEW = Normal,
+		Dynamic = Normal,
+		GainMapCorrection = Normal,
+		DefectCorrectionOnly = Simple
 	}
 }

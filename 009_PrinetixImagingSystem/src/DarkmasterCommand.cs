@@ -183,6 +183,18 @@ namespace Prinetix.ImagingSystem
             // Slow readout stays set for every frame of the run, so darks and biases share the
             // same readout conditions.
             _Camera.FastReadout = false;
+
+            // One bias image per bin mode, saved as Bias_<binMode>.tif for the master library.
+            if (_bCaptureBiasImages)
+            {
+                foreach (string binMode in _BinModes)
+                {
+                    SetReadoutMode(binMode, ref binningStr, ref readout);
+                    LogMessage(string.Format("Starting bias image for {0}", binningStr));
+                    CaptureBiasImage(binMode);
+                }
+            }
+
             foreach (double exposureTime in _ExposureTimes)
             {
                 double expTime = exposureTime;
@@ -212,7 +224,7 @@ namespace Prinetix.ImagingSystem
                     frame.Metadata.CameraManufacturer = "Prinetix";
                     frame.Metadata.CameraModel = _Camera.CameraType.ToString();
                     frame.Metadata.DateTaken = DateTime.Now.ToString();
-                    frame.Metadata.Comment = "Darkmaster: " + binMode + String.Format(", Exposure = {0} [C]",expTime);
+                    frame.Metadata.Comment = "Darkmaster: " + binMode + String.Format(", Exposure = {0} [sec]",expTime);
                     imgFile.AddImageFrame(frame);
 
                     fileName = Path.Combine(_TargetDirectory, fileName + ".tif");

@@ -10,6 +10,7 @@ namespace Prinetix.ImagingSystem
 		/// </summary>
 		Normal = 0,
 		Dark = 1,
-		Bias = 2
+		Bias = 2,
+		Standard = Normal
 	}
 }

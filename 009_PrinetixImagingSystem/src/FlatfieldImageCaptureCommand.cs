@@ -3,7 +3,6 @@ using System.Windows.Threading;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows;
-using Prinetix.Interfaces;
 using Prinetix.CameraLib;
 using Prinetix.CommandLib;
 using SELVEZA.Image;
@@ -12,12 +11,6 @@ using Size = System.Drawing.Size;
 
 namespace Prinetix.ImagingSystem
 {
-    // ImageFrameCapturedDelegate
-    // Parameters:
-    // 1.  IImage* m_ImageData 
-    // 2.  Array* m_ImageMetadata
-    // 3.  System.String* m_Filename
-    public delegate void ImageFrameCapturedDelegate(IImage imgData, byte[] bImageMetadata, string strFilename);
 
 	/// <summary>
 	/// Captures a flat-field reference: a light frame minus a bias frame, corrected by the master

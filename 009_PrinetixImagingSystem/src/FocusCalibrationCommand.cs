@@ -182,7 +182,7 @@ namespace Prinetix.ImagingSystem
                             _Camera.CloseDevice();
                             _Camera.CloseDriver();
                             _Camera.Initialize();
-                            _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_ETHERNET);
+                            _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_USB);
                             _Camera.EstablishLink();
                             _Camera.GetCCDInfo();
                             _Camera.ReadoutMode = readoutMode;

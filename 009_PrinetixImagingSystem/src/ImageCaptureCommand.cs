@@ -11,7 +11,6 @@ using System.Windows;
 
 using Prinetix.CameraLib;
 using Prinetix.CommandLib;
-using Prinetix.Interfaces;
 using Prinetix.WPF.Framework;
 using Prinetix.Imaging.Processing;
 
@@ -514,7 +513,7 @@ namespace Prinetix.ImagingSystem
                                                         _Camera.CloseDevice();
                                                         _Camera.CloseDriver();
                                                         _Camera.Initialize();
-                                                        _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_ETH);
+                                                        _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_USB);
                                                         _Camera.EstablishLink();
                                                         _Camera.GetCCDInfo();
                                                         _Camera.ReadoutMode = readoutMode;
@@ -537,7 +536,7 @@ namespace Prinetix.ImagingSystem
                                         // minimum exposure straight after the light frame and
                                         // subtracts it, so that bias drift between captures is
                                         // removed.
-                                        if (_CorrectImageFrames && _CorrectionType == CorrectionType.NEW)
+                                        if (_bCorrectImageFrames && _CorrectionType == CorrectionType.NEW)
                                         {
                                             exposureTime = _Camera.ExposureTime;
                                             RestartTimer.Reset();
@@ -568,7 +567,7 @@ namespace Prinetix.ImagingSystem
                                                             _Camera.CloseDevice();
                                                             _Camera.CloseDriver();
                                                             _Camera.Initialize();
-                                                            _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_ETH);
+                                                            _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_USB);
                                                             _Camera.EstablishLink();
                                                             _Camera.GetCCDInfo();
                                                             _Camera.ReadoutMode = readoutMode;
@@ -597,7 +596,7 @@ namespace Prinetix.ImagingSystem
                                             RestartTimer.Stop();
                                             _OwningMediator.Logger.LogMessage(string.Format("Subtract bias: {0}", RestartTimer.ElapsedMilliseconds));
                                         }
-                                        else if (_CorrectImageFrames && _CorrectionType == CorrectionType.Simple)
+                                        else if (_bCorrectImageFrames && _CorrectionType == CorrectionType.Simple)
                                         {
                                             RestartTimer.Reset();
                                             RestartTimer.Start();
@@ -638,7 +637,7 @@ namespace Prinetix.ImagingSystem
                                                     _Camera.CloseDevice();
                                                     _Camera.CloseDriver();
                                                     _Camera.Initialize();
-                                                    _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_ETH);
+                                                    _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_USB);
                                                     _Camera.EstablishLink();
                                                     _Camera.GetCCDInfo();
                                                     _Camera.ReadoutMode = readoutMode;
@@ -682,7 +681,7 @@ namespace Prinetix.ImagingSystem
                                                     _Camera.CloseDevice();
                                                     _Camera.CloseDriver();
                                                     _Camera.Initialize();
-                                                    _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_ETH);
+                                                    _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_USB);
                                                     _Camera.EstablishLink();
                                                     _Camera.GetCCDInfo();
                                                     _Camera.ReadoutMode = readoutMode;
@@ -770,7 +769,7 @@ namespace Prinetix.ImagingSystem
                             {
                                 ImageFrameCapturedStatus(this, "Processing " + _CurrentImageChannel.ChannelName + " image...", _CurrentImageChannel.ChannelName);
                             }
-                            if (_CorrectImageFrames && _CorrectionType == CorrectionType.NEW)
+                            if (_bCorrectImageFrames && _CorrectionType == CorrectionType.NEW)
                             {
                                 //
                                 // Calculate the corrected image
@@ -800,7 +799,7 @@ namespace Prinetix.ImagingSystem
                                 RestartTimer.Stop();
                                 _OwningMediator.Logger.LogMessage(string.Format("Darkmaster correction: {0}", RestartTimer.ElapsedMilliseconds));
                             }
-                            else if (_CorrectImageFrames && _CorrectionType == CorrectionType.Simple)
+                            else if (_bCorrectImageFrames && _CorrectionType == CorrectionType.Simple)
                             {
                                 ImageArithmetic imageArithmetic = new ImageArithmetic();
                                 RestartTimer.Reset();
@@ -1384,7 +1383,7 @@ namespace Prinetix.ImagingSystem
                             _Camera.CloseDevice();
                             _Camera.CloseDriver();
                             _Camera.Initialize();
-                            _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_ETH);
+                            _Camera.OpenDriver(SBIG_DEVICE_TYPE.DEV_USB);
                             _Camera.EstablishLink();
                             _Camera.GetCCDInfo();
                             _Camera.ReadoutMode = readoutMode;

@@ -30,6 +30,13 @@ namespace Prinetix.ImagingSystem
 			}
 		}
 
+		/// <summary>
+		/// Orientation applied when a captured frame becomes an image: turned by 180 degrees, and mirrored left to right.
+		/// </summary>
+		public bool Flip180Degrees { get; set; }
+
+		public bool MirrorLR { get; set; }
+
 		private string _ChannelName = "Mono";
 
 		public string ChannelName

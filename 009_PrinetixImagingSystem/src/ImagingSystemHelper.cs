@@ -1190,8 +1190,8 @@ namespace Prinetix.ImagingSystem
             {
                 var port = imageChannelSettings.Owner.ControlBoardSerialPort;
 
-                //// Determine max position of focus motor
-                int iMaxPosition = ImagingSystemHelper.GetFocusMotorMaxPosition(imageChannelSettings, callingDispatcher);
+                //// Determine max position of aperture motor
+                int iMaxPosition = ImagingSystemHelper.GetApertureMaxPosition(imageChannelSettings, callingDispatcher);
 
                 //// Convert steps in Hex
                 string iNumOfSteps_Hex = iNumOfSteps.ToString("X");
@@ -1221,8 +1221,8 @@ namespace Prinetix.ImagingSystem
             {
                 var port = imageChannelSettings.Owner.ControlBoardSerialPort;
 
-                //// Determine max position of focus motor
-                int iMaxPosition = ImagingSystemHelper.GetFocusMotorMaxPosition(imageChannelSettings, callingDispatcher);
+                //// Determine max position of aperture motor
+                int iMaxPosition = ImagingSystemHelper.GetApertureMaxPosition(imageChannelSettings, callingDispatcher);
 
                 //// Convert steps in Hex
                 string iNumOfSteps_Hex = iNumOfSteps.ToString("X");
@@ -1380,8 +1380,8 @@ namespace Prinetix.ImagingSystem
         /// </summary>
         public static void MoveApertureToChemiPosition(ImageChannelSettings imageChannelSettings, Dispatcher callingDispatcher = null)
         {
-            // The target is the value returned by the focus max-position query. A reply of 0 gives
-            // a negative step count.
+            // The target is the value returned by the aperture max-position query. A reply of 0
+            // gives a negative step count.
             if (imageChannelSettings.Owner.HasControllerBoard)
             {
                 int iNumOfSteps = 0;
@@ -1390,7 +1390,7 @@ namespace Prinetix.ImagingSystem
                 int iCurrPosition = ImagingSystemHelper.GetAperturePosition(imageChannelSettings, callingDispatcher);
 
                 //// Set position to max
-                int iMaxPosition = ImagingSystemHelper.GetFocusMotorMaxPosition(imageChannelSettings, callingDispatcher);
+                int iMaxPosition = ImagingSystemHelper.GetApertureMaxPosition(imageChannelSettings, callingDispatcher);
 
                 //// If dest pos = current pos, then do nothing
                 if (iCurrPosition == iMaxPosition)

@@ -11,7 +11,6 @@ using dotFurther.Imaging.Interfaces;
 using SELVEZA.Image;
 using SELVEZA.Image.Operations;
 
-using Prinetix.Interfaces;
 using Prinetix.CameraLib;
 using Prinetix.WPF.Framework;
 using Prinetix.CommandLib;
@@ -794,7 +793,7 @@ namespace Prinetix.ImagingSystem
                             //if this the mono camera e.g not color
                             if (_IsCaptureModeRGB == false)
                             {
-                                _iImage = imageReader.CreateImageFromBuffer(imageSize, 16, ImageKind.Monochrome, true, intPtr);                                                                
+                                _iImage = imageReader.CreateImageFromBuffer(imageSize, 16, ImageKind.Monochrome, new System.Drawing.Rectangle(0, 0, imageSize.Width, imageSize.Height), false, true, intPtr);                                                                
                             }
                             else
                             {

@@ -1,6 +1,5 @@
 using Prinetix.WPF.Framework;
 using Prinetix.WPF.Framework.Patterns;
-using Prinetix.WPF.Framework.SerialLib;
 
 using System.Xml.Serialization;
 
