@@ -8,6 +8,7 @@ using dotFurther.Imaging.Processing;
 using Prinetix.CameraLib;
 using Prinetix.Imaging.Processing;
 using SELVEZA.Image;
+using SELVEZA.Image.Operations;
 using Xunit;
 using Image = SELVEZA.Image.Image;
 
@@ -106,6 +107,19 @@ namespace Prinetix.Tests
             Assert.True(ImageProcessingHelper.GetFocusMetric(cropped) < sharp / 2);
             Assert.True(ImageProcessingHelper.GetFocusMetric(cropped, new Rectangle(0, 0, 40, 40)) < corner);
             Assert.Throws<ArgumentException>(() => ImageProcessingHelper.GetFocusMetric(cropped, new Rectangle(300, 0, 40, 40)));
+
+            // UVT leveling's rectangles count rows from the first scan line, where the flat overscan rows are
+            Assert.Equal(0.0, ImageProcessingHelper.GetFocusMetric(image, new Rectangle(0, 0, 40, 20)));
+            Assert.True(ImageProcessingHelper.GetFocusMetric(image, new Rectangle(0, image.Height - 40, 40, 40)) > 0);
+        }
+
+        [Fact]
+        public void AddImageSums48BitComposites()
+        {
+            IImage a = CompositeImage.Create(Filled(3, 2, 1), Filled(3, 2, 600), Filled(3, 2, 1002));
+            IImage b = CompositeImage.Create(Filled(3, 2, 3), Filled(3, 2, 65000), Filled(3, 2, 2002));
+            var sum = (ImageData)new ImageArithmetic().AddImage(ref a, ref b).Data;
+            Assert.Equal(new[] { 4, 65535, 3004 }, new[] { sum.GetBlueData(1, 2), sum.GetGreenData(1, 2), sum.GetRedData(1, 2) });
         }
 
         [Fact]
@@ -197,13 +211,37 @@ namespace Prinetix.Tests
                 Assert.Equal(2, file.ImageFrames.Count);
                 Assert.Equal("<Image Frame=\"1\"/>", file.ImageFrames[1].Metadata.Comment);
                 Assert.Equal("STF8300_CAMERA", file.ImageFrames[0].Metadata.CameraModel);
-                Assert.Equal(new[] { 1000, 40000, 7, 1001, 40000, 7 }, ChannelPixels(file.ImageFrames[1].ImageChannels[0]));
+                Assert.Equal(new[] { 1001, 40000, 7, 1000, 40000, 7 }, ChannelPixels(file.ImageFrames[1].ImageChannels[0]));
             }
             finally
             {
                 File.Delete(path);
             }
             Assert.Throws<ArgumentException>(() => new ImageFile().OpenFile(path));
+        }
+
+        [Fact]
+        public void ImageFileSavesChannelRowZeroAsSelvezaFirstScanLine()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "master-" + Guid.NewGuid().ToString("N") + ".tif");
+            try
+            {
+                var channel = new ImageChannel16bpp();
+                channel.LoadRowOrderedData(new ushort[] { 100, 200, 300, 400, 500, 600 }, 2, 3);
+                var file = new ImageFile();
+                file.AddImageFrame(new ImageFrame(channel));
+                file.WriteFile(path, Compression.NONE);
+
+                IImage image = new ImageReader().Load(path);
+                Assert.Equal(new[,] { { 500, 600 }, { 300, 400 }, { 100, 200 } }, SelvezaImageTests.Pixels(image));
+                var reopened = new ImageFile();
+                reopened.OpenFile(path);
+                Assert.Equal(new[] { 100, 200, 300, 400, 500, 600 }, ChannelPixels(reopened.ImageFrames[0].ImageChannels[0]));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
     }
 }

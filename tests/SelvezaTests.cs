@@ -63,6 +63,18 @@ namespace Prinetix.Tests
         }
 
         [Fact]
+        public void SaveAndLoadUnderAFolderPathWrittenWithBackslashes()
+        {
+            // the imaging system builds its folders with '\' (Prinetix\<app>\Masters)
+            string folder = _dir + "\\Masters";
+            Directory.CreateDirectory(folder);
+            string path = folder + "\\Flat_1x3x1x1.tif";
+            Assert.True(new ImageWriter().Save(Gradient(3, 2, 16, 100), path, false));
+            Assert.True(File.Exists(Path.Combine(_dir, "Masters", "Flat_1x3x1x1.tif")));
+            Assert.Equal(Pixels(Gradient(3, 2, 16, 100)), Pixels(new ImageReader().Load(path)));
+        }
+
+        [Fact]
         public void CompositeOf16BitChannelsSavesAndLoadsAs48BitRgb()
         {
             IImage blue = Gradient(4, 3, 16, 100), green = Gradient(4, 3, 16, 200), red = Gradient(4, 3, 16, 300);

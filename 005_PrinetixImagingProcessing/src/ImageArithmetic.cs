@@ -184,6 +184,11 @@ namespace Prinetix.Imaging.Processing
                         pDestinationBuffer -= nOffset;
                     }
                     break;
+
+                case 48:
+                    // Three 16-bit words a pixel, each summed and clamped as in the 16-bit case.
+                    width *= 3;
+                    goto case 16;
             }
 
             return dstimg;

@@ -63,7 +63,8 @@ namespace Prinetix.Imaging.Processing
         }
 
         /// <summary>
-        /// The focus metric of a rectangle of the image, in image rows from the top.
+        /// The focus metric of a rectangle of the image, in rows from the first scan line as the crop rectangles
+        /// and CropOverscanPixels count them.
         /// </summary>
         public static unsafe double GetFocusMetric(IImage image, Rectangle rect)
         {
@@ -79,9 +80,8 @@ namespace Prinetix.Imaging.Processing
             long count = 0;
             for (int row = rect.Top; row < rect.Bottom - 1; row++)
             {
-                // image rows are stored bottom-up
-                ushort* line = (ushort*)(scan0 + (image.Height - 1 - row) * stride);
-                ushort* next = (ushort*)(scan0 + (image.Height - 2 - row) * stride);
+                ushort* line = (ushort*)(scan0 + row * stride);
+                ushort* next = (ushort*)(scan0 + (row + 1) * stride);
                 for (int col = rect.Left; col < rect.Right - 1; col++)
                 {
                     double dx = line[col + 1] - line[col];

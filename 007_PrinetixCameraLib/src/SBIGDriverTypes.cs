@@ -37,8 +37,9 @@ namespace Prinetix.CameraLib
         ST7_CAMERA = 4, ST8_CAMERA, ST5C_CAMERA, TCE_CONTROLLER, ST237_CAMERA, STK_CAMERA, ST9_CAMERA, STV_CAMERA,
         ST10_CAMERA, ST1K_CAMERA, ST2K_CAMERA, STL_CAMERA, ST402_CAMERA, STX_CAMERA, ST4K_CAMERA, STT_CAMERA,
         STI_CAMERA, STF8300_CAMERA,
-        // Model names of the imaging system's cameras, each with a value of its own.
-        ST8300_CAMERA, SBIG3200, SBIGST10, AstroCam, KAI16803MMagCam, AndoriKon_BV, RevoTLFSI3, SBIG, STT_YB18_4104_128,
+        // Model names of the imaging system's cameras, each with a value of its own; the 128-overscan-row camera has two.
+        ST8300_CAMERA, SBIG3200, SBIGST10, AstroCam, KAI16803MMagCam, AndoriKon_BV, RevoTLFSI3, SBIG,
+        STT_YB18_4104_128 = AndoriKon_BV,
         NO_CAMERA = 0xFFFF, None = NO_CAMERA
     }
 

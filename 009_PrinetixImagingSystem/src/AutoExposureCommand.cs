@@ -179,10 +179,10 @@ namespace Prinetix.ImagingSystem
                     // that value.
                     exposureTime /= fraction;
 
-                    // Above 1.0 the frame is saturated, so the true peak is unknown. The ratio
+                    // At 1.0 the frame is saturated, so the true peak is unknown. The ratio
                     // estimate is then halved again as a further step down, and it is never set
                     // below the camera minimum.
-                    if (fraction > 1.0)
+                    if (fraction >= 1.0)
                     {
                         // If the estimate already reaches the camera minimum, no shorter test is
                         // possible. The loop then stops with the minimum time.

@@ -1121,10 +1121,10 @@ namespace Prinetix.ImagingSystem
                 // Calculate a new exposure estimate
                 //
                 exposureTime = exposureTime / fraction;
-                // Above 1 the frame went past full scale by more than the bias would allow. If the
+                // At 1 the frame is saturated, so the true peak is unknown. If the
                 // reduced exposure falls to Tmin or below, Tmin is used and the search stops;
                 // otherwise it is halved again as a safety margin, but never below Tmin.
-                if (fraction > 1.0)
+                if (fraction >= 1.0)
                 {
                     //
                     // Make sure that we don't go negative

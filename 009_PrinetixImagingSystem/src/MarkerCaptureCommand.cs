@@ -1133,10 +1133,10 @@ namespace Prinetix.ImagingSystem
 
                 // Adjust the exposure time based on our results
                 exposureTime /= fraction;
-                // A fraction above 1 only arises when the peak sits below the bias by more than
-                // the remaining headroom. The time has already been divided down at this point and
+                // A fraction of 1 means the frame is saturated, so the true peak is unknown. The
+                // time has already been divided down at this point and
                 // is halved again, never below the camera minimum.
-                if (fraction > 1.0)
+                if (fraction >= 1.0)
                 {
                     if (exposureTime <= _Camera.MinExposureTime)
                     {

@@ -69,13 +69,22 @@ namespace FreeImageAPI
         }
 
         public FreeImageBitmap(string filename, FREE_IMAGE_FORMAT format, FREE_IMAGE_LOAD_FLAGS flags)
-            : this(FreeImage_Load(format, filename, flags), "Unable to load \"" + filename + "\".")
+            : this(FreeImage_Load(format, NativePath(filename), flags), "Unable to load \"" + filename + "\".")
         {
         }
 
         public FreeImageBitmap(FreeImageBitmap original)
             : this(FreeImage_Clone(original.dib), "Unable to clone bitmap.")
         {
+        }
+
+        /// <summary>
+        /// The product writes paths with '\', which separates folders on Windows; the native library gets this
+        /// system's separator.
+        /// </summary>
+        static string NativePath(string filename)
+        {
+            return filename.Replace('\\', System.IO.Path.DirectorySeparatorChar);
         }
 
         static IntPtr Allocate(int width, int height, PixelFormat format)
@@ -119,7 +128,7 @@ namespace FreeImageAPI
 
         public void Save(string filename, FREE_IMAGE_FORMAT format, FREE_IMAGE_SAVE_FLAGS flags)
         {
-            if (!FreeImage_Save(format, dib, filename, flags))
+            if (!FreeImage_Save(format, dib, NativePath(filename), flags))
                 throw new Exception("Unable to save \"" + filename + "\".");
         }
 

@@ -58,7 +58,8 @@ namespace dotFurther.Imaging
         }
 
         /// <summary>
-        /// Reads every page of a 16-bit greyscale TIFF as a frame, in order.
+        /// Reads every page of a 16-bit greyscale TIFF as a frame, in order. The file's bottom row becomes channel
+        /// row 0, as SaveFile writes it and as SELVEZA's ImageReader reads it as the first scan line.
         /// </summary>
         public void OpenFile(string fileName)
         {
@@ -82,7 +83,7 @@ namespace dotFurther.Imaging
                     {
                         if (!tiff.ReadScanline(line, row))
                             throw new InvalidOperationException("Cannot read line " + row + " of " + fileName);
-                        Buffer.BlockCopy(line, 0, pixels, row * width * 2, width * 2);
+                        Buffer.BlockCopy(line, 0, pixels, (height - 1 - row) * width * 2, width * 2);
                     }
 
                     ImageFrame frame = new ImageFrame(ImageChannel16bpp.FromArray(pixels, width, height));
@@ -105,15 +106,19 @@ namespace dotFurther.Imaging
             return value == null ? null : value[0].ToString();
         }
 
-        /// <summary>
-        /// Writes every frame's first channel as a page of a 16-bit greyscale TIFF, with its metadata.
-        /// </summary>
         public void SaveFile(string fileName, TiffCompressOption compression)
         {
-            Compression scheme = compression == TiffCompressOption.None ? Compression.NONE
+            WriteFile(fileName, compression == TiffCompressOption.None ? Compression.NONE
                 : compression == TiffCompressOption.Rle ? Compression.PACKBITS
-                : compression == TiffCompressOption.Zip ? Compression.ADOBE_DEFLATE : Compression.LZW;
+                : compression == TiffCompressOption.Zip ? Compression.ADOBE_DEFLATE : Compression.LZW);
+        }
 
+        /// <summary>
+        /// Writes every frame's first channel as a page of a 16-bit greyscale TIFF, with its metadata. Channel row 0
+        /// is written as the file's bottom row, so SELVEZA's ImageReader reads it back as the first scan line.
+        /// </summary>
+        public void WriteFile(string fileName, Compression scheme)
+        {
             using (Tiff tiff = Tiff.Open(fileName, "w"))
             {
                 if (tiff == null)
@@ -148,7 +153,7 @@ namespace dotFurther.Imaging
                     byte[] line = new byte[channel.ImageWidth * 2];
                     for (int row = 0; row < channel.ImageHeight; row++)
                     {
-                        Buffer.BlockCopy(pixels, row * line.Length, line, 0, line.Length);
+                        Buffer.BlockCopy(pixels, (channel.ImageHeight - 1 - row) * line.Length, line, 0, line.Length);
                         tiff.WriteScanline(line, row);
                     }
                     tiff.WriteDirectory();
