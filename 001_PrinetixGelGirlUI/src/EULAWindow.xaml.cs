@@ -48,6 +48,7 @@ namespace Prinetix.GelGirl.UI {
 
         private void _btnAgreeButton_Click(object sender, RoutedEventArgs e) {
             this._IsAcceptEULA = true;
+            this._IsDoNotShowEULA = _DoNotShowEULAAgain.IsChecked == true;
             this.DialogResult = true;
         }
 

@@ -72,6 +72,7 @@ namespace Prinetix.GelLady.UI
 		private void _btnAgreeButton_Click(object sender, RoutedEventArgs e)
 		{
 			_IsAcceptEULA = true;
+			_IsDoNotShowEULA = _DoNotShowEULAAgain.IsChecked == true;
 			this.DialogResult = true;
 		}
 

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Prinetix.GelLady.ViewModels;
+using Prinetix.GelGirl.ViewModels;
 
 namespace Prinetix.GelLady.UI
 {

@@ -19,5 +19,27 @@ namespace Prinetix.GelLady.UI
 		}
 
 		#endregion Constructors
+
+		#region Event Handlers
+
+		/// <summary>
+		/// A PasswordBox does not bind, so the two entries are handed to the admin settings here.
+		/// </summary>
+		private void _ApplyButton_Click(object sender, RoutedEventArgs e)
+		{
+			if (((Prinetix.GelGirl.ViewModels.AdminSettingsViewModel)DataContext).ResetPassword(_NewPasswordBox.Password, _ConfirmPasswordBox.Password))
+			{
+				_NewPasswordBox.Clear();
+				_ConfirmPasswordBox.Clear();
+			}
+		}
+
+		private void _CancelButton_Click(object sender, RoutedEventArgs e)
+		{
+			_NewPasswordBox.Clear();
+			_ConfirmPasswordBox.Clear();
+		}
+
+		#endregion Event Handlers
 	}
 }

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Prinetix.GelLady.UI.Properties;
-using Prinetix.GelLady.ViewModels;
+using Prinetix.GelGirl.ViewModels;
 
 namespace Prinetix.GelLady.UI
 {

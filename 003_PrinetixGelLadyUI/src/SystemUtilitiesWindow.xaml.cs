@@ -1,6 +1,6 @@
 using System.Windows;
 using System.ComponentModel;
-using Prinetix.GelLady.ViewModels;
+using Prinetix.GelGirl.ViewModels;
 using Prinetix.ImagingSystem;
 
 namespace Prinetix.GelLady.UI

@@ -23,7 +23,7 @@ using SELVEZA.Image;
 
 using System.Diagnostics;
 
-namespace Prinetix.GelLady.ViewModels
+namespace Prinetix.GelGirl.ViewModels
 {
     public class DarkRoomViewModel : ViewModelBase
     {

@@ -16,7 +16,7 @@ using dotFurther.Imaging.Interfaces;
 
 namespace Prinetix.ImagingSystem
 {
-    public class BaseImagingSystemViewModel : ViewModelBase
+    public class BaseImagingSystemViewModel : ViewModelBase, INavigationMediator
     {
         #region Member Variables
 

@@ -27,6 +27,7 @@ namespace GelGirl
         /// </summary>
         private BlockingCollection<System.Drawing.Bitmap> pictures = new BlockingCollection<System.Drawing.Bitmap>();
         private static System.Drawing.Bitmap _latestFrame;
+        private WebCam.WebCamFrameSource _webCam = new WebCam.WebCamFrameSource(320, 240);
 
 
         #endregion
@@ -55,8 +56,10 @@ namespace GelGirl
         }
         private void InitializeWebCam()
         {
-
-
+            _webCam.FrameCaptured += frame => pictures.Add(frame);
+            _imgThread = new Thread(UpdateScreen) { IsBackground = true };
+            _imgThread.Start();
+            _webCam.Start();
         }
 
         /// <summary>
@@ -73,6 +76,7 @@ namespace GelGirl
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            _webCam.Stop();
             if (_imgThread != null)
             {
                 _imgThread.Abort();

@@ -12,22 +12,18 @@ using System.Collections.ObjectModel;
 using System.Windows.Threading;
 using System.Threading;
 
-using Prinetix.WPF.Framework.Dialogs;
 using Prinetix.WPF.Framework.Patterns;
 using Prinetix.Imaging;
 using Prinetix.Imaging.Processing;
 using Prinetix.ImagingSystem;
 using Prinetix.Common.Interfaces;
-using Prinetix.Graphics.WPF;
 using System.ComponentModel;
 using System.IO;
 using Prinetix.CameraLib;
 using Prinetix.CommandLib;
 
-using Prinetix.ComputerVisionLib;
 using Prinetix.Common;
 
-using Prinetix.Events;
 using Microsoft.Win32;
 
 

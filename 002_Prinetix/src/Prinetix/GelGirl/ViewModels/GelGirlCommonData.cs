@@ -9,6 +9,13 @@ namespace Prinetix.GelGirl.ViewModels
     {
         DarkRoomSELVEZA,
 
+        // The capture mode's names in the two editions' view models; the order is the tab index.
+        ImageCapture = DarkRoomSELVEZA,
+
+        DarkRoom = DarkRoomSELVEZA,
+
+        BasicImageViewer = DarkRoomSELVEZA,
+
         ImageGallerySELVEZA,
 
         Settings,

@@ -19,14 +19,16 @@ using Prinetix.WPF.Framework;
 using SELVEZA.Image;
 using System.Xml.Linq;
 
-using UI = System.Windows;
 
 using System.Windows.Forms;
 using System.Windows;
 
 namespace Prinetix.GelGirl.ViewModels
 {
-   public class GelManSystemViewModel : BaseImagingSystemViewModel
+   // Inside the namespace, so that UI names System.Windows rather than the Prinetix.GelGirl.UI namespace.
+   using UI = System.Windows;
+
+   public partial class GelManSystemViewModel : BaseImagingSystemViewModel
    {
       public static readonly string ApplicationName = "OmegaLumC";
 

@@ -10,7 +10,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SELVEZA.Image;
 using System.Windows.Interop;
-using Image = System.Drawing.Image;
+using Image = System.Drawing.Bitmap;
 
 namespace Prinetix.GelGirl.ViewModels
 {
