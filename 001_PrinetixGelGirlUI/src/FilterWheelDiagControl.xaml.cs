@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using Prinetix.Interfaces;
+using Prinetix.ImagingSystem;
 
 namespace Prinetix.GelGirl.UI
 {
@@ -12,6 +13,8 @@ namespace Prinetix.GelGirl.UI
     /// </summary>
     public partial class FilterWheelDiagControl : UserControl, IBaseView
     {
+        private FilterWheelDiagnosticsCommand _Diagnostics;
+
         public FilterWheelDiagControl()
         {
             this.InitializeComponent();
@@ -37,12 +40,27 @@ namespace Prinetix.GelGirl.UI
             // after 29 s.
             DoubleAnimation doubleanimation = new DoubleAnimation(0, 100, duration);
             _FilterDiagProgBar.BeginAnimation(RangeBase.ValueProperty, doubleanimation);
+
+            // The control sits in the imaging system's DataContext; the diagnostics run as its command.
+            BaseImagingSystemViewModel imagingSystem = (BaseImagingSystemViewModel)DataContext;
+            _Diagnostics = new FilterWheelDiagnosticsCommand(imagingSystem, Dispatcher);
+            _Diagnostics.Completed += (command, state) => Dispatcher.BeginInvoke((Action)(() =>
+            {
+                _FilterDiagProgBar.BeginAnimation(RangeBase.ValueProperty, null);
+                FilterWheelDiagnosticsCommand diagnostics = (FilterWheelDiagnosticsCommand)command;
+                _FilterDiagStatusTextBlock.Text = state.Error != null ? state.Error.Message
+                    : String.Format("Clockwise: {0}, counterclockwise: {1} ({2})", diagnostics.IsCWDiagSuccessful ? "passed" : "failed",
+                        diagnostics.IsCCWDiagSuccessful ? "passed" : "failed", state.Status);
+            }));
+            imagingSystem.ExecuteCommand(_Diagnostics);
         }
 
         private void _btnDiagCancel_Click(object sender, RoutedEventArgs e)
         {
             // Removing the animation returns Value to its base value, 0 here.
             _FilterDiagProgBar.BeginAnimation(RangeBase.ValueProperty, null);
+            if (_Diagnostics != null)
+                _Diagnostics.Stop();
         }
 	}
 }

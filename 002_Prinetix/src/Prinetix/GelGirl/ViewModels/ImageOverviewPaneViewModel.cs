@@ -224,6 +224,10 @@ using SELVEZA.Image;
         /// </summary>
         void MainWindowViewModel_ActiveDocumentChanged(object sender, EventArgs e)
         {
+            // Closing the last image leaves no active document.
+            if (MainWindowViewModel.ActiveDocument == null)
+                return;
+
             // ShowImageInfo must be updated before the check below, because the new document's tag
             // decides whether its details are pushed to the view.
             MainWindowViewModel.Owner.ImageProcessing.ShowImageInfo = MainWindowViewModel.Owner.ImageGallerySELVEZA.ActiveDocument.ShowImgTag;

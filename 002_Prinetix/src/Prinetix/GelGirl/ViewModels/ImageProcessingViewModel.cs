@@ -63,6 +63,54 @@ namespace Prinetix.GelGirl.ViewModels
             }
         }
 
+        /// <summary>
+        /// The channel of the active RGB image shown alone ("Red", "Green" or "Blue"); null shows the composite.
+        /// </summary>
+        public string DisplayChannel
+        {
+            get
+            {
+                ImageViewModel document = _Owner.ImageGallerySELVEZA.ActiveDocument;
+                return document == null ? null : document.DisplayChannel;
+            }
+            set
+            {
+                ImageViewModel document = _Owner.ImageGallerySELVEZA.ActiveDocument;
+                if (document == null || !document.IsRGBImage)
+                    return;
+                document.DisplayChannel = value;
+                document.UpdateBitmap();
+                OnPropertyChanged("IsRedChannelShown");
+                OnPropertyChanged("IsGreenChannelShown");
+                OnPropertyChanged("IsBlueChannelShown");
+                OnPropertyChanged("IsCompositeShown");
+            }
+        }
+
+        public bool IsRedChannelShown
+        {
+            get { return DisplayChannel == "Red"; }
+            set { if (value) DisplayChannel = "Red"; }
+        }
+
+        public bool IsGreenChannelShown
+        {
+            get { return DisplayChannel == "Green"; }
+            set { if (value) DisplayChannel = "Green"; }
+        }
+
+        public bool IsBlueChannelShown
+        {
+            get { return DisplayChannel == "Blue"; }
+            set { if (value) DisplayChannel = "Blue"; }
+        }
+
+        public bool IsCompositeShown
+        {
+            get { return DisplayChannel == null; }
+            set { if (value) DisplayChannel = null; }
+        }
+
         /// <summary>Shows the active image's information.</summary>
         public bool ShowImageInfo
         {

@@ -39,7 +39,7 @@ namespace Prinetix.GelGirl.ViewModels
             get
             {
                 if (_BitmapImage == null)
-                    _BitmapImage = new UpdateImage().UpdateDisplayImage(iImage, AcquireState);
+                    _BitmapImage = new UpdateImage().UpdateDisplayImage(iImage, AcquireState, DisplayChannel);
                 return _BitmapImage;
             }
         }
@@ -56,6 +56,9 @@ namespace Prinetix.GelGirl.ViewModels
             OnPropertyChanged("BitmapImage");
             OnPropertyChanged("ImageSource");
         }
+
+        /// <summary>The channel of an RGB image shown alone ("Red", "Green" or "Blue"); null shows all.</summary>
+        public string DisplayChannel { get; set; }
 
         public int Width { get { return iImage.Width; } }
 

@@ -9,11 +9,12 @@ namespace Prinetix.GelGirl.ViewModels
     /// <summary>
     /// Renders an image for display as a 24-bit bitmap, with the display options of its AcquireState: auto
     /// contrast stretches the image's own range over the display range, negative inverts it, and saturation
-    /// shows pixels at the image's maximum value in red.
+    /// shows pixels at the image's maximum value in red. One channel of an RGB image can be shown alone, in grey.
     /// </summary>
     public class UpdateImage
     {
-        public Bitmap UpdateDisplayImage(IImage image, AcquireState state)
+        /// <param name="channel">"Red", "Green" or "Blue" to show that channel of an RGB image alone; null for all.</param>
+        public Bitmap UpdateDisplayImage(IImage image, AcquireState state, string channel = null)
         {
             ImageData data = (ImageData)image.Data;
             bool rgb = image.BitsPerPixel == 24 || image.BitsPerPixel == 48;
@@ -44,6 +45,8 @@ namespace Prinetix.GelGirl.ViewModels
                     int red = rgb ? data.GetRedData(r, c) : data.GetData(r, c);
                     int green = rgb ? data.GetGreenData(r, c) : red;
                     int blue = rgb ? data.GetBlueData(r, c) : red;
+                    if (rgb && channel != null)
+                        red = green = blue = channel == "Red" ? red : channel == "Green" ? green : blue;
                     if (state != null && state.SaturationEnabled && Math.Max(red, Math.Max(green, blue)) >= max)
                     {
                         line[3 * c] = 0;
