@@ -18,25 +18,9 @@ namespace GelGirl
             _OverviewPane.DataContext = new ImageOverviewPaneViewModel(ViewModel.ImageGallerySELVEZA);
         }
 
-        private void Login_Click(object sender, RoutedEventArgs e)
-        {
-            ViewModel.UserSettings.Login(ViewModel.UserSettings.UserName, _PasswordBox.Password);
-            _PasswordBox.Clear();
-        }
-
-        private void Logout_Click(object sender, RoutedEventArgs e)
-        {
-            ViewModel.UserSettings.Logout();
-        }
-
         private void SystemUtilities_Click(object sender, RoutedEventArgs e)
         {
-            SystemUtilitiesWindow window = new SystemUtilitiesWindow();
-            window.ImagingSystemViewModel = ViewModel;
-            window.DataContext = ViewModel.SystemUtilities;
-            ViewModel.SystemUtilities.UpdateFocusPosition();
-            window.Owner = this;
-            window.Show();
+            ShowSystemUtilities(new SystemUtilitiesWindow { ImagingSystemViewModel = ViewModel });
         }
 
         /// <summary>

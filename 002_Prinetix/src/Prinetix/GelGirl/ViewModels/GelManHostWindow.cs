@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
 using Prinetix.Common.Interfaces;
 
@@ -29,6 +30,32 @@ namespace Prinetix.GelGirl.ViewModels
                     ViewModel.DarkRoom.EnableLiveMode = false;
                 ViewModel.Dispose();
             };
+        }
+
+        /// <summary>
+        /// Logs in the user of the login tab with the password of its PasswordBox "_PasswordBox", which does not bind.
+        /// </summary>
+        protected void Login_Click(object sender, RoutedEventArgs e)
+        {
+            PasswordBox password = (PasswordBox)FindName("_PasswordBox");
+            ViewModel.UserSettings.Login(ViewModel.UserSettings.UserName, password.Password);
+            password.Clear();
+        }
+
+        protected void Logout_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel.UserSettings.Logout();
+        }
+
+        /// <summary>
+        /// Shows the edition's system utilities window over the system's utilities, with the focus position read.
+        /// </summary>
+        protected void ShowSystemUtilities(Window window)
+        {
+            window.DataContext = ViewModel.SystemUtilities;
+            ViewModel.SystemUtilities.UpdateFocusPosition();
+            window.Owner = this;
+            window.Show();
         }
 
         public Dispatcher HostDispatcher
