@@ -20,6 +20,7 @@ namespace Prinetix.GelGirl.ViewModels
         public ApplyMarkerViewModel(GelManSystemViewModel owner)
         {
             _Owner = owner;
+            _Owner.ImageGallerySELVEZA.ActiveDocumentChanged += (sender, e) => OnPropertyChanged("MarkerImages");
         }
 
         /// <summary>The gallery's marker images, kept in the owner's MarkerImageList.</summary>
