@@ -22,7 +22,6 @@ using System.IO;
 using Prinetix.CameraLib;
 using Prinetix.CommandLib;
 
-using Prinetix.Common;
 
 using Microsoft.Win32;
 
