@@ -45,13 +45,13 @@ namespace Prinetix.Tests
 
             string path = Path.Combine(_dir, "user.xml");
             new XDocument(new XElement("Users", new XElement("User", new XElement("Name", "Anna"), new XElement("FullName", "Anna Lee"),
-                new XElement("PasswordHash", UserSettingsViewModel.HashPassword("gel")), new XElement("Permission", "Admin")))).Save(path);
+                new XElement("PasswordHash", UserSettingsViewModel.HashPassword("gel"))))).Save(path);
             users.Load(path);
             Assert.False(users.Login("anna", "Gel"));
             Assert.Equal("The user name or password is incorrect.", users.ErrorMessage);
             Assert.False(users.Login("bob", "gel"));
             UserProfile anna = users.Authenticate(" ANNA", "gel");
-            Assert.Equal(new object[] { "Anna", "Anna Lee", UserPermissions.Admin, false }, new object[] { anna.UserName, anna.FullName, anna.Permission, anna.IsAutoSaveEnabled });
+            Assert.Equal(new object[] { "Anna", "Anna Lee", false }, new object[] { anna.UserName, anna.FullName, anna.IsAutoSaveEnabled });
             Assert.Equal("", users.ErrorMessage);
 
             // a password reset stores the new hash in user.xml

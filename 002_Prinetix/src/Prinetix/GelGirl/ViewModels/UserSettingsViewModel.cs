@@ -15,19 +15,18 @@ namespace Prinetix.GelGirl.ViewModels
     {
         public string UserName { get; set; }
         public string FullName { get; set; }
-        public UserPermissions Permission { get; set; }
         public bool IsAutoSaveEnabled { get; set; }
         public string LastUsedApplication { get; set; }
     }
 
     /// <summary>
     /// The users of user.xml in the application data folder (a root of User elements, each with Name, FullName,
-    /// PasswordHash, Permission and IsAutoSaveEnabled) and the login form. A password is stored as the
+    /// PasswordHash and IsAutoSaveEnabled) and the login form. A password is stored as the
     /// lower-case hex SHA-256 hash of its UTF-8 bytes.
     /// </summary>
     public class UserSettingsViewModel : ViewModelBase
     {
-        private static readonly UserProfile NoUser = new UserProfile { UserName = string.Empty, FullName = string.Empty, Permission = UserPermissions.Guest };
+        private static readonly UserProfile NoUser = new UserProfile { UserName = string.Empty, FullName = string.Empty };
 
         private readonly GelManSystemViewModel _Owner;
         private XDocument _Users;
@@ -114,15 +113,11 @@ namespace Prinetix.GelGirl.ViewModels
                 return null;
             }
 
-            UserPermissions permission;
-            if (!Enum.TryParse((string)user.Element("Permission"), out permission))
-                permission = UserPermissions.StandardUser;
             ErrorMessage = string.Empty;
             return new UserProfile
             {
                 UserName = (string)user.Element("Name"),
                 FullName = (string)user.Element("FullName") ?? (string)user.Element("Name"),
-                Permission = permission,
                 IsAutoSaveEnabled = (bool?)user.Element("IsAutoSaveEnabled") ?? false
             };
         }
