@@ -96,8 +96,15 @@ namespace Prinetix.Tests
             Assert.Equal(new[] { 253, 355, 16, 65535 }, new[] { image.Width, image.Height, image.BitsPerPixel, (int)image.Data.MaxValue });
             Assert.Equal(frame.PixelData[5 * 253 + 7], At(image, 354 - 5, 7));
 
+            image.FileName = "Chemi Blot_Cumulative";
+            image.ImageMetadata = new SELVEZAImageMetadata();
+            image.IsMarkerImage = image.HasMarkerImage = true;
+            AcquireState state = ((ImageData)image.Data).Info.AcquireState;
             IImage cropped = ImageProcessingHelper.CropOverscanPixels(image, new Rectangle(0, 20, 253, 335));
             Assert.Equal(new[] { 253, 335 }, new[] { cropped.Width, cropped.Height });
+            // the capture's completion goes on with the cropped image as the captured one
+            Assert.Equal(new object[] { "Chemi Blot_Cumulative", image.ImageMetadata, 0.1, true, true, state },
+                new object[] { cropped.FileName, cropped.ImageMetadata, cropped.ExpoTime, cropped.IsMarkerImage, cropped.HasMarkerImage, ((ImageData)cropped.Data).Info.AcquireState });
             Assert.Equal(frame.PixelData[20 * 253], At(cropped, 334, 0));
             Assert.True(At(cropped, 334, 0) > 1000);
 

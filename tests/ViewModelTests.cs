@@ -94,6 +94,8 @@ namespace Prinetix.Tests
             state.NegativeDisplay = true;
             Assert.Equal(new[] { 192, 128, 0 }, reds(render.UpdateDisplayImage(image, state)));
             state.NegativeDisplay = false;
+            // live frames carry a display gamma: mid-grey 0.5 shows as 0.5^(1/2.2)
+            Assert.Equal(186, reds(render.UpdateDisplayImage(image, new AcquireState { GammaValue = "2.2" }))[1]);
             state.AutoContrast = true;
             Assert.Equal(new[] { 0, 85, 255 }, reds(render.UpdateDisplayImage(image, state)));
             state.SaturationEnabled = true;
@@ -132,6 +134,18 @@ namespace Prinetix.Tests
             Assert.Contains("Subject: Gel 7", received);
             Assert.Contains("Gel 7.tif", received);
             Assert.Equal("/data/Gel 7.tif", image.FileName);
+        }
+
+        [Fact]
+        public void SendMailWithoutTheSendMailElementSaysMailIsNotSetUp()
+        {
+            string config = Path.Combine(_dir, "config.xml");
+            File.WriteAllText(config, "<Config><SerialPort Port=\"COM3\"/></Config>");
+            var mail = new SendMailSettingsViewModel(null);
+            mail.LoadSettings(config);
+            mail.To = "lab@example.org";
+            Assert.False(mail.Send(new MainWindowViewModel(null).NewFile(Gray(100, 200), "")));
+            Assert.StartsWith("Mail is not set up", mail.StatusMessage);
         }
 
         /// <summary>A minimal SMTP server: accepts one message and returns the whole conversation from the client.</summary>

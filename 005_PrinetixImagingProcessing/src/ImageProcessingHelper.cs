@@ -95,11 +95,23 @@ namespace Prinetix.Imaging.Processing
 
         /// <summary>
         /// Copies the part of the image that the crop rectangle keeps. The rectangle counts rows from the first
-        /// scan line (the image as stored, bottom-up), so its Y skips the overscan rows.
+        /// scan line (the image as stored, bottom-up), so its Y skips the overscan rows. The copy keeps the image's
+        /// file name, metadata, exposure, marker flags and acquire states.
         /// </summary>
         public static IImage CropOverscanPixels(IImage image, Rectangle crop)
         {
-            return image.CopyRect(new Rectangle(crop.X, image.Height - crop.Bottom, crop.Width, crop.Height));
+            IImage cropped = image.CopyRect(new Rectangle(crop.X, image.Height - crop.Bottom, crop.Width, crop.Height));
+            cropped.FileName = image.FileName;
+            cropped.ImageMetadata = image.ImageMetadata;
+            cropped.ExpoTime = image.ExpoTime;
+            cropped.IsMarkerImage = image.IsMarkerImage;
+            cropped.HasMarkerImage = image.HasMarkerImage;
+            ImageInfo from = ((ImageData)image.Data).Info, to = ((ImageData)cropped.Data).Info;
+            to.AcquireState = from.AcquireState;
+            to.AcquireStateRed = from.AcquireStateRed;
+            to.AcquireStateGreen = from.AcquireStateGreen;
+            to.AcquireStateBlue = from.AcquireStateBlue;
+            return cropped;
         }
     }
 }

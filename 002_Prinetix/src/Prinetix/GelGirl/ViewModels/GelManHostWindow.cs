@@ -21,7 +21,13 @@ namespace Prinetix.GelGirl.ViewModels
         {
             ViewModel = GelManStart.CreateSystem(this);
             ViewModel.EmissionFiltersEdit.Initialize();
-            ViewModel.ImageGallerySELVEZA.ActiveDocumentChanged += (sender, e) => ViewModel.ImageGallery.UpdateSendMailControl();
+            ViewModel.ImageGallerySELVEZA.ActiveDocumentChanged += (sender, e) =>
+            {
+                ImageViewModel document = ViewModel.ImageGallerySELVEZA.ActiveDocument;
+                ViewModel.ImageGallery.UpdateSendMailControl();
+                ViewModel.ImageGallery.IsMarkerApplied = document != null && document.IsMarkerApplied;
+                ViewModel.ImageProcessing.ShowActiveDocument();
+            };
             DataContext = ViewModel;
             Loaded += (sender, e) => ViewModel.Connect();
             Closed += (sender, e) =>

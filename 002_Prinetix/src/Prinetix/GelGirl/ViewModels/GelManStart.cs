@@ -30,13 +30,14 @@ namespace Prinetix.GelGirl.ViewModels
         }
 
         /// <summary>
-        /// Installs the configuration shipped beside the program, creates the imaging system for the host and
-        /// loads its config.xml.
+        /// Creates the imaging system for the host (which carries an earlier installation's folder over), installs
+        /// the configuration shipped beside the program where still absent, reads the users and loads config.xml.
         /// </summary>
         public static GelManSystemViewModel CreateSystem(IImagingSystemHost host)
         {
-            InstallConfiguration(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config"), GelManSystemViewModel.ApplicationName);
             GelManSystemViewModel system = new GelManSystemViewModel(host);
+            InstallConfiguration(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config"), GelManSystemViewModel.ApplicationName);
+            system.UserSettings.Initialize();
             system.LoadConfigurationFile(Path.Combine(system.CommonAppDataPath, "config.xml"));
             system.SendMailSettingsVM.LoadSettings(Path.Combine(system.CommonAppDataPath, "config.xml"));
             NavigationViewPresenter.NavigationMediator = system;

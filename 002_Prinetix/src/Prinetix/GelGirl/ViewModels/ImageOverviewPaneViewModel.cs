@@ -1,6 +1,7 @@
 namespace Prinetix.GelGirl.ViewModels
 {
 	using System;
+	using System.ComponentModel;
 	using System.Windows.Input;
     using System.Windows.Markup;
     using System.Windows.Controls;
@@ -26,6 +27,8 @@ using SELVEZA.Image;
 			// Every binding property reads from ActiveDocument on each get. This subscription is
 			// the only thing that tells the view to re-read them when the document changes.
 			this.MainWindowViewModel.ActiveDocumentChanged += MainWindowViewModel_ActiveDocumentChanged;
+			// Turning the image information on, by the Info toggle or a document whose tag is set, shows it.
+			this.MainWindowViewModel.Owner.ImageProcessing.PropertyChanged += ImageProcessing_PropertyChanged;
 		} // ImageOverviewPaneViewModel()
 
 		#endregion
@@ -228,17 +231,27 @@ using SELVEZA.Image;
             if (MainWindowViewModel.ActiveDocument == null)
                 return;
 
-            // ShowImageInfo must be updated before the check below, because the new document's tag
-            // decides whether its details are pushed to the view.
+            // The new document's tag decides whether its details are shown (ImageProcessing_PropertyChanged).
             MainWindowViewModel.Owner.ImageProcessing.ShowImageInfo = MainWindowViewModel.Owner.ImageGallerySELVEZA.ActiveDocument.ShowImgTag;
 
+            //To enable save as and produce image command.
+            MainWindowViewModel.Owner.ImageGallery.UpdateSendMailControl();
+
+            //To disable the save as and produce image command for the marked images
+            MainWindowViewModel.Owner.ImageGallery.IsMarkerApplied = MainWindowViewModel.Owner.ImageGallerySELVEZA.ActiveDocument.IsMarkerApplied;
+        }
+
+        void ImageProcessing_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
             #region Binding to Property Values
 
             //Display Image Information in the Right side Information area of the Cockpit
-            if (MainWindowViewModel.Owner.ImageProcessing.ShowImageInfo)
+            if (e.PropertyName == "ShowImageInfo" && MainWindowViewModel.Owner.ImageProcessing.ShowImageInfo)
             {
                 // These notifications are raised only when image info is shown, so a hidden pane
-                // keeps its old values until a document with the tag set becomes active.
+                // keeps its old values until the information is shown again.
+                OnPropertyChanged("CloseImageInfoCmd");
+                OnPropertyChanged("PrintImageCommand");
                 OnPropertyChanged("FileName");
                 OnPropertyChanged("DirectoryPath");
                 OnPropertyChanged("Width");
@@ -255,12 +268,6 @@ using SELVEZA.Image;
             }
 
             #endregion
-
-            //To enable save as and produce image command.
-            MainWindowViewModel.Owner.ImageGallery.UpdateSendMailControl();
-
-            //To disable the save as and produce image command for the marked images
-            MainWindowViewModel.Owner.ImageGallery.IsMarkerApplied = MainWindowViewModel.Owner.ImageGallerySELVEZA.ActiveDocument.IsMarkerApplied;
         }
 
 		/// <summary>

@@ -126,6 +126,22 @@ namespace Prinetix.GelGirl.ViewModels
         }
 
         /// <summary>
+        /// Shows the active document's display toggles and channel, without rendering it again.
+        /// </summary>
+        public void ShowActiveDocument()
+        {
+            ImageViewModel document = _Owner.ImageGallerySELVEZA.ActiveDocument;
+            if (document != null)
+            {
+                _EnableSaturation = document.AcquireState.SaturationEnabled;
+                _EnableNegativeImage = document.AcquireState.NegativeDisplay;
+                _EnableAutoContrast = document.AcquireState.AutoContrast;
+            }
+            foreach (string name in new[] { "EnableSaturation", "EnableNegativeImage", "EnableAutoContrast", "IsRedChannelShown", "IsGreenChannelShown", "IsBlueChannelShown", "IsCompositeShown" })
+                OnPropertyChanged(name);
+        }
+
+        /// <summary>
         /// Hands the changed toggle to the active gallery image or to the dark room.
         /// </summary>
         private void Apply(string propertyName)

@@ -66,7 +66,8 @@ namespace Prinetix.GelGirl.ViewModels
         }
 
         /// <summary>
-        /// Opens the image as a new document and makes it the active one.
+        /// Opens the image as a new document and makes it the active one; for a logged-in user with auto-save the
+        /// document is saved in the Images folder.
         /// </summary>
         public ImageViewModel NewFile(IImage image, string prefix)
         {
@@ -74,6 +75,8 @@ namespace Prinetix.GelGirl.ViewModels
             _Documents.Add(document);
             OnPropertyChanged("NumberOfDocuments");
             ActiveDocument = document;
+            if (Owner != null && Owner.UserSettings.CurrentUser.IsAutoSaveEnabled)
+                SaveFile(document);
             return document;
         }
 

@@ -25,11 +25,14 @@ namespace Prinetix.GelGirl.ViewModels
         }
 
         /// <summary>
-        /// Reads the mail server from config.xml's SendMail element (SmtpServer, SmtpPort, From).
+        /// Reads the mail server from config.xml's SendMail element (SmtpServer, SmtpPort, From); without the
+        /// element mail is not set up.
         /// </summary>
         public void LoadSettings(string configFile)
         {
             XElement settings = XDocument.Load(configFile).Root.Element("SendMail");
+            if (settings == null)
+                return;
             SmtpServer = (string)settings.Attribute("SmtpServer");
             SmtpPort = (int)settings.Attribute("SmtpPort");
             From = (string)settings.Attribute("From");
@@ -100,11 +103,16 @@ namespace Prinetix.GelGirl.ViewModels
         }
 
         /// <summary>
-        /// Sends the image; false, with the reason in StatusMessage, when there is none, no recipient or the
-        /// server refuses it.
+        /// Sends the image; false, with the reason in StatusMessage, when mail is not set up, there is no image,
+        /// no recipient or the server refuses it.
         /// </summary>
         public bool Send(ImageViewModel document)
         {
+            if (string.IsNullOrEmpty(SmtpServer))
+            {
+                StatusMessage = "Mail is not set up: config.xml has no SendMail server.";
+                return false;
+            }
             if (document == null || string.IsNullOrEmpty(_To.Trim()))
             {
                 StatusMessage = "Select an image and enter a recipient.";

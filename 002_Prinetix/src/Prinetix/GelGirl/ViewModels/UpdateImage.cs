@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using SELVEZA.Image;
 
@@ -10,6 +11,7 @@ namespace Prinetix.GelGirl.ViewModels
     /// Renders an image for display as a 24-bit bitmap, with the display options of its AcquireState: auto
     /// contrast stretches the image's own range over the display range, negative inverts it, and saturation
     /// shows pixels at the image's maximum value in red. One channel of an RGB image can be shown alone, in grey.
+    /// A display gamma (GammaValue) shows a value x of the 0..1 display range as x^(1/gamma).
     /// </summary>
     public class UpdateImage
     {
@@ -20,6 +22,7 @@ namespace Prinetix.GelGirl.ViewModels
             bool rgb = image.BitsPerPixel == 24 || image.BitsPerPixel == 48;
             int max = image.BitsPerPixel == 8 || image.BitsPerPixel == 24 ? 255 : Math.Max(1, (int)image.Data.MaxValue);
             int low = 0, high = max;
+            double gamma = state == null || string.IsNullOrEmpty(state.GammaValue) ? 1 : double.Parse(state.GammaValue, CultureInfo.InvariantCulture);
             if (state != null && state.AutoContrast)
             {
                 low = int.MaxValue;
@@ -54,9 +57,9 @@ namespace Prinetix.GelGirl.ViewModels
                         line[3 * c + 2] = 255;
                         continue;
                     }
-                    line[3 * c] = Display(blue, low, high, state);
-                    line[3 * c + 1] = Display(green, low, high, state);
-                    line[3 * c + 2] = Display(red, low, high, state);
+                    line[3 * c] = Display(blue, low, high, state, gamma);
+                    line[3 * c + 1] = Display(green, low, high, state, gamma);
+                    line[3 * c + 2] = Display(red, low, high, state, gamma);
                 }
                 Marshal.Copy(line, 0, new IntPtr(bits.Scan0.ToInt64() + (long)r * bits.Stride), bits.Stride);
             }
@@ -64,9 +67,10 @@ namespace Prinetix.GelGirl.ViewModels
             return bitmap;
         }
 
-        private static byte Display(int value, int low, int high, AcquireState state)
+        private static byte Display(int value, int low, int high, AcquireState state, double gamma)
         {
-            int v = (int)(255L * (Math.Min(Math.Max(value, low), high) - low) / (high - low));
+            int offset = Math.Min(Math.Max(value, low), high) - low;
+            int v = gamma == 1 ? (int)(255L * offset / (high - low)) : (int)(255 * Math.Pow((double)offset / (high - low), 1 / gamma));
             return (byte)(state != null && state.NegativeDisplay ? 255 - v : v);
         }
     }
