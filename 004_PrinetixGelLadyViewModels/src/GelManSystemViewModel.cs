@@ -55,7 +55,7 @@ namespace Prinetix.GelGirl.ViewModels
         private bool _showAppConfig;
 
         private List<string> _customAppList = new List<string>();
-        private List<string> _UserCustomAppList = new List<string>();
+        private ObservableCollection<string> _UserCustomAppList = new ObservableCollection<string>();
         private String _LoginHeaderText = "Login";
         private String _VersionString = String.Empty;
         private List<IImage> _MarkerImageList = new List<IImage>();
@@ -323,7 +323,7 @@ namespace Prinetix.GelGirl.ViewModels
             get { return _customAppList; }
         }
 
-        public List<string> UserCustomAppList
+        public ObservableCollection<string> UserCustomAppList
         {
             get { return _UserCustomAppList; }
             set

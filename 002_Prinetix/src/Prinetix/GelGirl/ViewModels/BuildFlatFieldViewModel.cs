@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -116,6 +117,17 @@ namespace Prinetix.GelGirl.ViewModels
                     OnPropertyChanged("SelectedEmissionFilter");
                 }
             }
+        }
+
+        /// <summary>
+        /// Shows the emission filters that EmissionFiltersEditViewModel saved, the selected one matched by position.
+        /// </summary>
+        public void UpdateEmissionFilters()
+        {
+            FilterWheelType selected = _SelectedEmissionFilter;
+            OnPropertyChanged("EmissionFilters");
+            if (selected != null)
+                SelectedEmissionFilter = Owner.FilterWheelOptions.FirstOrDefault(f => f.Position == selected.Position);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Collections.ObjectModel;
 using Prinetix.WPF.Framework.Patterns;
@@ -86,6 +87,17 @@ namespace Prinetix.GelGirl.ViewModels
 
                 return _EmissionFilters;
             }
+        }
+
+        /// <summary>
+        /// Shows the emission filters that EmissionFiltersEditViewModel saved, the selected one matched by position.
+        /// </summary>
+        public void UpdateEmissionFilters()
+        {
+            FilterWheelType selected = _SelectedEmissionFilter;
+            OnPropertyChanged("EmissionFilters");
+            if (selected != null)
+                SelectedEmissionFilter = Owner.FilterWheelOptions.FirstOrDefault(f => f.Position == selected.Position);
         }
 
         public LightingType SelectedLightType

@@ -228,6 +228,9 @@ namespace Prinetix.GelGirl.ViewModels
 
             //update Xml file.
             UpdateEmissionFilter();
+            _Owner.BuildFlatField.UpdateEmissionFilters();
+            _Owner.DeleteFlatField.UpdateEmissionFilters();
+            _Owner.FocusCalibration.UpdateEmissionFilters();
 
             //move to the new saved filter
             ImageChannelSettings channel = this.Owner.SelectedApplication.SelectedImageChannel;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.IO;
@@ -84,6 +85,17 @@ namespace Prinetix.GelGirl.ViewModels
 					OnPropertyChanged("SelectedEmissionFilter");
 				}
 			}
+		}
+
+		/// <summary>
+		/// Shows the emission filters that EmissionFiltersEditViewModel saved, the selected one matched by position.
+		/// </summary>
+		public void UpdateEmissionFilters()
+		{
+			FilterWheelType selected = _SelectedEmissionFilter;
+			OnPropertyChanged("EmissionFilters");
+			if (selected != null)
+				SelectedEmissionFilter = Owner.FilterWheelOptions.FirstOrDefault(f => f.Position == selected.Position);
 		}
 
 		/// <summary>

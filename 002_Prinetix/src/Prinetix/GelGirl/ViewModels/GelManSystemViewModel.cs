@@ -39,7 +39,7 @@ namespace Prinetix.GelGirl.ViewModels
       private List<string> _customAppList = new List<string>();
 
       //predefine Custom Apps for Display in config panel
-      private List<string> _UserCustomAppList = new List<string>();
+      private ObservableCollection<string> _UserCustomAppList = new ObservableCollection<string>();
 
       private bool bCustomAppCreated = false;
 
@@ -791,7 +791,7 @@ namespace Prinetix.GelGirl.ViewModels
          get { return _customAppList; }
       }
 
-      public List<string> UserCustomAppList
+      public ObservableCollection<string> UserCustomAppList
       {
          get { return _UserCustomAppList; }
          set { if (value != _UserCustomAppList) _UserCustomAppList = value; }

@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
 using Prinetix.WPF.Framework.Patterns;
@@ -20,9 +20,10 @@ namespace Prinetix.GelGirl.ViewModels
             _Owner = owner;
         }
 
-        public List<string> CustomApps
+        /// <summary>The user's custom applications, as login, logout, saving and removing change them.</summary>
+        public ObservableCollection<string> CustomApps
         {
-            get { return new List<string>(_Owner.UserCustomAppList); }
+            get { return _Owner.UserCustomAppList; }
         }
 
         public string SelectedCustomApp
@@ -41,9 +42,10 @@ namespace Prinetix.GelGirl.ViewModels
             GelManApplication app = _Owner.Applications.FirstOrDefault(a => a.Name == name);
             if (app != null)
             {
-                _Owner.Applications.Remove(app);
+                // Reselected first, so the capture list never selects the removed app's empty place.
                 if (_Owner.SelectedApplication == app)
-                    _Owner.SelectedApplication = _Owner.Applications[0];
+                    _Owner.SelectedApplication = _Owner.Applications.First(a => a != app);
+                _Owner.Applications.Remove(app);
             }
             _Owner.CustomAppList.Remove(name);
             _Owner.UserCustomAppList.Remove(name);

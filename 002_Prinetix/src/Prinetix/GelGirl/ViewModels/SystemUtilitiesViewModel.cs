@@ -106,15 +106,20 @@ namespace Prinetix.GelGirl.ViewModels
         }
 
         /// <summary>
-        /// Starts UVT leveling on the selected application's channel; the corner values go to the log.
+        /// Starts UVT leveling on the selected application's channel, with its filter and aperture set and its
+        /// light on until the command completes or is cancelled; the corner values go to the log.
         /// </summary>
         public void StartUVTLeveling()
         {
             ImageChannelSettings channel = _Owner.SelectedApplication.SelectedImageChannel;
+            ImagingSystemHelper.MoveFilterWheel(channel, _Owner.ImagingSystemHost.HostDispatcher);
+            ImagingSystemHelper.MoveApertureMotorToPosition(channel.SelectedApertureType.MotorPosition, channel, _Owner.ImagingSystemHost.HostDispatcher);
+            ImagingSystemHelper.TurnOnSystemLighting(channel, _Owner.ImagingSystemHost.HostDispatcher);
             UVTFocusMetricCommand command = new UVTFocusMetricCommand(_Owner.ImagingSystemHost.HostDispatcher, _Owner.Camera,
                 channel, _Owner.CropRect[channel.BinningFactor.VerticalBins]);
             command.Completed += (sender, state) => _Owner.ImagingSystemHost.BeginInvokeOnUI(() =>
             {
+                ImagingSystemHelper.TurnOffAllSystemLighting(_Owner, _Owner.ImagingSystemHost.HostDispatcher);
                 IsUVTLevelingStarted = false;
                 UVTLevelingStatus = state.Error != null ? state.Error.Message : "UVT leveling " + state.Status + "; the focus metrics are in " + _Owner.LogFilePath;
             });
