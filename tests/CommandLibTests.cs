@@ -33,7 +33,6 @@ namespace Prinetix.Tests
             protected override void CleanUpOnAbort()
             {
                 CleanUps++;
-                Release.Set();
             }
         }
 
@@ -43,13 +42,13 @@ namespace Prinetix.Tests
             protected override void DoTask() { Tasks++; }
         }
 
-        static ExecutionState Wait(BaseCommand command, Action start)
+        static ExecutionState Wait(BaseCommand command, Action start, int timeout = 10000)
         {
             var done = new ManualResetEvent(false);
             ExecutionState result = null;
             command.Completed += (sender, state) => { result = state; done.Set(); };
             start();
-            Assert.True(done.WaitOne(10000));
+            Assert.True(done.WaitOne(timeout));
             return result;
         }
 
@@ -95,11 +94,12 @@ namespace Prinetix.Tests
                 Assert.True(command.Started.WaitOne(5000));
                 command.Stop();
                 command.Stop();
-            });
+            }, 2000);
             Assert.Equal(ExecutionState.ExecutionStatus.Cancelled, result.Status);
             Assert.Null(result.Error);
             command.Stop();
             Assert.Equal(1, command.CleanUps);
+            Assert.Equal(CommandMediatorState.Idle, mediator.State);
 
             var cancelled = new GateCommand();
             result = Wait(cancelled, () =>
@@ -107,8 +107,11 @@ namespace Prinetix.Tests
                 mediator.ExecuteCommand(cancelled);
                 Assert.True(cancelled.Started.WaitOne(5000));
                 mediator.Cancel();
-            });
+            }, 2000);
             Assert.Equal(ExecutionState.ExecutionStatus.Cancelled, result.Status);
+            var next = new PlainCommand();
+            Assert.Equal(ExecutionState.ExecutionStatus.Completed, Wait(next, () => mediator.ExecuteCommand(next)).Status);
+            Assert.Equal(1, next.Tasks);
         }
 
         [Fact]

@@ -121,8 +121,8 @@ namespace Prinetix.ImagingSystem
              * */
             ImagingSystemHelper.SetCameraReadOutMode( _LiveImageChannel, _Camera);
 
-            // The loop runs until IsLiveMode turns false on the owner; CleanUpOnAbort clears it,
-            // so a frame that is already being grabbed still completes before the loop exits.
+            // The loop runs until IsLiveMode turns false on the owner; a stop clears it in
+            // CleanUpOnAbort and then aborts the frame that is being grabbed.
             while (_LiveImageChannel.Owner.IsLiveMode)
             {
                 // This is reset for each frame, so a frame given up after the camera restart only

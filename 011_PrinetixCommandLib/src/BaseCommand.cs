@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace Prinetix.CommandLib
 {
@@ -12,6 +13,8 @@ namespace Prinetix.CommandLib
         private readonly object _Lock = new object();
         private bool _StopRequested;
         private bool _Finished;
+        private bool _Aborting;
+        private Thread _Worker;
 
         /// <summary>
         /// The mediator running the command; set before DoTask starts.
@@ -46,8 +49,8 @@ namespace Prinetix.CommandLib
         }
 
         /// <summary>
-        /// Asks the command to stop: CleanUpOnAbort runs once and the command completes as Cancelled when DoTask
-        /// returns. Does nothing once the command has finished or was already stopped.
+        /// Stops the command: CleanUpOnAbort runs once, then the worker thread running DoTask is aborted and the
+        /// command completes as Cancelled. Does nothing once the command has finished or was already stopped.
         /// </summary>
         public void Stop()
         {
@@ -58,6 +61,15 @@ namespace Prinetix.CommandLib
                 _StopRequested = true;
             }
             CleanUpOnAbort();
+            Thread worker;
+            lock (_Lock)
+            {
+                if (_Finished || _Worker == null)
+                    return;
+                worker = _Worker;
+                _Aborting = true;
+            }
+            worker.Abort();
         }
 
         internal bool StopRequested
@@ -67,6 +79,12 @@ namespace Prinetix.CommandLib
 
         internal void Run(CommandMediator mediator, bool simulate)
         {
+            lock (_Lock)
+            {
+                if (_StopRequested)
+                    return;
+                _Worker = Thread.CurrentThread;
+            }
             _OwningMediator = mediator;
             if (simulate)
                 SimulateDoTask();
@@ -74,11 +92,15 @@ namespace Prinetix.CommandLib
                 DoTask();
         }
 
-        internal void Finish()
+        /// <summary>
+        /// Marks the command finished; true when a stop is already aborting its worker.
+        /// </summary>
+        internal bool Finish()
         {
             lock (_Lock)
             {
                 _Finished = true;
+                return _Aborting;
             }
         }
 

@@ -109,15 +109,26 @@ namespace Prinetix.CommandLib
 
             try
             {
-                command.Run(this, simulate);
+                try
+                {
+                    command.Run(this, simulate);
+                }
+                catch (Exception ex) when (!(ex is ThreadAbortException))
+                {
+                    state.Error = ex;
+                    _Logger.LogException("Command " + command.GetType().Name + " failed.", ex);
+                    ExceptionDelegate handler = Exception;
+                    if (handler != null)
+                        handler(this, ex);
+                }
+                // A stop that came before Finish has its abort on the way, which ends this wait.
+                if (command.Finish())
+                    Thread.Sleep(Timeout.Infinite);
             }
-            catch (Exception ex)
+            catch (ThreadAbortException)
             {
-                state.Error = ex;
-                _Logger.LogException("Command " + command.GetType().Name + " failed.", ex);
-                ExceptionDelegate handler = Exception;
-                if (handler != null)
-                    handler(this, ex);
+                Thread.ResetAbort();
+                command.Finish();
             }
             finally
             {
@@ -133,7 +144,6 @@ namespace Prinetix.CommandLib
                 state.Status = ExecutionState.ExecutionStatus.Cancelled;
             else
                 state.Status = ExecutionState.ExecutionStatus.Completed;
-            command.Finish();
 
             lock (_Lock)
             {
