@@ -86,7 +86,10 @@ namespace Prinetix.Tests
             Assert.Equal("SBIG STF-8300M", shortImage.CameraModel.TrimEnd('\0'));
             Assert.Equal(0.0054, shortImage.PixelWidth, 6);
 
+            int shutterOpened = 0;
+            _camera.ShutterOpened += () => shutterOpened++;
             SBIGImage longImage = Grab(SBIGDarkFrame.Open, 0.2, 0);
+            Assert.Equal(1, shutterOpened);
             Assert.True(longImage.GetAveragePixelValue() > shortImage.GetAveragePixelValue() + 50);
 
             SBIGImage binned = Grab(SBIGDarkFrame.LIGHT_ONLY, 0.05, 0x030A);
@@ -244,7 +247,8 @@ namespace Prinetix.Tests
                 string path = Path.Combine(_dir, format + ".sbig");
                 image.SaveImage(path, format);
                 var loaded = new SBIGImage();
-                loaded.OpenImage(path);
+                using (File.OpenRead(path))
+                    loaded.OpenImage(path);
                 Assert.Equal(image.PixelData, loaded.PixelData);
                 Assert.Equal(new object[] { 12, 20, "ST-402ME", 1.5, "gel 1", (ushort)0x020A },
                     new object[] { loaded.Height, loaded.Width, loaded.CameraModel, loaded.ExposureTime, loaded.ImageNote, loaded.ReadoutMode });

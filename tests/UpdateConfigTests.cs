@@ -81,6 +81,20 @@ namespace Prinetix.Tests
         }
 
         [Fact]
+        public void F_ShorterFilterXmlCarriesItsPairs_AndNoShippedConfigKeepsTheInstalledOne()
+        {
+            Directory.CreateDirectory(Installed);
+            string installedConfig = Filters("installed", "1", "DAPI", "2", "FITC");
+            File.WriteAllText(Path.Combine(Installed, "config.xml"), installedConfig);
+            File.WriteAllText(Path.Combine(Installed, "filter.xml"), Filters("filter", "1", "UV"));
+
+            Assert.Equal(0, Run("/f"));
+
+            Assert.Equal(new[] { "DAPI" }, DisplayNames(Path.Combine(Installed, "filter.xml")));
+            Assert.Equal(installedConfig, File.ReadAllText(Path.Combine(Installed, "config.xml")));
+        }
+
+        [Fact]
         public void F_WithoutInstalledConfigReplacesNothing()
         {
             Directory.CreateDirectory(Installed);

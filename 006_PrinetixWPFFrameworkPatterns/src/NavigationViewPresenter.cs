@@ -33,7 +33,7 @@ namespace Prinetix.WPF.Framework.Patterns
             DependencyProperty.Register("CanMoveToPreviousView", typeof(bool), typeof(NavigationViewPresenter), new UIPropertyMetadata(false));
 
         public static readonly DependencyProperty ViewSizeProperty =
-            DependencyProperty.Register("ViewSize", typeof(ViewSize), typeof(NavigationPageView), new UIPropertyMetadata(ViewSize.HalfScreen));
+            DependencyProperty.Register("ViewSize", typeof(ViewSize), typeof(NavigationViewPresenter), new UIPropertyMetadata(ViewSize.HalfScreen));
 
         public static readonly DependencyProperty DisplayImageProperty =
             DependencyProperty.Register("DisplayImage", typeof(bool), typeof(NavigationViewPresenter), new FrameworkPropertyMetadata(false));

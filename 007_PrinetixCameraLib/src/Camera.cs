@@ -1311,8 +1311,9 @@ namespace Prinetix.CameraLib
 
             image.CCDTemperature = ccdTemp;
 
-            //	End any currently active exposures.
-            this.EndExposure();
+            //	End any currently active exposures; none in progress is not an error here.
+            try { this.EndExposure(); }
+            catch (CameraException) when (SBIGUniversalDriver.LastError == CameraError.NO_EXPOSURE_IN_PROGRESS) { }
             if (SBIGUniversalDriver.LastError != CameraError.NO_ERROR && SBIGUniversalDriver.LastError != CameraError.NO_EXPOSURE_IN_PROGRESS)
                 throw new CameraException("Error in GrabMain method (EndExposure).", SBIGUniversalDriver.LastError);
 
@@ -1327,7 +1328,7 @@ namespace Prinetix.CameraLib
             var expStart = DateTime.Now;
             image.ImageStartTime = expStart;
 
-            bool bComplete;
+            bool bComplete, shutterOpenNotified = false;
             CameraError err;
 
             // This loop polls the driver continuously with no delay until the exposure completes
@@ -1340,9 +1341,11 @@ namespace Prinetix.CameraLib
                 _dGrabPercent = diff.TotalSeconds / _dExposureTime;
 
                 //  Check to see if we need to notify anyone that the shutter just opened.
-                if (ShutterOpened != null)
-                    if (IsShutterOpen())
-                        ShutterOpened();
+                if (ShutterOpened != null && !shutterOpenNotified && IsShutterOpen())
+                {
+                    shutterOpenNotified = true;
+                    ShutterOpened();
+                }
 
                 if ((err = IsExposureComplete(out bComplete)) != CameraError.NO_ERROR || bComplete)
                     break;

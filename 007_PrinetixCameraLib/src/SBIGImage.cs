@@ -405,7 +405,7 @@ namespace Prinetix.CameraLib
                 throw new Exception("Cannot open image file. File does not exist.");
             }
             _isCompressed = false;
-            using (BinaryReader reader = new BinaryReader(File.Open(fullPath, FileMode.Open)))
+            using (BinaryReader reader = new BinaryReader(File.OpenRead(fullPath)))
             {
                 // Load header
                 byte[] rawHeader = reader.ReadBytes(HEADER_LEN);

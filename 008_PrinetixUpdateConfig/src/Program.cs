@@ -113,9 +113,14 @@ namespace Prinetix.UpdateConfig
                     }
 
                     // Runs even when the backup above failed, so a failed backup still ends with
-                    // the installed config.xml overwritten.
-                    File.Delete(configXmlPath);
-                    File.Copy(newUpdatedConfigXmlPath, configXmlPath);
+                    // the installed config.xml overwritten; without a shipped config.xml it is kept.
+                    if (File.Exists(newUpdatedConfigXmlPath))
+                    {
+                        File.Delete(configXmlPath);
+                        File.Copy(newUpdatedConfigXmlPath, configXmlPath);
+                    }
+                    else
+                        Console.WriteLine("{0} not found; the installed config.xml is kept.", newUpdatedConfigXmlPath);
 
                 }
 
@@ -177,15 +182,14 @@ namespace Prinetix.UpdateConfig
 
                 XmlNodeList FilterList = FilterDoc.GetElementsByTagName("Filter");
 
-                for (int cnt = 0; cnt < configList.Count; ++cnt)
+                for (int cnt = 0; cnt < configList.Count && cnt < FilterList.Count; ++cnt)
                 {
                     // Every Filter in both files must carry Position and DisplayName attributes,
                     // or the lookup returns null and throws.
                     string configPosition_value = configList[cnt].Attributes["Position"].Value;
-                    // FilterList is indexed by the same position as configList, so filter.xml must
-                    // have at least as many Filter elements as config.xml or this throws; elements
-                    // are paired by order, and the Position check only guards against a mismatched
-                    // pair.
+                    // FilterList is indexed by the same position as configList, up to the shorter
+                    // of the two; elements are paired by order, and the Position check only guards
+                    // against a mismatched pair.
                     string backupPosition_value = FilterList[cnt].Attributes["Position"].Value;
 
                     if (String.Equals(configPosition_value, backupPosition_value))
