@@ -294,6 +294,28 @@ namespace Prinetix.Tests
             Process.Start("kill", "-USR1 " + _f.Board.Id).WaitForExit();
         }
 
+        [Fact]
+        public void PresetCloneOwnsItsChannelsAndFrames_AndModeSwitchAnnouncesTheChannels()
+        {
+            var preset = new Prinetix.GelGirl.ViewModels.GelManApplication(_f.System) { DefaultExposureType = Prinetix.WPF.Framework.GelManExposureType.Auto };
+            ImageChannelSettings channel = preset.SelectedImageChannel;
+            channel.NumCaptureFrames = 2;
+            channel.SelectedFrameNumber = 2;
+            channel.ExposureTime = 3.0;
+
+            var clone = (Prinetix.GelGirl.ViewModels.GelManApplication)preset.Clone();
+            Assert.Equal(Prinetix.WPF.Framework.GelManExposureType.Auto, clone.DefaultExposureType);
+            clone.SelectedImageChannel.ExposureTime = 5.0;
+            Assert.Equal(new[] { 3.0, 5.0 }, new[] { channel.CaptureFrames[1].ExposureTime, clone.SelectedImageChannel.CaptureFrames[1].ExposureTime });
+            Assert.Equal(3.0, channel.ExposureTime);
+
+            var changed = new List<string>();
+            preset.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+            preset.IsCaptureModeRGB = true;
+            Assert.Contains("ImageChannels", changed);
+            Assert.Contains("SelectedImageChannel", changed);
+        }
+
         static void WriteMaster(string path, ushort value, int width = 4, int height = 3)
         {
             using (Tiff tiff = Tiff.Open(path, "w"))

@@ -1011,11 +1011,11 @@ namespace Prinetix.GelGirl.ViewModels
 
                     // Only custom loads pass a list. The admin apps are read first, so a user app
                     // with the same name is the one that gets renamed, and its name is also
-                    // changed in the user's config file.
+                    // changed in the config file it was loaded from.
                     if (customAppList != null)
                     {
                         // Check if there is any name conflict
-                        app.Name = ResolveConflictAppName(app.Name, customAppList);
+                        app.Name = ResolveConflictAppName(app.Name, customAppList, new Uri(xpathNav.BaseURI).LocalPath);
                         customAppList.Add(app.Name);
                     }
                 }
@@ -1024,11 +1024,10 @@ namespace Prinetix.GelGirl.ViewModels
                     // strAppName is never assigned in this method, so the log always says
                     // "undefined".
                     LogException("Error loading application \"" + strAppName + "\".", ex);
+                    app = null;
                 }
 
-                // app is never reset to null, so after a failure the partly built instance is
-                // added anyway. It also means the last good app is not lost when a later iteration
-                // throws before new.
+                // A failed application is reset to null above, so it is skipped.
                 if (app != null) _Applications.Add(app);
             }
             // The "Custom" placeholder is added only once for the life of this object, on the
@@ -1120,7 +1119,7 @@ namespace Prinetix.GelGirl.ViewModels
                         // turn, so the last Channel element in the file wins.
                         app.BinningFactor = this.GetBinMode(strBinMode);
                         // A channel name other than Red, Green or Blue leaves this null, so the
-                        // following line throws and the whole app load is logged as an error.
+                        // following line throws; the error is logged and the app is skipped.
                         imageChannelViewModel.BinningFactor = app.BinningFactor;
                         imageChannelViewModel.SelectedBinFactorType = imageChannelViewModel.BinningFactor;
                         imageChannelViewModel.DefaultExposureType = (GelManExposureType)Enum.Parse(typeof(GelManExposureType), strDefExposureType, true);
@@ -1139,13 +1138,14 @@ namespace Prinetix.GelGirl.ViewModels
                     if (customAppList != null)
                     {
                         // Check if there is any name conflict
-                        app.Name = ResolveConflictAppName(app.Name, customAppList);
+                        app.Name = ResolveConflictAppName(app.Name, customAppList, new Uri(xpathNav.BaseURI).LocalPath);
                         customAppList.Add(app.Name);
                     }
                 }
                 catch (Exception ex)
                 {
                     LogException("Error loading application \"" + strAppName + "\".", ex);
+                    app = null;
                 }
 
                 if (app != null)
@@ -1161,22 +1161,22 @@ namespace Prinetix.GelGirl.ViewModels
         {
             string loginUser = UserSettings.CurrentUser.UserName;
             string configFilePath = GetLogginUserConfigPath(loginUser) + "\\config.xml";
-            if (!File.Exists(configFilePath))
-                return;
-
-            XPathDocument xpathDoc = new XPathDocument(configFilePath);
-            XPathNavigator xpathNav = xpathDoc.CreateNavigator();
-            XPathNodeIterator iter = xpathNav.Select("/Config/Applications/Application");
             String strAppName = "undefined";
-            XPathNavigator iterNav = null;
-
-            while (iter.MoveNext())
+            if (File.Exists(configFilePath))
             {
-                iterNav = iter.Current;
-                strAppName = iterNav.GetAttribute(@"Name", "");
-                if (!String.IsNullOrEmpty(strAppName))
+                XPathDocument xpathDoc = new XPathDocument(configFilePath);
+                XPathNavigator xpathNav = xpathDoc.CreateNavigator();
+                XPathNodeIterator iter = xpathNav.Select("/Config/Applications/Application");
+                XPathNavigator iterNav = null;
+
+                while (iter.MoveNext())
                 {
-                    _UserCustomAppList.Add(strAppName);
+                    iterNav = iter.Current;
+                    strAppName = iterNav.GetAttribute(@"Name", "");
+                    if (!String.IsNullOrEmpty(strAppName))
+                    {
+                        _UserCustomAppList.Add(strAppName);
+                    }
                 }
             }
 
@@ -1258,10 +1258,8 @@ namespace Prinetix.GelGirl.ViewModels
             }
         }
 
-        private void UpdateUserAppConfigFile(string oldName, string newName)
+        private void UpdateUserAppConfigFile(string configFilePath, string oldName, string newName)
         {
-            string loginUser = UserSettings.CurrentUser.UserName;
-            string configFilePath = GetLogginUserConfigPath(loginUser) + "\\config.xml";
             if (!File.Exists(configFilePath))
                 return;
             XmlDocument xmlDoc = new XmlDocument();
@@ -1281,7 +1279,7 @@ namespace Prinetix.GelGirl.ViewModels
             xmlDoc.Save(configFilePath);
         }
 
-        private string ResolveConflictAppName(string appName, List<string> customAppList)
+        private string ResolveConflictAppName(string appName, List<string> customAppList, string configFilePath)
         {
             string newAppName = appName;
             // Check if appName conflict with one in the customAppList.
@@ -1296,8 +1294,8 @@ namespace Prinetix.GelGirl.ViewModels
                     newAppName = appName + count;
                 }
                 while (customAppList.Contains(newAppName));
-                // Update user applicaiton's config file
-                UpdateUserAppConfigFile(appName, newAppName);
+                // Update the config file the application was loaded from
+                UpdateUserAppConfigFile(configFilePath, appName, newAppName);
             }
             return newAppName;
         }

@@ -63,13 +63,12 @@ namespace Prinetix.ImagingSystem
         public GelManExposureType GelManExposureType
         {
             get { return _GelManExposureType; }
-            // This setter raises no PropertyChanged, so bindings are not told when
-            // GelManExposureType changes.
             set
             {
                 if (value != _GelManExposureType)
                 {
                     _GelManExposureType = value;
+                    OnPropertyChanged("GelManExposureType");
                 }
             }
         }

@@ -788,12 +788,10 @@ namespace Prinetix.ImagingSystem
 			newChannelSettings.NumHorizontalBins = this.NumHorizontalBins;
 			newChannelSettings.NumVerticalBins = this.NumVerticalBins;
 			newChannelSettings.NumCaptureFrames = this.NumCaptureFrames;
-			// Must follow NumCaptureFrames, otherwise the frame index may be past the end of the
-			// list.
+			// Copies of the frames, so each channel keeps its own per-frame exposures.
+			newChannelSettings.CaptureFrames = this.CaptureFrames.ConvertAll(frame => (ImageCaptureFrame)frame.Clone());
+			// Must follow CaptureFrames, so the selected frame is one of the copies.
 			newChannelSettings.SelectedFrameNumber = this.SelectedFrameNumber;
-			// New list but the same frame objects, so both channels share per-frame exposures, and
-			// SelectedCaptureFrame still points into the list built above.
-			newChannelSettings.CaptureFrames = new List<ImageCaptureFrame>(this.CaptureFrames);
 			// The time parts are set in order minutes, seconds, milliseconds, each rebuilding
 			// ExposureTime from the cached parts.
 			newChannelSettings.TimeMinutes = this.TimeMinutes;

@@ -587,17 +587,19 @@ namespace Prinetix.GelGirl.ViewModels
 
         /// <summary>
         /// Only a successful run chains to capture. The lights are turned off on every outcome,
-        /// including just after the capture is queued. Error and cancel paths leave
-        /// IsBuildingFlatField true here.
+        /// including just after the capture is queued. Error and cancel paths end the build
+        /// here.
         /// </summary>
         private void _AutoExposureCommand_Completed(BaseCommand sender, ExecutionState execState)
         {
             if (execState.Error != null)
             {
+                IsBuildingFlatField = false;
                 MessageBox.Show(execState.Error.Message, "Auto-Exposure Error...");
             }
             else if (execState.Status == ExecutionState.ExecutionStatus.Cancelled)
             {
+                IsBuildingFlatField = false;
                 BuildFlatFieldStatus = "Build flat-field correction image cancelled...";
             }
             else if (execState.Error == null)

@@ -91,9 +91,9 @@ namespace Prinetix.GelGirl.ViewModels
                 if (value != _SelectedEmissionFilter)
                 {
                     _SelectedEmissionFilter = value;
-                    // Setting DisplayName here marks the filters as changed even when the user has
-                    // only selected a filter.
-                    DisplayName = _SelectedEmissionFilter.DisplayName;
+                    // Only shows the selected filter's name; a selection alone is not a change.
+                    _DisplayName = _SelectedEmissionFilter.DisplayName;
+                    OnPropertyChanged("DisplayName");
 
                     // Move the filter wheel to display the selected filter image sample
                     lastSelectedEmissionFilter = this.Owner.SelectedApplication.SelectedImageChannel.SelectedEmissionFilter;
@@ -122,13 +122,13 @@ namespace Prinetix.GelGirl.ViewModels
             }
             set
             {
-                if (value != _DisplayName)
+                if (value.Trim() != _DisplayName)
                 {
                     // Need to assign vaue to both _DisplayName for OnPropertyChanged() and _SelectedEmissionFilter.DisplayName to UI
                     _DisplayName = value.Trim();
                     OnPropertyChanged("DisplayName");
 
-                    _SelectedEmissionFilter.DisplayName = value;
+                    _SelectedEmissionFilter.DisplayName = _DisplayName;
 
                     // Update the _EmissionFiltersWorkingCopy. Not changing the _EmissionFilters. This intentionally allows to not confuse the order of the filter after rename
                     _EmissionFiltersWorkingCopy = new ObservableCollection<FilterWheelType>(_EmissionFilters);
@@ -195,7 +195,7 @@ namespace Prinetix.GelGirl.ViewModels
 			}
             // The selected filter is matched again by Position, because the old object is not in
             // the new list.
-            int foundPos = _Owner.SelectedApplication.SelectedImageChannel.SelectedEmissionFilter.Position;
+            int foundPos = _Owner.SelectedApplication.SelectedImageChannel.SelectedEmissionFilter?.Position ?? -1;
             _Owner.SelectedApplication.SelectedImageChannel.EmissionFilters = emissionFilterList;
             foreach (FilterWheelType linq in _Owner.SelectedApplication.SelectedImageChannel.EmissionFilters)
             {

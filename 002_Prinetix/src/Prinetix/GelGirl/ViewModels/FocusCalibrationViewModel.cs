@@ -64,12 +64,10 @@ namespace Prinetix.GelGirl.ViewModels
 		{
 			get
 			{
-				// The guard checks TrayTypeOptions, but the value is taken from
-				// FilterWheelOptions[0]. That read throws when FilterWheelOptions is empty and
-				// TrayTypeOptions is not.
+				// The first filter is taken when none is selected and the owner has filters.
 				if ((_SelectedEmissionFilter == null) && (_Owner != null))
 				{
-					if (_Owner.TrayTypeOptions.Count > 0)
+					if (_Owner.FilterWheelOptions.Count > 0)
 					{
 						_SelectedEmissionFilter = _Owner.FilterWheelOptions[0];
 					}

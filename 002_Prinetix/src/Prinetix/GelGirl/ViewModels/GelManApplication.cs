@@ -270,8 +270,7 @@ namespace Prinetix.GelGirl.ViewModels
                 {
                     _IsCaptureModeRGB = value;
                     // Switching mode rebuilds the active list (R, G, B or Mono alone) and moves
-                    // the selection to the first entry. SelectedImageChannel raises no change
-                    // notification from here.
+                    // the selection to the first entry.
                     _ImageChannels.Clear();
                     if (_IsCaptureModeRGB)
                     {
@@ -286,6 +285,8 @@ namespace Prinetix.GelGirl.ViewModels
                     _SelectedImageChannel = _ImageChannels[0];
 
                     OnPropertyChanged("IsCaptureModeRGB");
+                    OnPropertyChanged("ImageChannels");
+                    OnPropertyChanged("SelectedImageChannel");
                 }
             }
         }
@@ -498,14 +499,15 @@ namespace Prinetix.GelGirl.ViewModels
             clone.NegateImage = this._NegateImage;
             clone.AutoContrastImage = this._AutoContrastImage;
             clone.ShowSaturation = this._ShowSaturation;
+            clone.DefaultExposureType = this.DefaultExposureType;
             // The mode is set before ImageChannels is replaced, so the clone's own channel rebuild
-            // is discarded and its private R/G/B/Mono fields are not the shared channels.
+            // is discarded; its active channels are copies of this application's.
             clone.IsCaptureModeRGB = this.IsCaptureModeRGB;
             clone.IsCaptureRedChannel = this.IsCaptureRedChannel;
             clone.IsCaptureGreenChannel = this.IsCaptureGreenChannel;
             clone.IsCaptureBlueChannel = this.IsCaptureBlueChannel;
             clone.ImageChannels.Clear();
-            clone.ImageChannels = new List<ImageChannelSettings>(this.ImageChannels);
+            clone.ImageChannels = this.ImageChannels.ConvertAll(channel => (ImageChannelSettings)channel.Clone());
             clone.SelectedImageChannel = clone.ImageChannels[0];
             return clone;
         }

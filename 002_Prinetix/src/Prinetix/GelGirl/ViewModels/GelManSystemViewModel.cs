@@ -899,9 +899,8 @@ namespace Prinetix.GelGirl.ViewModels
             nav = nodeIter.Current;
             try
             {
-               // gelApp is replaced before parsing. If parsing throws partway through, the
-               // half-filled app is still added below, because only the logging happens in the
-               // catch.
+               // gelApp is replaced before parsing. If parsing throws partway through, the catch
+               // resets it, so the half-filled app is not added below.
                gelApp = new GelManApplication(this);
 
                // Read the custom applications definition
@@ -1015,7 +1014,7 @@ namespace Prinetix.GelGirl.ViewModels
 
                if (customAppList != null)
                {
-                  gelApp.Name = ResolveConflictAppName(gelApp.Name, customAppList);
+                  gelApp.Name = ResolveConflictAppName(gelApp.Name, customAppList, new Uri(xpathNav.BaseURI).LocalPath);
                   customAppList.Add(gelApp.Name);
                }
 
@@ -1023,6 +1022,7 @@ namespace Prinetix.GelGirl.ViewModels
             catch (Exception ex)
             {
                LogException("Error loading application \"" + unDefined + "\".", ex);
+               gelApp = null;
             }
 
             if (gelApp != null)
@@ -1115,12 +1115,8 @@ namespace Prinetix.GelGirl.ViewModels
       /// Renames only the first matching element, but always rewrites the file, even when nothing
       /// matched.
       /// </summary>
-      private void UpdateUserAppConfigFile( string oldName, string newName )
+      private void UpdateUserAppConfigFile( string appConfigFile, string oldName, string newName )
       {
-         string strLoginUserName = UserSettings.CurrentUser.UserName;
-
-         string appConfigFile = GetLogginUserConfigPath(strLoginUserName) + "\\config.xml";
-
          if (!System.IO.File.Exists(appConfigFile))
             return;
          
@@ -1144,9 +1140,9 @@ namespace Prinetix.GelGirl.ViewModels
 
       /// <summary>
       /// When a name is already taken, a counter is appended with no space, e.g. "Gel" becomes
-      /// "Gel1", then "Gel2". The new name is also written back to the logged-in user's file.
+      /// "Gel1", then "Gel2". The new name is also written back to the file the app came from.
       /// </summary>
-      private string ResolveConflictAppName(string appName, List<string> customAppList)
+      private string ResolveConflictAppName(string appName, List<string> customAppList, string appConfigFile)
       {
          string bNewName = appName;
          if (customAppList.Contains(appName))
@@ -1159,7 +1155,7 @@ namespace Prinetix.GelGirl.ViewModels
             }
             while (customAppList.Contains(bNewName));
 
-            UpdateUserAppConfigFile(appName, bNewName);
+            UpdateUserAppConfigFile(appConfigFile, appName, bNewName);
          }
          return bNewName;
       }

@@ -56,7 +56,7 @@ namespace Prinetix.GelGirl.ViewModels
 
                 if (milliseconds > 0)
                 {
-                    result = result + "." + Convert.ToString(milliseconds);
+                    result = result + "." + milliseconds.ToString("000");
                 }
                 return result;
             }
@@ -84,7 +84,7 @@ namespace Prinetix.GelGirl.ViewModels
 
             if (milliseconds > 0)
             {
-                result = result + "." + Convert.ToString(milliseconds);
+                result = result + "." + milliseconds.ToString("000");
             }
             return result;
         }
@@ -324,7 +324,7 @@ namespace Prinetix.GelGirl.ViewModels
 
                 // The directory exists now so save the image and metadata to the
                 // file system
-                if (strImgFormat == ".jpg")
+                if (strImgFormat == ".jpg" && !File.Exists(strFileName))
                 {
                     SaveImageAsJPEG(document, strFileName);
                 }
@@ -354,7 +354,11 @@ namespace Prinetix.GelGirl.ViewModels
                     }
                     while (File.Exists(strFileName));
 
-                    if (saveOriginal)
+                    if (strImgFormat == ".jpg")
+                    {
+                        SaveImageAsJPEG(document, strFileName);
+                    }
+                    else if (saveOriginal)
                     {
                         SaveImageFile(document.iImage, document.BitmapImage, strFileName, strImgFormat, bCompressed);
                     }
@@ -592,7 +596,7 @@ namespace Prinetix.GelGirl.ViewModels
 
         /// <summary>
         /// Converts the integer which is the timing in seconds to the format of
-        /// 1d 3h 5m 10s.
+        /// 27:3:5h (hours, minutes, seconds, marked with the unit of the first field shown).
         /// </summary>
         /// <param name="timeInSeconds">time in seconds</param>
         /// <returns></returns>
@@ -603,7 +607,7 @@ namespace Prinetix.GelGirl.ViewModels
             TimeSpan ts = TimeSpan.FromSeconds(timeInSeconds);
             DateTime time = DateTime.MinValue.Add(ts);
 
-            string dateTime = time.ToString("H:m:s");
+            string dateTime = (int)ts.TotalHours + time.ToString(":m:s");
             int lastIndex = dateTime.IndexOf(":");
 
             string hours = dateTime.Substring(0, lastIndex);
@@ -615,7 +619,7 @@ namespace Prinetix.GelGirl.ViewModels
 
             int nextLastIndex = dateTime.IndexOf(":", lastIndex + 1);
             string minutes = dateTime.Substring(lastIndex + 1, nextLastIndex - lastIndex - 1);
-            if(minutes != "0")
+            if(minutes != "0" || result != "")
             {
                 result = result + minutes + ":";
                 if(symbol == null || symbol == "")
@@ -625,7 +629,7 @@ namespace Prinetix.GelGirl.ViewModels
             }
 
             string seconds = dateTime.Substring(nextLastIndex + 1, dateTime.Length - nextLastIndex - 1);
-            if(seconds != "0")
+            if(seconds != "0" || result != "")
             {
                 result = result + seconds + ":";
                 if (symbol == null || symbol == "")
@@ -653,7 +657,7 @@ namespace Prinetix.GelGirl.ViewModels
             TimeSpan ts = TimeSpan.FromMilliseconds(timeInMilliSeconds);
             DateTime time = DateTime.MinValue.Add(ts);
             
-            string dateTime = time.ToString("H:m:s:fff");
+            string dateTime = (int)ts.TotalHours + time.ToString(":m:s:fff");
             string[] times = dateTime.Split(':');
 
             int hours = Convert.ToInt32(times[0]);
@@ -697,14 +701,14 @@ namespace Prinetix.GelGirl.ViewModels
             TimeSpan ts = TimeSpan.FromMilliseconds(timeInMilliSeconds);
             DateTime time = DateTime.MinValue.Add(ts);
 
-            string dateTime = time.ToString("H:m:s:fff");
+            string dateTime = (int)ts.TotalHours + time.ToString(":m:s:fff");
             string[] times = dateTime.Split(':');
             if (times[0] != "0")
             {
                 result = result + times[0] + ":";
                 symbol = "h";
             }
-            if (times[1] != "0")
+            if (times[1] != "0" || result != "")
             {
                 result = result + times[1] + ":";
                 if (symbol == null || symbol == "")
@@ -712,7 +716,7 @@ namespace Prinetix.GelGirl.ViewModels
                     symbol = "m";
                 }
             }
-            if (times[2] != "0")
+            if (times[2] != "0" || result != "")
             {
                 result = result + times[2] + ".";
                 if (symbol == null || symbol == "")
@@ -900,6 +904,7 @@ namespace Prinetix.GelGirl.ViewModels
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                return null;
             }
 
             newImage.Data.MaxValue = 0xFFFF;             
@@ -966,7 +971,7 @@ namespace Prinetix.GelGirl.ViewModels
             {
                 fixed (ushort* imagePixels = imageData)
                 {
-                    System.Drawing.Size size = new System.Drawing.Size(imageHeight, imageWidth);
+                    System.Drawing.Size size = new System.Drawing.Size(imageWidth, imageHeight);
 
                     bool autoContrast = false;
                     bool saturationEnabled = true;
@@ -989,6 +994,7 @@ namespace Prinetix.GelGirl.ViewModels
                     catch (Exception ex)
                     {
                         MessageBox.Show(ex.Message);
+                        return null;
                     }
 
                 }
