@@ -146,6 +146,8 @@ namespace Prinetix.Tests
                 Assert.Equal(new[,] { { 21, 22 }, { 11, 12 } }, Pixels(plain));
                 IImage flipped = reader.CreateImageFromUshortBuffer(new Size(4, 3), 16, ImageKind.Grayscale, new Rectangle(1, 1, 2, 2), true, true, ptr);
                 Assert.Equal(new[,] { { 12, 11 }, { 22, 21 } }, Pixels(flipped));
+                IImage eightBit = reader.CreateImageFromUshortBuffer(new Size(4, 3), 8, ImageKind.Grayscale, new Rectangle(1, 1, 2, 2), true, true, ptr);
+                Assert.Equal(new[,] { { 12, 11 }, { 22, 21 } }, Pixels(eightBit));
 
                 Assert.Throws<ImageException>(() => reader.CreateImageFromBuffer(new Size(4, 3), 16, ImageKind.Grayscale, new Rectangle(3, 0, 2, 2), false, false, ptr));
                 Assert.Throws<ImageException>(() => reader.CreateImageFromUshortBuffer(new Size(4, 3), 48, ImageKind.RGB, new Rectangle(0, 0, 1, 1), false, false, ptr));
@@ -179,6 +181,8 @@ namespace Prinetix.Tests
             clone.Resize(new Size(3, 2));
             Assert.Equal(new[] { 3, 2 }, new[] { clone.Width, clone.Height });
             Assert.Throws<ImageException>(() => clone.Resize(new Size(0, 2)));
+            ((ImageData)clone.Data).FIBitmap = new FreeImageAPI.FreeImageBitmap(5, 4, PixelFormat.Format16bppGrayScale);
+            Assert.Equal(new[] { 5, 4, 48 }, new[] { clone.Width, clone.Height, (int)((ImageData)clone.Data).BufferSize });
 
             // the LUT copy: identity table, 8-bit and 24-bit display buffers take the high byte
             ushort[] identity = new ushort[65536];
@@ -254,6 +258,11 @@ namespace Prinetix.Tests
             Assert.True(copy.Equals(adjust));
             copy.SetGamma(1.0, ColorTonalAdjustment.Channels.ImageChannelRed);
             Assert.False(copy.Equals(adjust));
+
+            double overallGamma = adjust.Gamma(ColorTonalAdjustment.Channels.ImageChannelOverall);
+            adjust.CopyOverallToChannels();
+            adjust.SetGamma(overallGamma + 0.5, ColorTonalAdjustment.Channels.ImageChannelGreen);
+            Assert.Equal(overallGamma, adjust.Gamma(ColorTonalAdjustment.Channels.ImageChannelRed), 10);
         }
 
         [Fact]
@@ -273,6 +282,11 @@ namespace Prinetix.Tests
             Assert.Equal(ImageKind.RGB, loaded.GetProperty("Kind", (Enum)ImageKind.Unknown));
             Assert.Equal(7, loaded.GetProperty("Missing", 7));
             Assert.Equal(1.5, ((ImageInfoManager)loaded.Clone()).GetProperty("Exposure", 0.0));
+
+            File.WriteAllText(Path.Combine(_dir, "gel.xml"), "<Info><Profile>");
+            Assert.Equal(0.0, new ImageInfoManager(image).GetProperty("Exposure", 0.0));
+            info.Save();
+            Assert.Equal(1.5, new ImageInfoManager(image).GetProperty("Exposure", 0.0));
 
             var doc = new XmlDocument();
             XmlElement state = new ImageState(true, false, ImageKind.RGB).ToXmlElement(doc);
@@ -306,6 +320,7 @@ namespace Prinetix.Tests
             Assert.False(General.IsValidFileName("COM1.tif") || General.IsValidFileName("a*b") || General.IsValidFileName("nul"));
             Assert.True(General.IsValidFileName("COM0.tif"));
             Assert.Equal(new[] { "A", "Y", "AB" }, new[] { General.Numeric2Character(1), General.Numeric2Character(25), General.Numeric2Character(28) });
+            Assert.Equal(new[] { "Z", "AZ", "ZZ", "AAA" }, new[] { General.Numeric2Character(26), General.Numeric2Character(52), General.Numeric2Character(702), General.Numeric2Character(703) });
             Assert.Equal("123", General.RemoveChars("a1b2c3"));
         }
     }

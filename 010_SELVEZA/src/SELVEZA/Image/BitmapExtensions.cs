@@ -26,7 +26,7 @@ namespace SELVEZA.Image
         public static ImageCodecInfo GetEncoder(ImageFormat format)
         {
 
-            ImageCodecInfo[] codecs = ImageCodecInfo.GetImageDecoders();
+            ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
 
             foreach (ImageCodecInfo codec in codecs)
             {

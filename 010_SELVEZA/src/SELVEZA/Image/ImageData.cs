@@ -388,6 +388,10 @@ namespace SELVEZA.Image
                 if (fib != value)
                 {
                     fib = value;
+                    // The size and header follow the new bitmap, as after a rescale.
+                    Width = fib.Width;
+                    Height = fib.Height;
+                    bitmapInfoHeader = fib.InfoHeader;
                 }
             }
         }

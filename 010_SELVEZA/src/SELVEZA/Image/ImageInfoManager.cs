@@ -181,8 +181,14 @@ namespace SELVEZA.Image
 				XmlTextReader reader = new XmlTextReader(fileName);
 				reader.XmlResolver = null;
 				XmlDocument document = new XmlDocument();
-				document.Load(reader);
-				reader.Close();
+				try
+				{
+					document.Load(reader);
+				}
+				finally
+				{
+					reader.Close();
+				}
 				// Only the first child of the root element is read, matching what ToXmlElement
 				// writes: a root node wrapping one profile element.
 				SetValueFromXmlElement(((XmlElement)document.DocumentElement.FirstChild));

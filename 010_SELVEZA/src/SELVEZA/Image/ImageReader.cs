@@ -92,6 +92,7 @@ namespace SELVEZA.Image
                         break;
 
                     default:
+                        freeImagebitmap.Dispose();
                         throw new Exception("Unsupported Bits per pixels", new NotSupportedException());
                 }
 
@@ -114,7 +115,9 @@ namespace SELVEZA.Image
                 {
                     // Only 48-bit images are reordered, since the rest of the code expects the
                     // colours in B-G-R order for that depth.
-                    image = ConvertData(image);
+                    IImage loaded = image;
+                    image = ConvertData(loaded);
+                    loaded.Dispose();
                 }
 
                 image.FileName = strFileName;
@@ -162,12 +165,14 @@ namespace SELVEZA.Image
 
 						// bytes per pixel
 						int bytesPerPixel = (bitsPP + 7) / 8;
+						// an 8-bit image is made from 16-bit source values
+						int srcBytesPerPixel = (bitsPP == 8) ? sizeof(ushort) : bytesPerPixel;
 
 						// if flipX, then source ptr is increased/decreased by this value
-						int twoBytesPerPixel = bytesPerPixel * 2;
+						int twoBytesPerPixel = srcBytesPerPixel * 2;
 
 						// current src line length
-						int line = srcImageSize.Width * bytesPerPixel;
+						int line = srcImageSize.Width * srcBytesPerPixel;
 						int height = srcImageSize.Height;
 
 						// image row source byte count
@@ -202,11 +207,11 @@ namespace SELVEZA.Image
 								// After a mirrored row, src has moved back Width pixels from its
 								// start, so this jump adds a full line plus Width pixels to reach
 								// the next row's start.
-								addSrc = line + destROI.Width * bytesPerPixel;
+								addSrc = line + destROI.Width * srcBytesPerPixel;
 							}
 							else
 							{
-								addSrc = line - destROI.Width * bytesPerPixel;
+								addSrc = line - destROI.Width * srcBytesPerPixel;
 							}
 						}
 						else
@@ -217,15 +222,15 @@ namespace SELVEZA.Image
 
 							if (flipX)
 							{
-								addSrc = -(line - destROI.Width * bytesPerPixel);
+								addSrc = -(line - destROI.Width * srcBytesPerPixel);
 							}
 							else
 							{
-								addSrc = -(line + destROI.Width * bytesPerPixel);
+								addSrc = -(line + destROI.Width * srcBytesPerPixel);
 							}
 						}
 
-						src += (addSrcY * line + (destROI.Left + addSrcX) * bytesPerPixel);
+						src += (addSrcY * line + (destROI.Left + addSrcX) * srcBytesPerPixel);
 
 						for (int row = destROI.Height; row-- != 0; src += addSrc, dest += padding)
 						{
@@ -242,6 +247,7 @@ namespace SELVEZA.Image
 								{
 									*dest++ = (byte)((*src++) & 255); // Just taking the lower 8bits from source 16-bit gray images
 								}
+								src += srcBytesPerPixel - bytesPerPixel;
 							}
 						}
 

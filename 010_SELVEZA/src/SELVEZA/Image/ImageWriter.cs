@@ -225,10 +225,9 @@ namespace SELVEZA.Image
 
             if (File.Exists(imageFilePath))
             {
-                using (Stream stream = File.Open(imageFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                {
-                    decoder = new JpegBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                }
+                // The frame stays backed by the file's encoded bytes, so the encoder below copies
+                // the JPEG data instead of compressing decoded pixels again.
+                decoder = new JpegBitmapDecoder(new MemoryStream(File.ReadAllBytes(imageFilePath)), BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.None);
 
                 frame = decoder.Frames[0];
 

@@ -172,18 +172,15 @@ namespace Prinetix.SharedLibrary.General
         public static string Numeric2Character(int number)
         {
             string str = string.Empty;
-            int integer = number / 26;
-            int remainder = number % 26;
+            int integer = (number - 1) / 26;
+            int remainder = (number - 1) % 26;
             if (integer != 0)
             {
-                for (int i = 0; i < integer.ToString().Length; i++)
-                {
-                    str += (char)(int.Parse(integer.ToString()[i].ToString()) + 64);
-                }
+                str += Numeric2Character(integer);
             }
-            if (remainder != 0)
+            if (number > 0)
             {
-                str += (char)(remainder + 64);
+                str += (char)(remainder + 65);
             }
 
             return str;

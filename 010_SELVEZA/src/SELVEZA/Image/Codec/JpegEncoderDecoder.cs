@@ -68,9 +68,12 @@ namespace SELVEZA.Image.Codec
             //Also, do NOT check if the stream 'is' readable as we support streams created 
             //from any source.
 
-            // Reading the same length from start...
+            // Reading the same length from start, until the stream has given all of it...
+            imageStream.Position = 0;
             byte[] jpeg = new byte[imageStream.Length];
-            imageStream.Read(jpeg, 0, (int) imageStream.Length);
+            int offset = 0, count;
+            while (offset < jpeg.Length && (count = imageStream.Read(jpeg, offset, jpeg.Length - offset)) > 0)
+                offset += count;
 
             // Resetting the current position again to the start...
             imageStream.Position = 0;

@@ -1294,10 +1294,9 @@ namespace SELVEZA.Image.Operations
 			{
 				for (short i = 0; i < (short) Channels.ImageChannelMaxCount; i++)
 				{
-					// While distribution is on, every channel slot is set to this instance itself,
-					// so later channel writes change the overall object and all three slots
-					// together.
-					_arrChannels[i] = this;
+					// While distribution is on, every channel slot gets its own copy of the overall
+					// settings.
+					_arrChannels[i] = new TonalAdjustment(this, base.AutoLevelAdjustment, base.NegativeChange);
 				}
 				return;
 			}
