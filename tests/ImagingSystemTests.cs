@@ -339,6 +339,11 @@ namespace Prinetix.Tests
             string masters = Path.Combine(_f.AppDataPath, "Masters");
             WriteMaster(Path.Combine(masters, "Darkmaster_1x1_Exp_1.tif"), 100);
             WriteMaster(Path.Combine(masters, "Darkmaster_1x1_Exp_3.tif"), 300);
+            WriteMaster(Path.Combine(masters, "Darkmaster_1x1_Exp_5.tif"), 500);
+            // no exposure, an exposure token missing, a binning without 'x': none is a dark to scale
+            WriteMaster(Path.Combine(masters, "Darkmaster_1x1.tif"), 50);
+            WriteMaster(Path.Combine(masters, "Darkmaster_1x1_Exp.tif"), 60);
+            WriteMaster(Path.Combine(masters, "Bias_2.tif"), 70);
             WriteMaster(Path.Combine(masters, "Bias_1x1.tif"), 1000);
             WriteMaster(Path.Combine(masters, "Flat_3x2x1x1.tif"), 2000);
             try
@@ -348,7 +353,7 @@ namespace Prinetix.Tests
                 BinFactorType oneByOne = _f.System.BinFactorOptions[0];
                 Assert.True(library.DoesLibraryContainBinMode(oneByOne));
                 Assert.False(library.DoesLibraryContainBinMode(_f.System.BinFactorOptions[1]));
-                Assert.Equal(2, library.DarkMasterByBinningLookup["1x1"].Count);
+                Assert.Equal(3, library.DarkMasterByBinningLookup["1x1"].Count);
 
                 var source = new ImageChannel16bpp();
                 source.LoadRowOrderedData(Enumerable.Repeat((ushort)5000, 12).ToArray(), 4, 3);
@@ -356,6 +361,11 @@ namespace Prinetix.Tests
                 IImageChannel corrected = library.CalculateCorrectedImage(source, 2.0, oneByOne, out correction);
                 Assert.Equal("Dark", correction);
                 Assert.Equal(4800, new ImageChannelStatistics(corrected).MaximumIntensity());
+                Assert.Equal(4700, new ImageChannelStatistics(library.CalculateCorrectedImage(source, 3.0, oneByOne, out correction)).MaximumIntensity());
+                Assert.Equal(4950, new ImageChannelStatistics(library.CalculateCorrectedImage(source, 0.5, oneByOne, out correction)).MaximumIntensity());
+                var small = new ImageChannel16bpp();
+                small.LoadRowOrderedData(Enumerable.Repeat((ushort)5000, 4).ToArray(), 2, 2);
+                Assert.Same(small, library.CalculateCorrectedImage(small, 2.0, oneByOne, out correction));
                 library.CalculateCorrectedImage(source, 6.0, oneByOne, out correction);
                 Assert.Equal(1000, new ImageChannelStatistics(library.GetBiasImage(oneByOne)).MaximumIntensity());
                 Assert.Throws<Exception>(() => library.GetBiasImage(_f.System.BinFactorOptions[1]));

@@ -117,10 +117,9 @@ namespace Prinetix.ImagingSystem
                         // The low-signal estimate is rescaled to the nominal binning by the ratio
                         // of pixel areas. For example, nominal 2 raised to 4 gives 16 / 4 = 4, so
                         // the stored time is four times the binned estimate. A nominal value of 0
-                        // gives a zero denominator here. binFactorMultiplier is not reset per
-                        // channel, so a channel that skips this block keeps the previous channel's
-                        // value.
-                        binFactorMultiplier = Math.Pow(autoExpBinFactor.VerticalBins, 2) / Math.Pow(nominalBinFactor, 2);
+                        // stands for 1x1. binFactorMultiplier is not reset per channel, so a
+                        // channel that skips this block keeps the previous channel's value.
+                        binFactorMultiplier = Math.Pow(autoExpBinFactor.VerticalBins, 2) / Math.Pow(Math.Max(nominalBinFactor, 1), 2);
                     }
 
                     if (_OwningMediator.Logger != null)
@@ -175,9 +174,9 @@ namespace Prinetix.ImagingSystem
 
                     // Scales the time by the inverse of the signal fraction so the next peak lands
                     // near full scale. For example, 0.5 s with a fraction of 0.25 gives 2.0 s. A
-                    // fraction of exactly zero makes the time infinite, and the next capture uses
-                    // that value.
-                    exposureTime /= fraction;
+                    // fraction of exactly zero gives no estimate, so the time is kept.
+                    if (fraction > 0.0)
+                        exposureTime /= fraction;
 
                     // At 1.0 the frame is saturated, so the true peak is unknown. The ratio
                     // estimate is then halved again as a further step down, and it is never set
@@ -362,10 +361,9 @@ namespace Prinetix.ImagingSystem
                         }
                         catch(Exception)
                         {
-                            // If the last attempt also fails, execution falls through with
-                            // whatever grabbedImage holds. That image is then measured as if it
-                            // had been grabbed.
+                            // If the last attempt also fails, the command ends with that error.
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after reinitializing the camera, giving up now.");
+                            throw;
                         }
                     }
                 }

@@ -60,8 +60,8 @@ namespace Prinetix.ImagingSystem
             
             try
             {
-                // Only RX_TIMEOUT and TX_TIMEOUT messages get a retry here. Any other exception is
-                // dropped and the previous image is used for the metric.
+                // Only RX_TIMEOUT and TX_TIMEOUT messages get a retry here. Any other exception, or
+                // a failed retry, ends the command.
                 this.GrabImage(ref calibrationImg, exposureTime);
             }
             catch (Exception e)
@@ -79,7 +79,12 @@ namespace Prinetix.ImagingSystem
                     catch
                     {
                         _OwningMediator.Logger.LogMessage("Image is still not grabbed after trying one more time.");
+                        throw;
                     }
+                }
+                else
+                {
+                    throw;
                 }
             }
             focusMetric = ImageProcessingHelper.GetFocusMetric(calibrationImg);
@@ -109,11 +114,14 @@ namespace Prinetix.ImagingSystem
                         catch
                         {
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after trying one more time.");
+                            throw;
                         }
                     }
+                    else
+                    {
+                        throw;
+                    }
                 }
-                // If both grabs failed, calibrationImg still holds the previous capture, so this
-                // metric repeats the last one and the loop stops.
                 double newFocusMetric = ImageProcessingHelper.GetFocusMetric(calibrationImg);
                 if (newFocusMetric > focusMetric)
                 {
@@ -124,9 +132,9 @@ namespace Prinetix.ImagingSystem
                     break;
                 }
             }
-            // Takes one more counterclockwise step after the loop has stopped. The motor is not
-            // moved back to the position with the best metric.
-            ImagingSystemHelper.MoveFocusMotorCounterclockwise(1, _CurrentImageChannel, _CallingDispatcher);
+            // The loop stops one step past the best metric, so the motor is moved back one step to
+            // the position with the best metric.
+            ImagingSystemHelper.MoveFocusMotorClockwise(1, _CurrentImageChannel, _CallingDispatcher);
 
             // Reads the position back from the motor rather than counting steps, so FocusPosition
             // shows where the hardware actually is.
@@ -193,6 +201,7 @@ namespace Prinetix.ImagingSystem
                         catch (Exception)
                         {
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after reinitializing the camera, giving up now.");
+                            throw;
                         }
                     }
                 }
@@ -202,8 +211,7 @@ namespace Prinetix.ImagingSystem
                     throw e;
                 }
             }
-            // Runs even when every retry failed, and then converts the empty SBIGImage it started
-            // with.
+            // Reached only when a grab succeeded; a failure after every retry has been thrown.
             image = ImageProcessingHelper.SBIGImageToIImage(sbigImage);
         }
         

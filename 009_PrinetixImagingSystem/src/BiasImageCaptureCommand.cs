@@ -265,7 +265,7 @@ namespace Prinetix.ImagingSystem
                 try
                 {
                     // Only exceptions whose message holds RX_TIMEOUT or TX_TIMEOUT get a retry;
-                    // any other failure is swallowed and imageTemp keeps what it held before.
+                    // any other failure, or a failed retry, ends the command.
                     _Camera.GrabImage(ref imageTemp, SBIGDarkFrame.DARK_FRAME, useFastReadout);
                 }
                 catch (Exception ex)
@@ -299,8 +299,13 @@ namespace Prinetix.ImagingSystem
                             catch (Exception)
                             {
                                 _OwningMediator.Logger.LogMessage("Image is still not grabbed after reinitializing the camera, giving up now.");
+                                throw;
                             }
                         }
+                    }
+                    else
+                    {
+                        throw;
                     }
                     
                 }
@@ -348,8 +353,13 @@ namespace Prinetix.ImagingSystem
                             catch (Exception)
                             {
                                 _OwningMediator.Logger.LogMessage("Image is still not grabbed after reinitializing the camera, giving up now.");
+                                throw;
                             }
                         }
+                    }
+                    else
+                    {
+                        throw;
                     }
                     
                 }

@@ -82,8 +82,6 @@ namespace Prinetix.ImagingSystem
         {
             if (_hasControllerBoard)
             {
-                // Logger is checked for null here but not in the open and error messages below, so
-                // those need a logger when the board is present.
                 if (_OwningMediator.Logger != null)
                 {
                     _OwningMediator.Logger.LogMessage("Opening controller board USB serial port...");
@@ -106,7 +104,8 @@ namespace Prinetix.ImagingSystem
                         }
                         catch
                         {
-                            _OwningMediator.Logger.LogMessage("Error open controller board USB serial port...");
+                            if (_OwningMediator.Logger != null)
+                                _OwningMediator.Logger.LogMessage("Error open controller board USB serial port...");
                         }
                     }));
                 }
@@ -121,14 +120,16 @@ namespace Prinetix.ImagingSystem
                     }
                     catch
                     {
-                        _OwningMediator.Logger.LogMessage("Error open controller board USB serial port...");
+                        if (_OwningMediator.Logger != null)
+                            _OwningMediator.Logger.LogMessage("Error open controller board USB serial port...");
                     }
                 }
 
                 // IsOpen, not the catch, decides success, so a failed Open is logged twice.
                 if (_ControllerPort.IsOpen)
                 {
-                    _OwningMediator.Logger.LogMessage("Successfully opened controller board USB serial port.");
+                    if (_OwningMediator.Logger != null)
+                        _OwningMediator.Logger.LogMessage("Successfully opened controller board USB serial port.");
 
                     // Drops bytes left over from an earlier session before any new traffic.
                     _ControllerPort.DiscardOutBuffer();
@@ -136,7 +137,8 @@ namespace Prinetix.ImagingSystem
                 }
                 else
                 {
-                    _OwningMediator.Logger.LogMessage("Error open controller board USB serial port.");
+                    if (_OwningMediator.Logger != null)
+                        _OwningMediator.Logger.LogMessage("Error open controller board USB serial port.");
                 }
             }
 

@@ -368,10 +368,8 @@ namespace Prinetix.ImagingSystem
                             }
                             catch (Exception)
                             {
-                                // After this attempt fails, the loop carries on with whatever
-                                // darkFrame last held. On the first pass that is an empty
-                                // SBIGImage.
                                 _OwningMediator.Logger.LogMessage("Dark image is still not grabbed after reinitializing the camera, giving up now.");
+                                throw;
                                 
                             }
                         }

@@ -168,6 +168,7 @@ namespace Prinetix.ImagingSystem
                         catch (Exception)
                         {
                             _OwningMediator.Logger.LogMessage("Flatfield image is still not grabbed after reinitializing the camera, giving up now.");
+                            throw;
                         }
                     }
                 }
@@ -235,6 +236,7 @@ namespace Prinetix.ImagingSystem
                         catch (Exception)
                         {
                             _OwningMediator.Logger.LogMessage("Bias image is still not grabbed after reinitializing the camera, giving up now.");
+                            throw;
                         }
                     }
                 }

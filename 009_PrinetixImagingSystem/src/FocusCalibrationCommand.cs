@@ -94,8 +94,13 @@ namespace Prinetix.ImagingSystem
                         catch
                         {
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after trying one more time.");
+                            throw;
                         }
 
+                    }
+                    else
+                    {
+                        throw;
                     }
 
                 }
@@ -145,8 +150,8 @@ namespace Prinetix.ImagingSystem
         /// <summary>
         /// Takes one frame with fast readout off and the channel's readout mode. On an RX or TX
         /// timeout it retries once, then reopens the camera over Ethernet, restores the readout
-        /// mode, and tries a third time. Other errors are thrown again. The last failure is only
-        /// logged, and the image is still converted from whatever sbigImage holds.
+        /// mode, and tries a third time. Other errors are thrown again, and so is the last
+        /// failure.
         /// </summary>
         private void GrabImage(ref IImage image, double dExpTime)
         {
@@ -191,6 +196,7 @@ namespace Prinetix.ImagingSystem
                         catch
                         {
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after reinitializing the camera, giving up now.");
+                            throw;
                         }
                     }
 
@@ -253,8 +259,13 @@ namespace Prinetix.ImagingSystem
                     catch
                     {
                         _OwningMediator.Logger.LogMessage("Image is still not grabbed after trying one more time.");
+                        throw;
                     }
 
+                }
+                else
+                {
+                    throw;
                 }
 
             }
@@ -295,8 +306,13 @@ namespace Prinetix.ImagingSystem
                         catch
                         {
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after trying one more time.");
+                            throw;
                         }
 
+                    }
+                    else
+                    {
+                        throw;
                     }
 
                 }

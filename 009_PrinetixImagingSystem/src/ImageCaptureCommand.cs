@@ -377,10 +377,11 @@ namespace Prinetix.ImagingSystem
                                 RestartTimer.Stop();
                                 _OwningMediator.Logger.LogMessage(string.Format("Auto Exposure Calculation: {0}", RestartTimer.ElapsedMilliseconds));
                             }
-                            // The marker pass keeps whatever exposure time the camera was left
-                            // with, which is the last value set by the auto-exposure test grabs.
+                            // The marker pass is auto-exposed, so the camera takes the channel's
+                            // exposure that the calculation above has set.
                             if (_MarkerAllowed && _iImageFrameSequence == _NumCaptureFrames - 1) 
                             {
+                                _Camera.ExposureTime = _CurrentImageChannel.ExposureTime;
                                 captureSequence = "Marker";
                             }
                             else
@@ -522,6 +523,7 @@ namespace Prinetix.ImagingSystem
                                                     catch (Exception ex2)
                                                     {
                                                         _OwningMediator.Logger.LogMessage("Normal image is still not grabbed after reinitializing the camera, giving up now.");
+                                                        throw;
                                                     }
                                                 }
                                             }
@@ -576,6 +578,7 @@ namespace Prinetix.ImagingSystem
                                                         catch (Exception ex2)
                                                         {
                                                             _OwningMediator.Logger.LogMessage("Bias image is still not grabbed after reinitializing the camera, giving up now.");
+                                                            throw;
                                                         }
                                                     }
                                                 }
@@ -646,6 +649,7 @@ namespace Prinetix.ImagingSystem
                                                 catch (Exception ex2)
                                                 {
                                                     _OwningMediator.Logger.LogMessage("Dark image is still not grabbed after reinitializing the camera, giving up now.");
+                                                    throw;
                                                 }
                                             }
                                         }
@@ -690,6 +694,7 @@ namespace Prinetix.ImagingSystem
                                                 catch (Exception ex2)
                                                 {
                                                     _OwningMediator.Logger.LogMessage("Bias image is still not grabbed after reinitializing the camera, giving up now.");
+                                                    throw;
                                                 }
                                             }
                                         }
@@ -747,6 +752,7 @@ namespace Prinetix.ImagingSystem
                                 catch (Exception ex)
                                 {
                                     MessageBox.Show(ex.Message);
+                                    throw;
                                 }
                             }
 
@@ -779,11 +785,11 @@ namespace Prinetix.ImagingSystem
                                 string dMasterFileType = string.Empty;
                                 try
                                 {
-                                    // The dark master correction is given the channel's own
-                                    // exposure time and binning. On any failure the whole capture
+                                    // The dark master correction is given the exposure time the
+                                    // camera used for this frame and the channel's binning. On any failure the whole capture
                                     // stops after showing a message, and the frames captured so
                                     // far stay in _CapturedImages.
-                                    _iImage = _CurrentImageChannel.Owner.MasterLibrary.CalculateCorrectedImage(_iImage, _CurrentImageChannel.ExposureTime, _CurrentImageChannel.SelectedBinFactorType, out dMasterFileType);
+                                    _iImage = _CurrentImageChannel.Owner.MasterLibrary.CalculateCorrectedImage(_iImage, _Camera.ExposureTime, _CurrentImageChannel.SelectedBinFactorType, out dMasterFileType);
                                 }
                                 catch (Exception ex)
                                 {
@@ -940,13 +946,13 @@ namespace Prinetix.ImagingSystem
                             if (summedExposureTime == 0)
                                 summedExposureTime = _Camera.ExposureTime;
 
-                            // Summing starts with the second frame. count counts only summed
-                            // passes, so _CapturedImages[count - 2] is the previous summed result,
-                            // and each stored image is the sum of every frame so far.
-                            if (count > 1)
+                            // Summing starts with the second frame. _CapturedImages holds one
+                            // image per frame, so the previous frame's entry is the previous summed
+                            // result, and each stored image is the sum of every frame so far.
+                            if (_iImageFrameSequence > 0)
                             {
                                 ImageArithmetic imageArithmetic = new ImageArithmetic();
-                                comparisonImage = _CapturedImages[count - 2];
+                                comparisonImage = _CapturedImages[_iImageFrameSequence - 1];
                                 _iImage = imageArithmetic.AddImage(ref comparisonImage, ref _iImage);
                                 summedExposureTime = summedExposureTime + _Camera.ExposureTime;
                                 metadata.ExposureTime = summedExposureTime;
@@ -1404,6 +1410,7 @@ namespace Prinetix.ImagingSystem
                         catch (Exception ex2)
                         {
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after reinitializing the camera, giving up now.");
+                            throw;
                         }
                     }
                 }

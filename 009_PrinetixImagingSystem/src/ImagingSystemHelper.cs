@@ -152,9 +152,9 @@ namespace Prinetix.ImagingSystem
             {
                 callingDispatcher.Invoke(new Action(() =>
                 {
-                    // This loop only exits after a full write and read have succeeded. If the port
-                    // is closed, or every attempt throws, the call does not return.
-                    while (true)
+                    // The command is written once: a closed port, or a write or read that throws,
+                    // ends the call with an empty reply, so a move is never sent twice.
+                    while (seriaPort.IsOpen)
                     {
                         try
                         {
@@ -178,14 +178,14 @@ namespace Prinetix.ImagingSystem
                         }
                         catch (Exception ex)
                         {
-
+                            break;
                         }
                     }
                 }));
             }
             else
             {
-                while (true)
+                while (seriaPort.IsOpen)
                 {
                     try
                     {
@@ -202,7 +202,7 @@ namespace Prinetix.ImagingSystem
                     }
                     catch (Exception ex)
                     {
-
+                        break;
                     }
                 }
             }
@@ -659,36 +659,42 @@ namespace Prinetix.ImagingSystem
                 // The timeout is raised to the wheel's maximum travel time, so each ReadTo can
                 // wait out a full homing run.
                 port.ReadTimeout = ImagingSystemHelper._FilterWheelMaxTime;
-                while (bLoop)
+                try
                 {
-                    //// Send command to move filter wheel
-                    respS = ImagingSystemHelper.WriteSerialPort(ImagingSystemHelper._MoveFilterWheelHome, port, callingDispatcher);
-
-                    // An empty reply, which is what the single-shot write returns after a failure,
-                    // resends the home command. The outer loop repeats until some reply arrives.
-                    if (!string.IsNullOrEmpty(respS))
+                    while (bLoop && port.IsOpen)
                     {
-                        // Intermediate frames are read and ignored until the home-done reply
-                        // appears. The comparison ignores case and has no '#' because ReadTo
-                        // strips it. A ReadTo timeout inside this loop is not caught here.
-                        while (true)
+                        //// Send command to move filter wheel
+                        respS = ImagingSystemHelper.WriteSerialPort(ImagingSystemHelper._MoveFilterWheelHome, port, callingDispatcher);
+
+                        // An empty reply, which is what the single-shot write returns after a failure,
+                        // resends the home command. The outer loop repeats until some reply arrives.
+                        if (!string.IsNullOrEmpty(respS))
                         {
-                            if (string.Equals(respS, ImagingSystemHelper._MoveFilterWheelHomeResp, StringComparison.OrdinalIgnoreCase))
+                            // Intermediate frames are read and ignored until the home-done reply
+                            // appears. The comparison ignores case and has no '#' because ReadTo
+                            // strips it. A ReadTo timeout inside this loop is not caught here.
+                            while (true)
                             {
-                                break;
+                                if (string.Equals(respS, ImagingSystemHelper._MoveFilterWheelHomeResp, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    break;
+                                }
+                                else
+                                {
+                                    Thread.Sleep(100);
+                                    respS = port.ReadTo("#");
+                                }
                             }
-                            else
-                            {
-                                Thread.Sleep(100);
-                                respS = port.ReadTo("#");
-                            }
+                            bLoop = false;
                         }
-                        bLoop = false;
                     }
                 }
-                // The normal 5 s timeout is restored so later commands do not wait the long homing
-                // timeout.
-                port.ReadTimeout = ImagingSystemHelper._ReadTimeout;
+                finally
+                {
+                    // The normal 5 s timeout is restored, also after a read timeout, so later
+                    // commands do not wait the long homing timeout.
+                    port.ReadTimeout = ImagingSystemHelper._ReadTimeout;
+                }
             }
         }
 
@@ -805,7 +811,7 @@ namespace Prinetix.ImagingSystem
                 /// Determine time it will take to move to position 
                 /// The total time it take the stepper motor to reach its 
                 /// max position will be FocusMaxTime milliseconds long
-                int iMoveTime_ms = (iNumOfSteps * (ImagingSystemHelper._FocusMaxTime / iMaxPosition)) + 500;
+                int iMoveTime_ms = iMaxPosition > 0 ? (iNumOfSteps * (ImagingSystemHelper._FocusMaxTime / iMaxPosition)) + 500 : ImagingSystemHelper._FocusMaxTime + 500;
 
                 // Set Timeout to Prevent actions from being executed before the focus finishes     
                 port.ReadTimeout = iMoveTime_ms;
@@ -843,7 +849,7 @@ namespace Prinetix.ImagingSystem
                 /// Determine time it will take to move to position 
                 /// The total time it take the stepper motor to reach its 
                 /// max position will be FocusMaxTime milliseconds long
-                int iMoveTime_ms = (iNumOfSteps * (ImagingSystemHelper._FocusMaxTime / iMaxPosition)) + 500;
+                int iMoveTime_ms = iMaxPosition > 0 ? (iNumOfSteps * (ImagingSystemHelper._FocusMaxTime / iMaxPosition)) + 500 : ImagingSystemHelper._FocusMaxTime + 500;
 
                 // Set Timeout to Prevent actions from being executed before the focus finishes     
                 port.ReadTimeout = iMoveTime_ms;
@@ -879,7 +885,7 @@ namespace Prinetix.ImagingSystem
                 /// Determine time it will take to move to position 
                 /// The total time it take the stepper motor to reach its 
                 /// max position will be FocusMaxTime milliseconds long
-                int iMoveTime_ms = (iNumOfSteps * (ImagingSystemHelper._FocusMaxTime / iMaxPosition)) + 500;
+                int iMoveTime_ms = iMaxPosition > 0 ? (iNumOfSteps * (ImagingSystemHelper._FocusMaxTime / iMaxPosition)) + 500 : ImagingSystemHelper._FocusMaxTime + 500;
 
                 // Set Timeout to Prevent actions from being executed before the focus finishes     
                 port.ReadTimeout = iMoveTime_ms;
@@ -915,7 +921,7 @@ namespace Prinetix.ImagingSystem
                 /// Determine time it will take to move to position 
                 /// The total time it take the stepper motor to reach its 
                 /// max position will be FocusMaxTime milliseconds long
-                int iMoveTime_ms = (iNumOfSteps * (ImagingSystemHelper._FocusMaxTime / iMaxPosition)) + 500;
+                int iMoveTime_ms = iMaxPosition > 0 ? (iNumOfSteps * (ImagingSystemHelper._FocusMaxTime / iMaxPosition)) + 500 : ImagingSystemHelper._FocusMaxTime + 500;
 
                 // Set Timeout to Prevent actions from being executed before the focus finishes     
                 port.ReadTimeout = iMoveTime_ms;
@@ -1001,7 +1007,7 @@ namespace Prinetix.ImagingSystem
         public static int GetFocusMotorMaxPosition(ImageChannelSettings imageChannelSettings, Dispatcher callingDispatcher = null)
         {
             // The max-position reply is recognised by a 'd' rather than a 'c'. A bad or missing
-            // reply returns 0, which the move-time formulas divide by.
+            // reply returns 0, and a move then waits the full travel time.
             int resp = 0;
 
             if (imageChannelSettings.Owner.HasControllerBoard)
@@ -1207,7 +1213,7 @@ namespace Prinetix.ImagingSystem
                 /// Determine time it will take to move to position 
                 /// The total time it take the stepper motor to reach its 
                 /// max position will be ApertureMaxTime milliseconds long
-                int iMoveTime_ms = (iNumOfSteps * (ImagingSystemHelper._ApertureMaxTime / iMaxPosition));
+                int iMoveTime_ms = iMaxPosition > 0 ? (iNumOfSteps * (ImagingSystemHelper._ApertureMaxTime / iMaxPosition)) : ImagingSystemHelper._ApertureMaxTime;
                 Thread.Sleep(iMoveTime_ms);
             }
         }
@@ -1238,7 +1244,7 @@ namespace Prinetix.ImagingSystem
                 /// Determine time it will take to move to position 
                 /// The total time it take the stepper motor to reach its 
                 /// max position will be ApertureMaxTime milliseconds long
-                int iMoveTime_ms = (iNumOfSteps * (ImagingSystemHelper._ApertureMaxTime / iMaxPosition));
+                int iMoveTime_ms = iMaxPosition > 0 ? (iNumOfSteps * (ImagingSystemHelper._ApertureMaxTime / iMaxPosition)) : ImagingSystemHelper._ApertureMaxTime;
                 Thread.Sleep(iMoveTime_ms);
             }
         }
@@ -1380,8 +1386,8 @@ namespace Prinetix.ImagingSystem
         /// </summary>
         public static void MoveApertureToChemiPosition(ImageChannelSettings imageChannelSettings, Dispatcher callingDispatcher = null)
         {
-            // The target is the value returned by the aperture max-position query. A reply of 0
-            // gives a negative step count.
+            // The target is the value returned by the aperture max-position query. A reply of 0,
+            // or one below the current position, moves nothing.
             if (imageChannelSettings.Owner.HasControllerBoard)
             {
                 int iNumOfSteps = 0;
@@ -1393,7 +1399,7 @@ namespace Prinetix.ImagingSystem
                 int iMaxPosition = ImagingSystemHelper.GetApertureMaxPosition(imageChannelSettings, callingDispatcher);
 
                 //// If dest pos = current pos, then do nothing
-                if (iCurrPosition == iMaxPosition)
+                if (iCurrPosition >= iMaxPosition)
                 {
                     return;
                 }

@@ -528,6 +528,7 @@ namespace Prinetix.ImagingSystem
                                              catch(Exception)
                                              {
                                                  _OwningMediator.Logger.LogMessage("Normal marker image is still not grabbed after reinitializing the camera, giving up now.");
+                                                 throw;
                                              }
                                         }                                        
                                     }
@@ -599,6 +600,7 @@ namespace Prinetix.ImagingSystem
                                                 catch (Exception)
                                                 {
                                                     _OwningMediator.Logger.LogMessage("Normal bias image is still not grabbed after reinitializing the camera, giving up now.");
+                                                    throw;
                                                 }
                                             }  
                                         }
@@ -657,7 +659,7 @@ namespace Prinetix.ImagingSystem
                             catch (Exception e)
                             {
                                 // Unlike the other cases, every exception is retried here, not
-                                // only timeouts, and none is rethrown.
+                                // only timeouts; the last failure is rethrown.
                                 _OwningMediator.Logger.LogMessage("Dark image is not grabbed due to an error of RX_TIMEOUT/TX_TIMEOUT let's try one more time.");
                                 try
                                 {
@@ -694,6 +696,7 @@ namespace Prinetix.ImagingSystem
                                     catch (Exception)
                                     {
                                         _OwningMediator.Logger.LogMessage("Dark image is still not grabbed after reinitializing the camera, giving up now.");
+                                        throw;
                                     }
                                 }  
                             }
@@ -745,6 +748,7 @@ namespace Prinetix.ImagingSystem
                                         catch (Exception)
                                         {
                                             _OwningMediator.Logger.LogMessage("Bias image is still not grabbed after reinitializing the camera, giving up now.");
+                                            throw;
                                         }
                                     }                                        
                                 }
@@ -809,13 +813,14 @@ namespace Prinetix.ImagingSystem
                                         imageKind = ImageKind.BlueChannel;
 
                                     // Channel names other than Red, Green or Blue are read as
-                                    // monochrome. A reader failure is only shown to the user, and
-                                    // _iImage keeps its previous value.
+                                    // monochrome. A reader failure is shown to the user and ends
+                                    // the capture.
                                     _iImage = imageReader.CreateImageFromUshortBuffer(imageSize, 16, imageKind, new System.Drawing.Rectangle(0, 0, imageSize.Width, imageSize.Height), false, true, intPtr);
                                 }
                                 catch(Exception e)
                                 {
                                     MessageBox.Show(e.Message);
+                                    throw;
                                 }
                             }
                             
@@ -1124,15 +1129,16 @@ namespace Prinetix.ImagingSystem
                 }
                 // Fraction is the distance of the smoothed peak from the overscan bias, scaled to
                 // the counts left above the bias. For example, a peak of 20000 over a bias of 1000
-                // gives 19000 / 64535, about 0.294. A peak equal to the bias gives 0, and the
-                // division on the next step then drives the exposure to infinity.
+                // gives 19000 / 64535, about 0.294. A peak equal to the bias gives 0, which gives
+                // no estimate, so the exposure is then kept.
                 fraction /= 65535 - expScale;
 
                 if (_OwningMediator.Logger != null)
                     _OwningMediator.Logger.LogMessage(String.Format("Fraction = {0:F5}", fraction));
 
                 // Adjust the exposure time based on our results
-                exposureTime /= fraction;
+                if (fraction > 0.0)
+                    exposureTime /= fraction;
                 // A fraction of 1 means the frame is saturated, so the true peak is unknown. The
                 // time has already been divided down at this point and
                 // is halved again, never below the camera minimum.
@@ -1365,9 +1371,8 @@ namespace Prinetix.ImagingSystem
             catch (Exception e)
             {
                 // Only transport timeouts are retried: once as-is, then after a full camera
-                // reinitialization. Any other exception is rethrown. A failure after
-                // reinitializing is logged and swallowed, and processing continues on whatever
-                // image holds.
+                // reinitialization. Any other exception is rethrown, and so is a
+                // failure after reinitializing.
                 if (e.Message.Contains("RX_TIMEOUT") || e.Message.Contains("TX_TIMEOUT"))
                 {
                     _OwningMediator.Logger.LogMessage("Image is not grabbed due to an error of RX_TIMEOUT/TX_TIMEOUT let's try one more time.");
@@ -1430,6 +1435,7 @@ namespace Prinetix.ImagingSystem
                         catch(Exception)
                         {
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after reinitializing the camera, giving up now.");
+                            throw;
                         }                        
                     }                   
                 }

@@ -149,11 +149,11 @@ namespace Prinetix.ImagingSystem
                     }
 
                     // Exposure is read from the fourth token, so a name with exactly three tokens
-                    // throws IndexOutOfRangeException here rather than being skipped.
+                    // is skipped.
                     if (tokens.Length > 2)
                     {
                         double dValue;
-                        if (!Double.TryParse(tokens[3], out dValue))
+                        if (tokens.Length < 4 || !Double.TryParse(tokens[3], out dValue))
                         {
                             continue;
                         }
@@ -166,8 +166,7 @@ namespace Prinetix.ImagingSystem
 
                     int binFactor;
 
-                    // A binning token without 'x' has only one part and throws on tokens2[1]; a
-                    // non-numeric part skips the file.
+                    // A binning token without 'x', or with a non-numeric part, skips the file.
                     if (!Int32.TryParse(tokens2[0], out binFactor))
                     {
                         continue;
@@ -175,7 +174,7 @@ namespace Prinetix.ImagingSystem
 
                     fileViewModel.VerticalBins = binFactor;
 
-                    if (!Int32.TryParse(tokens2[1], out binFactor))
+                    if (tokens2.Length < 2 || !Int32.TryParse(tokens2[1], out binFactor))
                     {
                         continue;
                     }
@@ -213,12 +212,12 @@ namespace Prinetix.ImagingSystem
                         _BiasDictionary.Add(binningMode, fileViewModel);
                     }
                 }
-                else if (tokens[0].StartsWith("darkmaster", StringComparison.OrdinalIgnoreCase))
+                else if (tokens[0].StartsWith("darkmaster", StringComparison.OrdinalIgnoreCase) && fileViewModel.ExposureTime > 0)
                 {
                     fileViewModel.MasterFileType = MasterFileType.Dark;
 
                     // Darks keep every file per binning so the correction can interpolate between
-                    // exposure times.
+                    // exposure times; a dark without an exposure is not indexed.
                     if (_DarkMasterDictionary.ContainsKey(binningMode))
                     {
                         List<MasterFileViewModel> masters = _DarkMasterDictionary[binningMode];
@@ -302,8 +301,8 @@ namespace Prinetix.ImagingSystem
             dotFurther.Imaging.Processing.Multiply multiply = new Multiply();
 
             // Outside the stored range the nearest dark is scaled linearly, e.g. exposure 2
-            // against a 4 s dark uses factor 0.5. A dark with exposure 0 yields an infinite or NaN
-            // factor.
+            // against a 4 s dark uses factor 0.5. Only darks with an exposure are indexed, so the
+            // factor is finite.
             if (exposureTime <= bestMatchMasterLibrary[0].ExposureTime)
             {
                 MasterFileViewModel model = bestMatchMasterLibrary[0];
@@ -327,11 +326,11 @@ namespace Prinetix.ImagingSystem
                 MasterFileViewModel lowerMasterModel = null;
                 MasterFileViewModel topMasterModel = null;
 
-                // Ends with lowerMasterModel as the first dark at or above exposureTime. The early
-                // branches guarantee it lies strictly between the first and last, so both are set.
+                // Ends with lowerMasterModel as the last dark below exposureTime and topMasterModel
+                // as the first at or above it. The early branches guarantee both are set.
                 foreach (MasterFileViewModel model in bestMatchMasterLibrary)
                 {
-                    if (exposureTime >= model.ExposureTime)
+                    if (exposureTime > model.ExposureTime)
                     {
                         lowerMasterModel = model;
                     }
@@ -343,7 +342,7 @@ namespace Prinetix.ImagingSystem
                 }
 
                 // Linear weights summing to 1, e.g. darks at 1 s and 3 s with exposure 2 give 0.5
-                // each. Two darks with equal exposure make the denominator zero.
+                // each.
                 double lowerTimeMultiply = (topMasterModel.ExposureTime - exposureTime) / (topMasterModel.ExposureTime - lowerMasterModel.ExposureTime);
 
                 double topTimeMultiplgy = (exposureTime - lowerMasterModel.ExposureTime) / (topMasterModel.ExposureTime - lowerMasterModel.ExposureTime);
@@ -359,12 +358,16 @@ namespace Prinetix.ImagingSystem
             }
 
 
-            // On a size mismatch the scaled dark itself is returned instead of the corrected
-            // image, and correctionStr stays empty.
+            // On a size mismatch the source is returned uncorrected, and correctionStr stays
+            // empty.
             if (source.ImageWidth == imageOut.ImageWidth && source.ImageHeight == imageOut.ImageHeight)
             {
                 imageOut = subtraction.Execute(new IImageChannel[] { source, imageOut });
                 correctionStr = "Dark";
+            }
+            else
+            {
+                imageOut = source;
             }
             return imageOut;
         }
@@ -419,7 +422,7 @@ namespace Prinetix.ImagingSystem
 
                 foreach (MasterFileViewModel model in bestMatchMasterLibrary)
                 {
-                    if (exposureTime >= model.ExposureTime)
+                    if (exposureTime > model.ExposureTime)
                     {
                         lowerMasterModel = model;
                     }
@@ -447,6 +450,10 @@ namespace Prinetix.ImagingSystem
             {
                 imageOut = addition.SubtractImage(ref source, ref imageOut);
                 correctionStr = "Dark";
+            }
+            else
+            {
+                imageOut = source;
             }
             return imageOut;
         }

@@ -77,8 +77,13 @@ namespace Prinetix.ImagingSystem
                         catch
                         {
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after trying one more time.");
+                            throw;
                         }
 
+                    }
+                    else
+                    {
+                        throw;
                     }
 
                 }
@@ -143,8 +148,13 @@ namespace Prinetix.ImagingSystem
                         catch
                         {
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after trying one more time.");
+                            throw;
                         }
 
+                    }
+                    else
+                    {
+                        throw;
                     }
 
                 }
@@ -222,6 +232,7 @@ namespace Prinetix.ImagingSystem
                         catch
                         {
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after reinitializing the camera, giving up now.");
+                            throw;
                         }
                     }
 
