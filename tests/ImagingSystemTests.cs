@@ -295,6 +295,47 @@ namespace Prinetix.Tests
         }
 
         [Fact]
+        public void SerialExchangeWritesOnceAndEndsOnASilentOrClosedPort()
+        {
+            _f.Connect();
+            var closed = new System.IO.Ports.SerialPort(Path.Combine(_f.ConfigDir, "none"));
+            var exchange = System.Threading.Tasks.Task.Run(() => ImagingSystemHelper.WriteSerialPort("a0000c#", closed));
+            Assert.True(exchange.Wait(5000));
+            Assert.Equal("", exchange.Result);
+
+            System.IO.Ports.SerialPort port = _f.System.ControlBoardSerialPort;
+            int timeout = port.ReadTimeout, mark = _f.Mark;
+            port.ReadTimeout = 300;
+            Process.Start("kill", "-STOP " + _f.Board.Id).WaitForExit();
+            try
+            {
+                exchange = System.Threading.Tasks.Task.Run(() => ImagingSystemHelper.WriteSerialPort("b0005a#", port));
+                Assert.True(exchange.Wait(5000));
+                Assert.Equal("", exchange.Result);
+            }
+            finally
+            {
+                Process.Start("kill", "-CONT " + _f.Board.Id).WaitForExit();
+                port.ReadTimeout = timeout;
+            }
+            Assert.Equal(new[] { "b0005a" }, _f.CommandsSince(mark));
+        }
+
+        [Fact]
+        public void AutoFocusEndsOnTheBestStep()
+        {
+            _f.Connect();
+            ImageChannelSettings channel = _f.Channel(3, 1, 4);
+            channel.ExposureTime = 0.2;
+            int mark = _f.Mark;
+            // the stand-in's frames do not depend on focus, so the first step is no better; under Mono the
+            // closing position read names a WPF MessageBox, so the moves are read from the transcript
+            _f.Run(new AutoFocusCommand(null, _f.System.Camera, new List<ImageChannelSettings> { channel }, 0));
+            Assert.Equal(new[] { "b0003a", "b0001b", "b0001a" }, _f.CommandsSince(mark).Where(c => c[0] == 'b' && c[5] != 'd').ToArray());
+
+        }
+
+        [Fact]
         public void PresetCloneOwnsItsChannelsAndFrames_AndModeSwitchAnnouncesTheChannels()
         {
             var preset = new Prinetix.GelGirl.ViewModels.GelManApplication(_f.System) { DefaultExposureType = Prinetix.WPF.Framework.GelManExposureType.Auto };
