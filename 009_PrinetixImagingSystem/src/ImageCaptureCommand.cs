@@ -786,9 +786,9 @@ namespace Prinetix.ImagingSystem
                                 try
                                 {
                                     // The dark master correction is given the exposure time the
-                                    // camera used for this frame and the channel's binning. On any failure the whole capture
-                                    // stops after showing a message, and the frames captured so
-                                    // far stay in _CapturedImages.
+                                    // camera used for this frame and the channel's binning. On any
+                                    // failure the whole capture stops after showing a message, and
+                                    // the frames captured so far stay in _CapturedImages.
                                     _iImage = _CurrentImageChannel.Owner.MasterLibrary.CalculateCorrectedImage(_iImage, _Camera.ExposureTime, _CurrentImageChannel.SelectedBinFactorType, out dMasterFileType);
                                 }
                                 catch (Exception ex)

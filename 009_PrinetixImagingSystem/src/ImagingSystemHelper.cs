@@ -666,8 +666,9 @@ namespace Prinetix.ImagingSystem
                         //// Send command to move filter wheel
                         respS = ImagingSystemHelper.WriteSerialPort(ImagingSystemHelper._MoveFilterWheelHome, port, callingDispatcher);
 
-                        // An empty reply, which is what the single-shot write returns after a failure,
-                        // resends the home command. The outer loop repeats until some reply arrives.
+                        // An empty reply, which is what the single-shot write returns after a
+                        // failure, resends the home command. The outer loop repeats until some reply
+                        // arrives, or the port is closed.
                         if (!string.IsNullOrEmpty(respS))
                         {
                             // Intermediate frames are read and ignored until the home-done reply
