@@ -971,7 +971,7 @@ namespace Prinetix.GelGirl.ViewModels
             {
                 fixed (ushort* imagePixels = imageData)
                 {
-                    System.Drawing.Size size = new System.Drawing.Size(imageWidth, imageHeight);
+                    System.Drawing.Size size = new System.Drawing.Size(imageHeight, imageWidth);
 
                     bool autoContrast = false;
                     bool saturationEnabled = true;
