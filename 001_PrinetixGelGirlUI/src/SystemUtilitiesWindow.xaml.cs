@@ -27,7 +27,7 @@ namespace Prinetix.GelGirl.UI {
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             if (ImagingSystemViewModel.SystemUtilities.IsUVTLevelingStarted)
-                ((BaseImagingSystemViewModel) ImagingSystemViewModel).CancelCommand();
+                ImagingSystemViewModel.CancelCommand();
         }
     }
 }
