@@ -65,7 +65,7 @@ namespace Prinetix.GelGirl.ViewModels
         private Dispatcher _Dispatcher;
 
         private AutoExposureCommand _AutoExposureCommand;
-        private FlatfieldImageCaptureCommand _FlatfiedImageCaptureCommand;
+        private FlatfieldImageCaptureCommand _FlatfieldImageCaptureCommand;
         private bool _IsChemiApplication = false;
         private bool _IsFlashLED;
 
@@ -315,7 +315,7 @@ namespace Prinetix.GelGirl.ViewModels
             if (_SelectedEmissionFilter != null && _SelectedLightType != null && _SelectedApertureType != null && _SelectedTrayType != null)
             {
                 int focusPosition = 0;
-                bool foundCompatableSettings = false;
+                bool foundCompatibleSettings = false;
                 GelManApplication cApp = null;
                 ImageChannelSettings imageChannel = null;
                 _IsChemiApplication = false;
@@ -347,7 +347,7 @@ namespace Prinetix.GelGirl.ViewModels
                                 _SelectedTrayType == imageChannel.SelectedTrayType)
                             {
                                 focusPosition = imageChannel.FocusPosition;
-                                foundCompatableSettings = true;
+                                foundCompatibleSettings = true;
 
                                 if (string.Equals(cApp.Name, "chemi", StringComparison.OrdinalIgnoreCase))
                                 {
@@ -361,7 +361,7 @@ namespace Prinetix.GelGirl.ViewModels
 
                         // Leaves the outer loop once a channel has matched, so the first matching
                         // application wins.
-                        if (foundCompatableSettings)
+                        if (foundCompatibleSettings)
                         {
                             break;
                         }
@@ -373,7 +373,7 @@ namespace Prinetix.GelGirl.ViewModels
                 string message = string.Empty;
                 string caption = string.Empty;
 
-                if (!foundCompatableSettings)
+                if (!foundCompatibleSettings)
                 {
                     message = "Did not find a matching application with the selected settings.\nPlease make sure an application with selected settings exist.";
                     caption = "Matching application not found...";
@@ -565,11 +565,11 @@ namespace Prinetix.GelGirl.ViewModels
                 _AutoExposureCommand = null;
             }
 
-            if (_FlatfiedImageCaptureCommand != null)
+            if (_FlatfieldImageCaptureCommand != null)
             {
-                _FlatfiedImageCaptureCommand.Completed -= new CommandCompletedHandler(FlatfiedImageCaptureCommand_Completed);
-                _FlatfiedImageCaptureCommand.Stop();
-                _FlatfiedImageCaptureCommand = null;
+                _FlatfieldImageCaptureCommand.Completed -= new CommandCompletedHandler(FlatfieldImageCaptureCommand_Completed);
+                _FlatfieldImageCaptureCommand.Stop();
+                _FlatfieldImageCaptureCommand = null;
             }
 
             BuildFlatFieldStatus = "Build flat-field correction image cancelled...";
@@ -621,10 +621,10 @@ namespace Prinetix.GelGirl.ViewModels
 
                      string mastersPath = System.IO.Path.Combine(_Owner.CommonAppDataPath, "Masters");
 
-                     _FlatfiedImageCaptureCommand = new FlatfieldImageCaptureCommand(_Owner.ImagingSystemHost.HostDispatcher, _Owner.Camera, _ImageChannel, mastersPath, _IsChemiApplication, _IsFlashLED);
-                     _FlatfiedImageCaptureCommand.Completed += new CommandCompletedHandler(FlatfiedImageCaptureCommand_Completed);
+                     _FlatfieldImageCaptureCommand = new FlatfieldImageCaptureCommand(_Owner.ImagingSystemHost.HostDispatcher, _Owner.Camera, _ImageChannel, mastersPath, _IsChemiApplication, _IsFlashLED);
+                     _FlatfieldImageCaptureCommand.Completed += new CommandCompletedHandler(FlatfieldImageCaptureCommand_Completed);
 
-                     _Owner.ExecuteCommand(_FlatfiedImageCaptureCommand);
+                     _Owner.ExecuteCommand(_FlatfieldImageCaptureCommand);
                 } );
             }
 
@@ -645,7 +645,7 @@ namespace Prinetix.GelGirl.ViewModels
         /// Ends the build on every outcome. The library is reloaded only on success, so the new
         /// master appears in FlatDictionary.
         /// </summary>
-        private void FlatfiedImageCaptureCommand_Completed(BaseCommand sender, ExecutionState execState)
+        private void FlatfieldImageCaptureCommand_Completed(BaseCommand sender, ExecutionState execState)
         {
             IsBuildingFlatField = false;
             _IsFlashLED = false;
@@ -677,11 +677,11 @@ namespace Prinetix.GelGirl.ViewModels
                 _IsChemiApplication = false;
             }
 
-            if (_FlatfiedImageCaptureCommand != null)
+            if (_FlatfieldImageCaptureCommand != null)
             {
-                _FlatfiedImageCaptureCommand.Completed -= FlatfiedImageCaptureCommand_Completed;
-                _FlatfiedImageCaptureCommand.Stop();
-                _FlatfiedImageCaptureCommand = null;
+                _FlatfieldImageCaptureCommand.Completed -= FlatfieldImageCaptureCommand_Completed;
+                _FlatfieldImageCaptureCommand.Stop();
+                _FlatfieldImageCaptureCommand = null;
             }
         }
         #endregion Flatfield Image Capture Command Event Handler
@@ -705,11 +705,11 @@ namespace Prinetix.GelGirl.ViewModels
 
             string mastersPath = System.IO.Path.Combine(_Owner.CommonAppDataPath, "Masters");
 
-            _FlatfiedImageCaptureCommand = new FlatfieldImageCaptureCommand(_Owner.ImagingSystemHost.HostDispatcher, _Owner.Camera, _ImageChannel, mastersPath, _IsChemiApplication, _IsFlashLED);
+            _FlatfieldImageCaptureCommand = new FlatfieldImageCaptureCommand(_Owner.ImagingSystemHost.HostDispatcher, _Owner.Camera, _ImageChannel, mastersPath, _IsChemiApplication, _IsFlashLED);
 
-            _FlatfiedImageCaptureCommand.Completed += new CommandCompletedHandler(FlatfiedImageCaptureCommand_Completed);
+            _FlatfieldImageCaptureCommand.Completed += new CommandCompletedHandler(FlatfieldImageCaptureCommand_Completed);
 
-            _Owner.ExecuteCommand(_FlatfiedImageCaptureCommand);
+            _Owner.ExecuteCommand(_FlatfieldImageCaptureCommand);
         }
 
         #endregion WhiteLED Related Methods

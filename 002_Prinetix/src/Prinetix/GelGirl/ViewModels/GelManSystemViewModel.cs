@@ -1144,20 +1144,20 @@ namespace Prinetix.GelGirl.ViewModels
       /// </summary>
       private string ResolveConflictAppName(string appName, List<string> customAppList, string appConfigFile)
       {
-         string bNewName = appName;
+         string newAppName = appName;
          if (customAppList.Contains(appName))
          {
             int ndx = 0;
             do
             {
                ndx += 1;
-               bNewName = appName + ndx;
+               newAppName = appName + ndx;
             }
-            while (customAppList.Contains(bNewName));
+            while (customAppList.Contains(newAppName));
 
-            UpdateUserAppConfigFile(appConfigFile, appName, bNewName);
+            UpdateUserAppConfigFile(appConfigFile, appName, newAppName);
          }
-         return bNewName;
+         return newAppName;
       }
 
 
@@ -1188,7 +1188,7 @@ namespace Prinetix.GelGirl.ViewModels
                                       if (!IsConnected)
                                       {
                                          if (execState.Error != null)
-                                            LogException("Error connecting to imaging system.", (Exception)execState.Error);
+                                            LogException("Error connecting to imaging system.", execState.Error);
 
 
                                          string strErrorText = "Cabinet not detected...";
@@ -1327,7 +1327,7 @@ namespace Prinetix.GelGirl.ViewModels
 
             if (execState.Error != null)
             {
-               LogException("Error setting cammera temperature.", (Exception)execState.Error);
+               LogException("Error setting cammera temperature.", execState.Error);
             }
             else
             {

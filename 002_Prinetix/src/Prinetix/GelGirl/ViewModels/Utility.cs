@@ -424,7 +424,7 @@ namespace Prinetix.GelGirl.ViewModels
 
             // A workaround is to take the bit map in this document and save that to
             // the file system.
-            writer.SaveBitmapAsTiff((System.Drawing.Bitmap)bitmap, fileName, compressed);
+            writer.SaveBitmapAsTiff(bitmap, fileName, compressed);
 
             // Need to save the metadata too, but only the metadata that we
             // are supposed to - don't double count offset size or
@@ -458,7 +458,7 @@ namespace Prinetix.GelGirl.ViewModels
             Image theImage = document.BitmapImage;
             theImage.SetResolution(300, 300);
 
-            writer.Save((System.Drawing.Bitmap)theImage, strFileName, false);
+            writer.Save(theImage, strFileName, false);
             document.iImage.FileName = strFileName;
             
             // Need to save the metadata too, but only the metadata that we
@@ -891,7 +891,7 @@ namespace Prinetix.GelGirl.ViewModels
             {
                 ImageReader reader = new ImageReader();                
 
-                newImage = (IImage)reader.CreateImageFromBuffer(
+                newImage = reader.CreateImageFromBuffer(
                    size,
                    16,
                    ImageKind.IK_GRAYSCALE,
@@ -981,7 +981,7 @@ namespace Prinetix.GelGirl.ViewModels
                     try
                     {
                         ImageReader reader = new ImageReader();
-                        newImage = (IImage)reader.CreateImageFromUshortBuffer(
+                        newImage = reader.CreateImageFromUshortBuffer(
                            size,
                            16,
                            ImageKind.IK_GRAYSCALE,
