@@ -37,7 +37,7 @@ namespace Prinetix.GelLady.UI
 		{
 			if (ImagingSystemViewModel.SystemUtilities.IsUVTLevelingStarted)
 			{
-				((BaseImagingSystemViewModel)ImagingSystemViewModel).CancelCommand();
+				ImagingSystemViewModel.CancelCommand();
 			}
 		}
 
