@@ -79,8 +79,8 @@ namespace Prinetix.GelGirl.ViewModels
         private bool _EnableLiveMode;
 
         // Exposure Command
-        private ImageCaptureCommand _ImageCaptureCommmand;
-        private MarkerCaptureCommand _MarkerCaptureCommmand;
+        private ImageCaptureCommand _ImageCaptureCommand;
+        private MarkerCaptureCommand _MarkerCaptureCommand;
         private LiveImageCommand _LiveImageCommand;
 
         // Commands
@@ -581,7 +581,7 @@ namespace Prinetix.GelGirl.ViewModels
         #region Commands
 
         int filterWheelBtnClickCount = -1;
-        long startMilliSec4WFilterheel;
+        long startMilliSecForFilterWheel;
         long maxMilliSec = 10000;
 
         bool _IsLEDBlinkEnabled = true;
@@ -900,18 +900,17 @@ namespace Prinetix.GelGirl.ViewModels
         {
             // Filter Wheel Read out
             filterWheelBtnClickCount++;
-            // DateTime ticks are 100 ns units, so dividing by 10,000 gives milliseconds.
-            long currentMilliSec = System.DateTime.Now.Ticks / 10000;
+            long currentMilliSec = System.DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
             if (filterWheelBtnClickCount == 0)
             {
-                startMilliSec4WFilterheel = currentMilliSec;
+                startMilliSecForFilterWheel = currentMilliSec;
                 ShowFilterWheel = false;
                 ShowSupportPassword = false;
             }
             else if (filterWheelBtnClickCount < 2)
             {
-                if (currentMilliSec - startMilliSec4WFilterheel > maxMilliSec)
+                if (currentMilliSec - startMilliSecForFilterWheel > maxMilliSec)
                 {
                     filterWheelBtnClickCount = -1;
                 }
@@ -920,7 +919,7 @@ namespace Prinetix.GelGirl.ViewModels
             }
             else if (filterWheelBtnClickCount == 2)
             {
-                if (currentMilliSec - startMilliSec4WFilterheel <= maxMilliSec)
+                if (currentMilliSec - startMilliSecForFilterWheel <= maxMilliSec)
                 {
                     ShowFilterWheel = true;
                 }
@@ -1074,12 +1073,12 @@ namespace Prinetix.GelGirl.ViewModels
                 }
                 
 
-                _ImageCaptureCommmand = new ImageCaptureCommand(_Owner.ImagingSystemHost.HostDispatcher, _Owner.Camera, channels, application.SelectedImageChannel.CaptureFrames, application.SelectedImageChannel.NumCaptureFrames, false, correctionType, true);    // banding removal when taking preimage
-                _ImageCaptureCommmand.Completed += ImageCaptureCommmand_Completed;
-                _ImageCaptureCommmand.ImageFrameCapturedStatus += imageCaptureCommmand_ImageFrameCapturedStatus;
-                _ImageCaptureCommmand.MultiCapturedFrameUpdated += ImageCaptureCommmand_MultiCapturedFrameUpdated;
+                _ImageCaptureCommand = new ImageCaptureCommand(_Owner.ImagingSystemHost.HostDispatcher, _Owner.Camera, channels, application.SelectedImageChannel.CaptureFrames, application.SelectedImageChannel.NumCaptureFrames, false, correctionType, true);    // banding removal when taking preimage
+                _ImageCaptureCommand.Completed += ImageCaptureCommand_Completed;
+                _ImageCaptureCommand.ImageFrameCapturedStatus += imageCaptureCommand_ImageFrameCapturedStatus;
+                _ImageCaptureCommand.MultiCapturedFrameUpdated += ImageCaptureCommand_MultiCapturedFrameUpdated;
 
-                _Owner.ExecuteCommand(_ImageCaptureCommmand);
+                _Owner.ExecuteCommand(_ImageCaptureCommand);
                 // Start the Timer
                 dispatcherTimer.Start();
             }
@@ -1125,14 +1124,14 @@ namespace Prinetix.GelGirl.ViewModels
                     return;
                 }
 
-                if (_ImageCaptureCommmand != null)
+                if (_ImageCaptureCommand != null)
                 {
-                    _ImageCaptureCommmand.Stop();
+                    _ImageCaptureCommand.Stop();
                 }
 
-                if (_MarkerCaptureCommmand != null)
+                if (_MarkerCaptureCommand != null)
                 {
-                    _MarkerCaptureCommmand.Stop();
+                    _MarkerCaptureCommand.Stop();
                 }
                 // A stopped automatic exposure puts the auto-exposure time back to the camera
                 // minimum.
@@ -1306,16 +1305,16 @@ namespace Prinetix.GelGirl.ViewModels
             return true;
         }
 
-        #region Exposure Commmand Methods
+        #region Exposure Command Methods
         /// <summary>
         /// Runs on the host dispatcher thread only; a call from any other thread re-posts itself
         /// there and returns, so everything below touches view-model state on one thread.
         /// </summary>
-        private void ImageCaptureCommmand_Completed(BaseCommand sender, ExecutionState execState)
+        private void ImageCaptureCommand_Completed(BaseCommand sender, ExecutionState execState)
         {
             if (_Owner.ImagingSystemHost.HostDispatcher.Thread != Thread.CurrentThread)
             {
-                _Owner.ImagingSystemHost.HostDispatcher.BeginInvoke(DispatcherPriority.Normal, new CommandCompletedHandler(ImageCaptureCommmand_Completed), sender, execState);
+                _Owner.ImagingSystemHost.HostDispatcher.BeginInvoke(DispatcherPriority.Normal, new CommandCompletedHandler(ImageCaptureCommand_Completed), sender, execState);
                 return;
             }
 
@@ -1708,13 +1707,13 @@ namespace Prinetix.GelGirl.ViewModels
 
             // Handlers are detached before the command reference is dropped, so a stopped command
             // cannot raise events into this view model again.
-            if (_ImageCaptureCommmand != null)
+            if (_ImageCaptureCommand != null)
             {
-                _ImageCaptureCommmand.Completed -= ImageCaptureCommmand_Completed;
-                _ImageCaptureCommmand.ImageFrameCapturedStatus -= imageCaptureCommmand_ImageFrameCapturedStatus;
-                _ImageCaptureCommmand.MultiCapturedFrameUpdated -= ImageCaptureCommmand_MultiCapturedFrameUpdated;
-                _ImageCaptureCommmand.Stop();
-                _ImageCaptureCommmand = null;
+                _ImageCaptureCommand.Completed -= ImageCaptureCommand_Completed;
+                _ImageCaptureCommand.ImageFrameCapturedStatus -= imageCaptureCommand_ImageFrameCapturedStatus;
+                _ImageCaptureCommand.MultiCapturedFrameUpdated -= ImageCaptureCommand_MultiCapturedFrameUpdated;
+                _ImageCaptureCommand.Stop();
+                _ImageCaptureCommand = null;
             }
 
             System.GC.Collect();
@@ -1855,12 +1854,12 @@ namespace Prinetix.GelGirl.ViewModels
 
             // MarkersAllowed is still true here; the caller clears it only after this call
             // returns.
-            _MarkerCaptureCommmand = new MarkerCaptureCommand(_Owner.ImagingSystemHost.HostDispatcher, _Owner.Camera, application.ImageChannels, application.SelectedImageChannel.CaptureFrames, 1, application.MarkersAllowed, correctionType, true);
-            _MarkerCaptureCommmand.Completed += MarkerCaptureCommmand_Completed;
-            _MarkerCaptureCommmand.ImageFrameCapturedStatus += markerCaptureCommmand_ImageFrameCapturedStatus;
-            _MarkerCaptureCommmand.MultiCapturedFrameUpdated += ImageCaptureCommmand_MultiCapturedFrameUpdated;
+            _MarkerCaptureCommand = new MarkerCaptureCommand(_Owner.ImagingSystemHost.HostDispatcher, _Owner.Camera, application.ImageChannels, application.SelectedImageChannel.CaptureFrames, 1, application.MarkersAllowed, correctionType, true);
+            _MarkerCaptureCommand.Completed += MarkerCaptureCommand_Completed;
+            _MarkerCaptureCommand.ImageFrameCapturedStatus += markerCaptureCommand_ImageFrameCapturedStatus;
+            _MarkerCaptureCommand.MultiCapturedFrameUpdated += ImageCaptureCommand_MultiCapturedFrameUpdated;
 
-            _Owner.ExecuteCommand(_MarkerCaptureCommmand);
+            _Owner.ExecuteCommand(_MarkerCaptureCommand);
 
             // Start the Timer
             dispatcherTimer.Start();
@@ -1870,11 +1869,11 @@ namespace Prinetix.GelGirl.ViewModels
         /// The marker counterpart of the image completion handler. It ends the capture sequence, so
         /// it clears the capturing flags that the main completion handler left set.
         /// </summary>
-        private void MarkerCaptureCommmand_Completed(BaseCommand sender, ExecutionState execState)
+        private void MarkerCaptureCommand_Completed(BaseCommand sender, ExecutionState execState)
         {
             if (_Owner.ImagingSystemHost.HostDispatcher.Thread != Thread.CurrentThread)
             {
-                _Owner.ImagingSystemHost.HostDispatcher.BeginInvoke(DispatcherPriority.Normal, new CommandCompletedHandler(MarkerCaptureCommmand_Completed), sender, execState);
+                _Owner.ImagingSystemHost.HostDispatcher.BeginInvoke(DispatcherPriority.Normal, new CommandCompletedHandler(MarkerCaptureCommand_Completed), sender, execState);
                 return;
             }
 
@@ -2191,13 +2190,13 @@ namespace Prinetix.GelGirl.ViewModels
 
             ImagingSystemHelper.TurnOffAllSystemLighting(_Owner, _Owner.ImagingSystemHost.HostDispatcher);
 
-            if (_MarkerCaptureCommmand != null)
+            if (_MarkerCaptureCommand != null)
             {
-                _MarkerCaptureCommmand.Completed -= MarkerCaptureCommmand_Completed;
-                _MarkerCaptureCommmand.ImageFrameCapturedStatus -= markerCaptureCommmand_ImageFrameCapturedStatus;
-                _MarkerCaptureCommmand.MultiCapturedFrameUpdated -= ImageCaptureCommmand_MultiCapturedFrameUpdated;
-                _MarkerCaptureCommmand.Stop();
-                _MarkerCaptureCommmand = null;
+                _MarkerCaptureCommand.Completed -= MarkerCaptureCommand_Completed;
+                _MarkerCaptureCommand.ImageFrameCapturedStatus -= markerCaptureCommand_ImageFrameCapturedStatus;
+                _MarkerCaptureCommand.MultiCapturedFrameUpdated -= ImageCaptureCommand_MultiCapturedFrameUpdated;
+                _MarkerCaptureCommand.Stop();
+                _MarkerCaptureCommand = null;
             }
 
             System.GC.Collect();
@@ -2208,7 +2207,7 @@ namespace Prinetix.GelGirl.ViewModels
         #endregion
 
         #region Preview Captured Image
-        private void markerCaptureCommmand_ImageFrameCapturedStatus(BaseCommand sender, string strStatus, String channelName)
+        private void markerCaptureCommand_ImageFrameCapturedStatus(BaseCommand sender, string strStatus, String channelName)
         {
             if (_Owner.ImagingSystemHost != null)
             {
@@ -2220,7 +2219,7 @@ namespace Prinetix.GelGirl.ViewModels
             }
         }
 
-        private void imageCaptureCommmand_ImageFrameCapturedStatus(BaseCommand sender, string strStatus, String channelName)
+        private void imageCaptureCommand_ImageFrameCapturedStatus(BaseCommand sender, string strStatus, String channelName)
         {
             if (_Owner.ImagingSystemHost != null)
             {
@@ -2327,11 +2326,11 @@ namespace Prinetix.GelGirl.ViewModels
 
         }
 
-        private void ImageCaptureCommmand_MultiCapturedFrameUpdated(IImage image)
+        private void ImageCaptureCommand_MultiCapturedFrameUpdated(IImage image)
         {
             if (_Owner.ImagingSystemHost.HostDispatcher.Thread != Thread.CurrentThread)
             {
-                _Owner.ImagingSystemHost.HostDispatcher.BeginInvoke(DispatcherPriority.Normal, new MultiCapturedFrameUpdatedDelegate(ImageCaptureCommmand_MultiCapturedFrameUpdated), image);
+                _Owner.ImagingSystemHost.HostDispatcher.BeginInvoke(DispatcherPriority.Normal, new MultiCapturedFrameUpdatedDelegate(ImageCaptureCommand_MultiCapturedFrameUpdated), image);
                 return;
             }
 
@@ -2530,7 +2529,7 @@ namespace Prinetix.GelGirl.ViewModels
         {
             double estTimeRemain = 0;
             double totalEstTime = 0;
-            double percentCompete = 0;
+            double percentComplete = 0;
 
             if ( Owner.IsSimulationMode == false )
             {
@@ -2549,12 +2548,12 @@ namespace Prinetix.GelGirl.ViewModels
                         estTimeRemain = Math.Max(0, (totalCalculatedSeconds - elapsed.TotalSeconds));
                         // Percent is not capped. For example, 12 s elapsed against a 10 s estimate
                         // gives 120, while the remaining time is held at 0 by Math.Max.
-                        percentCompete = 100 * (elapsed.TotalSeconds / totalCalculatedSeconds);
+                        percentComplete = 100 * (elapsed.TotalSeconds / totalCalculatedSeconds);
                     }
                     else
                     {
                         estTimeRemain = 0;
-                        percentCompete = 0;
+                        percentComplete = 0;
                     }
 
                     if (_Owner.ImagingSystemHost != null)
@@ -2562,7 +2561,7 @@ namespace Prinetix.GelGirl.ViewModels
                         _Owner.ImagingSystemHost.BeginInvokeOnUI(() =>
                         {
                             EstimatedTimeRemaining = "Capturing Image... Estimated Time Remaining: " + estTimeRemain.ToString("F1") + " [sec]";
-                            PercentComplete = percentCompete;
+                            PercentComplete = percentComplete;
                         });
                     }
 
@@ -2581,14 +2580,14 @@ namespace Prinetix.GelGirl.ViewModels
                 estTimeRemain = Math.Max(0, (totalEstTime - elapsed.TotalSeconds));
                 // The estimate here is the fixed 5 seconds set for simulation, so there is no
                 // division by zero.
-                percentCompete = 100 * (elapsed.TotalSeconds / totalEstTime);
+                percentComplete = 100 * (elapsed.TotalSeconds / totalEstTime);
 
                 if (_Owner.ImagingSystemHost != null)
                 {
                     _Owner.ImagingSystemHost.BeginInvokeOnUI(() =>
                     {
                         EstimatedTimeRemaining = "Capturing Image... Estimated Time Remaining: " + estTimeRemain.ToString("F1") + " [sec]";
-                        PercentComplete = percentCompete;
+                        PercentComplete = percentComplete;
                     });
                 }
             }

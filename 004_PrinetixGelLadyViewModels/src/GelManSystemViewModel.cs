@@ -1303,7 +1303,7 @@ namespace Prinetix.GelGirl.ViewModels
 
         public void Connect()
         {
-            ConnectCommand cmd = new ConnectCommand((Dispatcher)_UIHost.HostDispatcher, this.Camera, this.ControlBoardSerialPort, this.HasControllerBoard);
+            ConnectCommand cmd = new ConnectCommand(_UIHost.HostDispatcher, this.Camera, this.ControlBoardSerialPort, this.HasControllerBoard);
             cmd.Completed += new CommandCompletedHandler(ConnectCommand_Completed);
             this.ExecuteCommand(cmd);
         }
@@ -1320,7 +1320,7 @@ namespace Prinetix.GelGirl.ViewModels
                 if (!this.IsConnected)
                 {
                     if (execState.Error != null)
-                        LogException("Error connecting to imaging system.", (Exception)execState.Error);
+                        LogException("Error connecting to imaging system.", execState.Error);
 
                     string caption = "Cabinet not detected...";
                     string message = "Cabinet not detected.\nPlease power on the cabinet, then press Retry. If your cabinet is on already, please restart your tablet and launch the application after the cabinet is recognized by the tablet.";
@@ -1377,10 +1377,10 @@ namespace Prinetix.GelGirl.ViewModels
                     if (!this.IsSimulationMode)
                     {
                         // Cabinet fans on at connect
-                        ImagingSystemHelper.TurnOnSystemFan(this, (Dispatcher)_UIHost.HostDispatcher);
+                        ImagingSystemHelper.TurnOnSystemFan(this, _UIHost.HostDispatcher);
                         // In real hardware mode the fan, the LED level and the temperature are set
                         // only after a successful connect.
-                        ImagingSystemHelper.SetLEDLuminance(_SysConfigSettingsViewModel.LEDLuminance, this, (Dispatcher)_UIHost.HostDispatcher);
+                        ImagingSystemHelper.SetLEDLuminance(_SysConfigSettingsViewModel.LEDLuminance, this, _UIHost.HostDispatcher);
 
                         SetTemperatureCommand setTempCmd = new SetTemperatureCommand(this._Camera, true, this.SetpointTempDegC);
                         setTempCmd.Completed += new CommandCompletedHandler(SetTemperatureCommand_Completed);
@@ -1439,7 +1439,7 @@ namespace Prinetix.GelGirl.ViewModels
                 cmd.Completed -= new CommandCompletedHandler(SetTemperatureCommand_Completed);
 
                 if (execState.Error != null)
-                    LogException("Error setting cammera temperature.", (Exception)execState.Error);
+                    LogException("Error setting cammera temperature.", execState.Error);
                 else
                 {
                     this.CameraSettings.IsTempControlEnabled = cmd.IsTempRegulationEnabled;
