@@ -79,21 +79,21 @@ namespace Prinetix.Imaging.Processing
             // The standard deviation is one fifth of the window width. For example, n = 5 gives
             // std = 1 and radius 2.
             double std = n / 5.0;
-            double[] pooo = new double[n];
+            double[] weights = new double[n];
             // This scale factor cancels out, because every output value is divided by the sum of
             // the weights actually used.
             double area = n / (Math.Sqrt(2 * Math.PI) * std);
 
             for (int k = 0; k < n; ++k)
-                pooo[k] = area * Math.Exp(-((k - w) * (k - w) / (std * std * 2)));
+                weights[k] = area * Math.Exp(-((k - w) * (k - w) / (std * std * 2)));
 
             // Off Site Row Sum calculation
             IImage newImage = (IImage)theImage.Clone();
 
             unsafe
             {
-                UInt16* pSrc = (UInt16*)((IntPtr)theImage.Data.Scan0).ToPointer();
-                UInt16* pDst = (UInt16*)((IntPtr)newImage.Data.Scan0).ToPointer();
+                UInt16* pDst = (UInt16*)theImage.Data.Scan0.ToPointer();
+                UInt16* pSrc = (UInt16*)newImage.Data.Scan0.ToPointer();
 
                 int width_t = (int)theImage.Data.BufferWidth / 2;
                 int w_rad = n / 2;
@@ -102,10 +102,9 @@ namespace Prinetix.Imaging.Processing
 
                 for (int j = 0; j < imgSizeY; j++)
                 {
-                    // Reads come from the clone and writes go to the original image, despite the
-                    // variable names.
-                    UInt16* srcP = pDst + j * width_t;
-                    UInt16* dstP = pSrc + j * width_t;
+                    // Reads come from the clone and writes go to the original image.
+                    UInt16* srcP = pSrc + j * width_t;
+                    UInt16* dstP = pDst + j * width_t;
 
                     for (int i = 0; i < imgSizeX; i++)
                     {
@@ -131,8 +130,8 @@ namespace Prinetix.Imaging.Processing
                         // Loop through window
                         for (int k = winStartY; k < winEndY; k++)
                         {
-                            sumTemp += (srcP[kI] * pooo[k]);
-                            sumArea += pooo[k];
+                            sumTemp += (srcP[kI] * weights[k]);
+                            sumArea += weights[k];
                             kI++;
                         }
                         // Set the resultant sum in destination matrix
@@ -147,8 +146,8 @@ namespace Prinetix.Imaging.Processing
 
             unsafe
             {
-                UInt16* pSrc = (UInt16*)((IntPtr)theImage.Data.Scan0).ToPointer();
-                UInt16* pDst = (UInt16*)((IntPtr)newImage.Data.Scan0).ToPointer();
+                UInt16* pDst = (UInt16*)theImage.Data.Scan0.ToPointer();
+                UInt16* pSrc = (UInt16*)newImage.Data.Scan0.ToPointer();
 
 
                 // The stride is in bytes, so it is halved to give the row step in 16-bit samples.
@@ -157,8 +156,8 @@ namespace Prinetix.Imaging.Processing
 
                 for (int j = 0; j < theImage.Height; j++)
                 {
-                    UInt16* srcP = pDst + j * width_t;
-                    UInt16* dstP = pSrc + j * width_t;
+                    UInt16* srcP = pSrc + j * width_t;
+                    UInt16* dstP = pDst + j * width_t;
 
                     // Calculate the starting coordinate of the window
                     int winStartY = 0;
@@ -181,8 +180,8 @@ namespace Prinetix.Imaging.Processing
                         // Loop through window
                         for (int k = winStartY; k < winEndY; k++)
                         {
-                            sumTemp += (srcP[k_i] * pooo[k]);
-                            sumArea += pooo[k];
+                            sumTemp += (srcP[k_i] * weights[k]);
+                            sumArea += weights[k];
                             k_i += width_t;
                         }
                         // Set the resultant sum in destination matrix

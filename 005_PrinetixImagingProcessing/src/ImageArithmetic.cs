@@ -93,9 +93,9 @@ namespace Prinetix.Imaging.Processing
             ImageData destinationData = (ImageData)dstimg.Data;
 
             // Adjust buffers to start from last scanline due to inverted DIB.
-            byte* pSourceBuffer1 = (byte*)((IntPtr)sourceData1.Scan0).ToPointer();
-            byte* pSourceBuffer2 = (byte*)((IntPtr)sourceData2.Scan0).ToPointer();
-            byte* pDestinationBuffer = (byte*)((IntPtr)destinationData.Scan0).ToPointer();
+            byte* pSourceBuffer1 = (byte*)sourceData1.Scan0.ToPointer();
+            byte* pSourceBuffer2 = (byte*)sourceData2.Scan0.ToPointer();
+            byte* pDestinationBuffer = (byte*)destinationData.Scan0.ToPointer();
 
             // Each walk starts at the last scanline and moves back one stride per row. Source and
             // destination rows therefore stay paired whatever the row order is.
@@ -242,9 +242,9 @@ namespace Prinetix.Imaging.Processing
             ImageData destinationData = (ImageData)dstimg.Data;
 
             // Adjust buffers to start from last scanline due to inverted DIB.
-            byte* pSourceBuffer1 = (byte*)((IntPtr)sourceData1.Scan0).ToPointer();
-            byte* pSourceBuffer2 = (byte*)((IntPtr)sourceData2.Scan0).ToPointer();
-            byte* pDestinationBuffer = (byte*)((IntPtr)destinationData.Scan0).ToPointer();
+            byte* pSourceBuffer1 = (byte*)sourceData1.Scan0.ToPointer();
+            byte* pSourceBuffer2 = (byte*)sourceData2.Scan0.ToPointer();
+            byte* pDestinationBuffer = (byte*)destinationData.Scan0.ToPointer();
 
             pSourceBuffer1 += (srcimg.Height - 1) * srcimg.Data.BufferWidth;
             pSourceBuffer2 += (oprimg.Height - 1) * oprimg.Data.BufferWidth;
@@ -359,7 +359,7 @@ namespace Prinetix.Imaging.Processing
                         {
                             // Each row start is recomputed from Scan0 and the stride, so any
                             // padding at the end of a row is skipped.
-                            d = (ushort*)((byte*)((IntPtr)dest.Scan0).ToPointer() + (y * dest.BufferWidth));
+                            d = (ushort*)((byte*)dest.Scan0.ToPointer() + (y * dest.BufferWidth));
                             for (int x = 0; x < width; ++x)
                             {
                                 // The image is changed in place. For example, with an offset of
@@ -437,7 +437,7 @@ namespace Prinetix.Imaging.Processing
                     byte* d8;
                     for (y = 0; y < height; ++y)
                     {
-                        d8 = (byte*)((IntPtr)dest.Scan0).ToPointer() + (y * dest.BufferWidth);
+                        d8 = (byte*)dest.Scan0.ToPointer() + (y * dest.BufferWidth);
                         for (x = 0; x < width; ++x)
                         {
                             // Adding 0.5 before the truncating cast rounds to nearest. For
@@ -458,7 +458,7 @@ namespace Prinetix.Imaging.Processing
                     ushort* d16;
                     for (y = 0; y < height; ++y)
                     {
-                        d16 = (ushort*)((byte*)((IntPtr)dest.Scan0).ToPointer() + (y * dest.BufferWidth));
+                        d16 = (ushort*)((byte*)dest.Scan0.ToPointer() + (y * dest.BufferWidth));
                         for (x = 0; x < width; ++x)
                         {
                             double temp = (factor * (*d16)) + 0.5;
@@ -474,7 +474,7 @@ namespace Prinetix.Imaging.Processing
                     byte* p;
                     for (y = 0; y < height; ++y)
                     {
-                        p = (byte*)((IntPtr)dest.Scan0).ToPointer() + (y * dest.BufferWidth);
+                        p = (byte*)dest.Scan0.ToPointer() + (y * dest.BufferWidth);
                         for (x = 0; x < width; ++x)
                         {
                             // Each of the three byte channels is scaled and clamped on its own.
@@ -522,9 +522,9 @@ namespace Prinetix.Imaging.Processing
             ImageData sourceData2 = (ImageData)oprimg2.Data;
             ImageData destinationData = (ImageData)dstimg.Data;
 
-            byte* pSourceBuffer1 = (byte*)((IntPtr)sourceData1.Scan0).ToPointer();
-            byte* pSourceBuffer2 = (byte*)((IntPtr)sourceData2.Scan0).ToPointer();
-            byte* pDestinationBuffer = (byte*)((IntPtr)destinationData.Scan0).ToPointer();
+            byte* pSourceBuffer1 = (byte*)sourceData1.Scan0.ToPointer();
+            byte* pSourceBuffer2 = (byte*)sourceData2.Scan0.ToPointer();
+            byte* pDestinationBuffer = (byte*)destinationData.Scan0.ToPointer();
 
             int width = oprimg1.Width, height = oprimg1.Height;
             int nOffset = (int)oprimg1.Data.BufferWidth;
