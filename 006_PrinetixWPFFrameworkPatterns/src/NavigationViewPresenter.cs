@@ -138,7 +138,7 @@ namespace Prinetix.WPF.Framework.Patterns
                             _NavigationMediator.LogException("Error creating the view for the NavigationViewPresenter.", ex);
                     }
                 }
-                return (NavigationPageView)(object)_View;
+                return _View;
             }
             set
             {
