@@ -513,7 +513,7 @@ namespace Prinetix.CameraLib
         }
 
         //	Full image acquisition method
-        public void GrabImage(ref SBIGImage pImg, SBIGDarkFrame dark, bool checkTemperatur)
+        public void GrabImage(ref SBIGImage pImg, SBIGDarkFrame dark, bool checkTemperature)
         {
             // ImageCanClose is false only for the duration of the grab. _eGrabState returns to
             // IDLE only on success, and after an exception it keeps the stage reached.
@@ -521,7 +521,7 @@ namespace Prinetix.CameraLib
             {
                 pImg.ImageCanClose = false;
                 GrabSetup(ref pImg, dark);
-                GrabMain(ref pImg, dark, checkTemperatur);
+                GrabMain(ref pImg, dark, checkTemperature);
                 // The image is rotated after readout, so callers see it turned left relative to
                 // the readout order.
                 pImg.RotateLeft();

@@ -626,7 +626,7 @@ namespace Prinetix.CameraLib
                             break;
                         case "Number_exposures":
                             int tmp = 0; ParseInteger("Number_exposures", paramVal, out tmp);
-                            _uNumberExposures = (ushort)Math.Min((int)UInt16.MaxValue, tmp);
+                            _uNumberExposures = (ushort)Math.Min(UInt16.MaxValue, tmp);
                             break;
                         case "Each_exposure":
                             ParseDouble("Each_exposure", paramVal, out _dEachExposure);
@@ -649,7 +649,7 @@ namespace Prinetix.CameraLib
                             if (_dPixelHeight < 0.0001) _dPixelHeight = 0.0001; break;
                         case "Pedestal":
                             int tmp2 = 0; ParseInteger("Pedestal", paramVal, out tmp2);
-                            _uPedestal = (ushort)Math.Min((int)UInt16.MaxValue, tmp2);
+                            _uPedestal = (ushort)Math.Min(UInt16.MaxValue, tmp2);
                             break;
                         case "E_gain":
                             ParseDouble("E_gain", paramVal, out _dEGain); if (_dEGain < 0.01) _dEGain = 0.01; break;
@@ -670,7 +670,7 @@ namespace Prinetix.CameraLib
                             break;
                         case "Readout_mode":
                             int tmp4 = 0; ParseInteger("Readout_mode", paramVal, out tmp4);
-                            _uReadoutMode = (ushort)Math.Min((int)UInt16.MaxValue, tmp4);
+                            _uReadoutMode = (ushort)Math.Min(UInt16.MaxValue, tmp4);
                             break;
                         case "Track_time":
                             // Group track time with exposure time, so it's in seconds
@@ -680,7 +680,7 @@ namespace Prinetix.CameraLib
                             break;
                         case "Sat_level":
                             int tmp5 = 0; ParseInteger("Sat_level", paramVal, out tmp5);
-                            _uSaturationLevel = (ushort)Math.Min((int)UInt16.MaxValue, tmp5); break;
+                            _uSaturationLevel = (ushort)Math.Min(UInt16.MaxValue, tmp5); break;
                         case "End":
                             strItr = parStrings.Length; // break out of loop
                             break;
@@ -1137,7 +1137,7 @@ namespace Prinetix.CameraLib
                             }
                             else
                             {
-                                if (long_adu > (long)UInt16.MaxValue)
+                                if (long_adu > UInt16.MaxValue)
                                     long_adu = UInt16.MaxValue;
                             }
                             *pImg++ = (ushort)long_adu;
@@ -1149,8 +1149,8 @@ namespace Prinetix.CameraLib
                 long_adu = _uPedestal - image._uPedestal;
                 if (long_adu < 0)
                     long_adu = 0;
-                else if (long_adu > (long)UInt16.MaxValue)
-                    long_adu = (long)UInt16.MaxValue;
+                else if (long_adu > UInt16.MaxValue)
+                    long_adu = UInt16.MaxValue;
                 _uPedestal = (ushort)long_adu;
 
                 _cHistory += "D";
@@ -1176,7 +1176,7 @@ namespace Prinetix.CameraLib
             {
                 int row, col;
                 Int64 long_adu;
-                Int64 multiplerPedestal = _uPedestal;
+                Int64 multiplierPedestal = _uPedestal;
                 Int64 flatPedestal = image._uPedestal;
                 Int64 divider = 0, mult = 0;
                 divider = image.GetAveragePixelValue() - 100 + flatPedestal;
@@ -1192,12 +1192,12 @@ namespace Prinetix.CameraLib
                             if (mult <= 0)
                                 mult = 1;
 
-                            long_adu = ((*pImg) - 100 + multiplerPedestal) * divider / mult + 100 - multiplerPedestal;
+                            long_adu = ((*pImg) - 100 + multiplierPedestal) * divider / mult + 100 - multiplierPedestal;
 
                             if (long_adu < 0)
                                 long_adu = 0;
-                            else if (long_adu > (long)UInt16.MaxValue)
-                                long_adu = (long)UInt16.MaxValue;
+                            else if (long_adu > UInt16.MaxValue)
+                                long_adu = UInt16.MaxValue;
 
                             *pImg++ = (UInt16)long_adu;
 
