@@ -157,7 +157,6 @@ namespace Prinetix.UpdateConfig
 
         private static bool UpdateConfigXml(string configPath, string filterPath)
         {
-            bool retValue = false;
 
             if (File.Exists(configPath) == false)
                 return false; // no config.xml exist to backup update
@@ -190,9 +189,9 @@ namespace Prinetix.UpdateConfig
                     // FilterList is indexed by the same position as configList, up to the shorter
                     // of the two; elements are paired by order, and the Position check only guards
                     // against a mismatched pair.
-                    string backupPosition_value = FilterList[cnt].Attributes["Position"].Value;
+                    string filterPosition_value = FilterList[cnt].Attributes["Position"].Value;
 
-                    if (String.Equals(configPosition_value, backupPosition_value))
+                    if (String.Equals(configPosition_value, filterPosition_value))
                     {
                         // override filterconfig's DisplayName value
                         FilterList[cnt].Attributes["DisplayName"].Value = configList[cnt].Attributes["DisplayName"].Value;
@@ -221,13 +220,11 @@ namespace Prinetix.UpdateConfig
                 }
             } // if (configList != null)
 
-            retValue = saveFlag;
-            return retValue;
+            return saveFlag;
         }
 
         private static bool UpdateUserXml(string userXmlPath)
         {
-            bool retValue = false;
            
 
             if (File.Exists(userXmlPath) == false)
@@ -297,8 +294,7 @@ namespace Prinetix.UpdateConfig
                 }
             }
 
-            retValue = saveFlag;
-            return retValue;
+            return saveFlag;
         }
         #endregion
     }
