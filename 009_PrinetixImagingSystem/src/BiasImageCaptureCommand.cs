@@ -157,61 +157,61 @@ namespace Prinetix.ImagingSystem
                 {
                     case 1:
                         {
-                            readoutMode = (ushort)266;
+                            readoutMode = 266;
                             binningStr = "Binning = 1x1";
                         }
                         break;
                     case 2:
                         {
-                            readoutMode = (ushort)522;
+                            readoutMode = 522;
                             binningStr = "Binning = 2x2";
                         }
                         break;
                     case 3:
                         {
-                            readoutMode = (ushort)778;
+                            readoutMode = 778;
                             binningStr = "Binning = 3x3";
                         }
                         break;
                     case 4:
                         {
-                            readoutMode = (ushort)1034;
+                            readoutMode = 1034;
                             binningStr = "Binning = 4x4";
                         }
                         break;
                     case 5:
                         {
-                            readoutMode = (ushort)1290;
+                            readoutMode = 1290;
                             binningStr = "Binning = 5x5";
                         }
                         break;
                     case 6:
                         {
-                            readoutMode = (ushort)1546;
+                            readoutMode = 1546;
                             binningStr = "Binning = 6x6";
                         }
                         break;
                     case 7:
                         {
-                            readoutMode = (ushort)1802;
+                            readoutMode = 1802;
                             binningStr = "Binning = 7x7";
                         }
                         break;
                     case 8:
                         {
-                            readoutMode = (ushort)2058;
+                            readoutMode = 2058;
                             binningStr = "Binning = 8x8";
                         }
                         break;
                     case 9:
                         {
-                            readoutMode = (ushort)2314;
+                            readoutMode = 2314;
                             binningStr = "Binning = 9x9";
                         }
                         break;
                     case 10:
                         {
-                            readoutMode = (ushort)2570;
+                            readoutMode = 2570;
                             binningStr = "Binning = 10x10";
                         }
                         break;

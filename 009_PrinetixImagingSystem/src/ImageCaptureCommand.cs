@@ -1077,7 +1077,7 @@ namespace Prinetix.ImagingSystem
                     // This factor scales the auto exposure time to give us an estimated exposure
                     // time for image captured at original binning. 
                     //
-                    binFactorMultiplier = Math.Pow((double)autoExpBinFactor.VerticalBins, 2) / Math.Pow((double)originalBinFactor, 2);
+                    binFactorMultiplier = Math.Pow(autoExpBinFactor.VerticalBins, 2) / Math.Pow(originalBinFactor, 2);
                 }
                 if (_OwningMediator.Logger != null)
                 {

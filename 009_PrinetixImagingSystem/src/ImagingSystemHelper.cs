@@ -139,7 +139,7 @@ namespace Prinetix.ImagingSystem
         /// <summary>
         /// Write a command to a Serial Port 
         /// </summary>
-        public static string WriteSerialPort(string command, SerialPort seriaPort, Dispatcher callingDispatcher = null)
+        public static string WriteSerialPort(string command, SerialPort serialPort, Dispatcher callingDispatcher = null)
         {
             // Sends one command and returns the reply up to, but not including, the '#'.
             // SerialPort.ReadTo removes the delimiter, which is why callers add "#" back before
@@ -154,25 +154,25 @@ namespace Prinetix.ImagingSystem
                 {
                     // The command is written once: a closed port, or a write or read that throws,
                     // ends the call with an empty reply, so a move is never sent twice.
-                    while (seriaPort.IsOpen)
+                    while (serialPort.IsOpen)
                     {
                         try
                         {
-                            if (seriaPort.IsOpen)
+                            if (serialPort.IsOpen)
                             {
                                 // Both buffers are cleared first so that a late frame from an
                                 // earlier command is not read as the reply to this one.
-                                seriaPort.DiscardInBuffer();
-                                seriaPort.DiscardOutBuffer();
-                                seriaPort.Write(command);
+                                serialPort.DiscardInBuffer();
+                                serialPort.DiscardOutBuffer();
+                                serialPort.Write(command);
                                 // A fixed 110 ms gap gives the board time to start answering
                                 // before ReadTo begins waiting. ReadTo then waits up to the port's
                                 // ReadTimeout.
                                 Thread.Sleep(110);
-                                resp = seriaPort.ReadTo("#");
+                                resp = serialPort.ReadTo("#");
                                 // Whatever arrived after the first '#' is drained and dropped, so
                                 // the next command starts from an empty buffer.
-                                leftOver = seriaPort.ReadExisting();
+                                leftOver = serialPort.ReadExisting();
                                 break;
                             }
                         }
@@ -185,18 +185,18 @@ namespace Prinetix.ImagingSystem
             }
             else
             {
-                while (seriaPort.IsOpen)
+                while (serialPort.IsOpen)
                 {
                     try
                     {
-                        if (seriaPort.IsOpen)
+                        if (serialPort.IsOpen)
                         {
-                            seriaPort.DiscardInBuffer();
-                            seriaPort.DiscardOutBuffer();
-                            seriaPort.Write(command);
+                            serialPort.DiscardInBuffer();
+                            serialPort.DiscardOutBuffer();
+                            serialPort.Write(command);
                             Thread.Sleep(110);
-                            resp = seriaPort.ReadTo("#");
-                            leftOver = seriaPort.ReadExisting();
+                            resp = serialPort.ReadTo("#");
+                            leftOver = serialPort.ReadExisting();
                             break;
                         }
                     }
@@ -212,7 +212,7 @@ namespace Prinetix.ImagingSystem
         /// <summary>
         /// Write a command to a Serial Port, but specify a delay before looking for a response
         /// </summary>
-        public static string WriteSerialPort(string command, int iDelayTimeInMsec, SerialPort seriaPort, Dispatcher callingDispatcher = null)
+        public static string WriteSerialPort(string command, int iDelayTimeInMsec, SerialPort serialPort, Dispatcher callingDispatcher = null)
         {
             // Same exchange as the overload above, but it makes a single attempt and waits a
             // caller-chosen delay before reading. On a closed port or any exception it returns an
@@ -225,17 +225,17 @@ namespace Prinetix.ImagingSystem
                 {
                     try
                     {
-                        if (seriaPort.IsOpen)
+                        if (serialPort.IsOpen)
                         {
-                            seriaPort.DiscardInBuffer();
-                            seriaPort.DiscardOutBuffer();
-                            seriaPort.Write(command);
+                            serialPort.DiscardInBuffer();
+                            serialPort.DiscardOutBuffer();
+                            serialPort.Write(command);
                             // The delay runs while the board carries out the command.
                             // TurnWhiteLEDOnOff relies on this to keep the LED lit for the blink
                             // duration.
                             Thread.Sleep(iDelayTimeInMsec);
-                            resp = seriaPort.ReadTo("#");
-                            leftOver = seriaPort.ReadExisting();
+                            resp = serialPort.ReadTo("#");
+                            leftOver = serialPort.ReadExisting();
                         }
                     }
                     catch (Exception ex)
@@ -249,14 +249,14 @@ namespace Prinetix.ImagingSystem
 
                 try
                 {
-                    if (seriaPort.IsOpen)
+                    if (serialPort.IsOpen)
                     {
-                        seriaPort.DiscardInBuffer();
-                        seriaPort.DiscardOutBuffer();
-                        seriaPort.Write(command);
+                        serialPort.DiscardInBuffer();
+                        serialPort.DiscardOutBuffer();
+                        serialPort.Write(command);
                         Thread.Sleep(iDelayTimeInMsec);
-                        resp = seriaPort.ReadTo("#");
-                        leftOver = seriaPort.ReadExisting();
+                        resp = serialPort.ReadTo("#");
+                        leftOver = serialPort.ReadExisting();
                     }
                 }
                 catch (Exception ex)
@@ -1123,7 +1123,7 @@ namespace Prinetix.ImagingSystem
                 }
                 else //// If dest pos < current pos, move negative direction
                 {
-                    bool toolowexception = false;
+                    bool bShortenedBeforeHome = false;
                     int iBacklash_Step = 4;
 
                     // Example: current 20, destination 10 gives 14 steps down to 6, then 4 steps
@@ -1142,7 +1142,7 @@ namespace Prinetix.ImagingSystem
                     if (iCurrPosition - iNumOfSteps == 0)
                     {
                         iNumOfSteps--;
-                        toolowexception = true;
+                        bShortenedBeforeHome = true;
                     }
 
                     //// Send command to move focus
@@ -1158,10 +1158,10 @@ namespace Prinetix.ImagingSystem
                         iNumOfSteps = iBacklash_Step;
                         // Once the downward move was shortened by one, the return move is also
                         // shortened by one.
-                        if (toolowexception)
+                        if (bShortenedBeforeHome)
                         {
                             iNumOfSteps--;
-                            toolowexception = false;
+                            bShortenedBeforeHome = false;
                         }
                         MoveFocusMotorClockwise(iNumOfSteps, imageChannelSettings, callingDispatcher);
                     }

@@ -1009,7 +1009,7 @@ namespace Prinetix.ImagingSystem
                     }
                         
                     // Make sure we remain fixed for the desired period of time
-                    if (stopwatch.ElapsedMilliseconds < 1000.0 * (double)_DelayBetweenFrames)
+                    if (stopwatch.ElapsedMilliseconds < 1000.0 * _DelayBetweenFrames)
                     {
                         Thread.Sleep((int)(1000.0 * _DelayBetweenFrames - stopwatch.ElapsedMilliseconds));
                     }
@@ -1469,7 +1469,7 @@ namespace Prinetix.ImagingSystem
             }            
             
             // Apply the mean filter
-            SBIGImage imageSmo = meanFilter.ApplyFilter(image);
+            SBIGImage smoothedImage = meanFilter.ApplyFilter(image);
 
             if (_OwningMediator.Logger != null)
             {
@@ -1477,7 +1477,7 @@ namespace Prinetix.ImagingSystem
             }
 
             // Store the maximum intensity
-            maximumIntensity = (int)imageSmo.MaximumIntensity();
+            maximumIntensity = (int)smoothedImage.MaximumIntensity();
 
             if (_OwningMediator.Logger != null)
             {

@@ -345,7 +345,7 @@ namespace Prinetix.ImagingSystem
                 // each.
                 double lowerTimeMultiply = (topMasterModel.ExposureTime - exposureTime) / (topMasterModel.ExposureTime - lowerMasterModel.ExposureTime);
 
-                double topTimeMultiplgy = (exposureTime - lowerMasterModel.ExposureTime) / (topMasterModel.ExposureTime - lowerMasterModel.ExposureTime);
+                double topTimeMultiply = (exposureTime - lowerMasterModel.ExposureTime) / (topMasterModel.ExposureTime - lowerMasterModel.ExposureTime);
 
                 ImageFile image1 = new ImageFile();
                 ImageFile image2 = new ImageFile();
@@ -353,7 +353,7 @@ namespace Prinetix.ImagingSystem
                 image2.OpenFile(topMasterModel.FileInfo.FullName);
 
                 IImageChannel darkChannel1 = multiply.Execute(image1.ImageFrames[0].ImageChannels[0], new object[] { lowerTimeMultiply });
-                IImageChannel darkChannel2 = multiply.Execute(image2.ImageFrames[0].ImageChannels[0], new object[] { topTimeMultiplgy });
+                IImageChannel darkChannel2 = multiply.Execute(image2.ImageFrames[0].ImageChannels[0], new object[] { topTimeMultiply });
                 imageOut = addition.Execute(new IImageChannel[] { darkChannel1, darkChannel2});
             }
 
@@ -433,13 +433,13 @@ namespace Prinetix.ImagingSystem
                     }
                 }
                 double lowerTimeMultiply = (topMasterModel.ExposureTime - exposureTime) / (topMasterModel.ExposureTime - lowerMasterModel.ExposureTime);
-                double topTimeMultiplgy = (exposureTime - lowerMasterModel.ExposureTime) / (topMasterModel.ExposureTime - lowerMasterModel.ExposureTime);
+                double topTimeMultiply = (exposureTime - lowerMasterModel.ExposureTime) / (topMasterModel.ExposureTime - lowerMasterModel.ExposureTime);
 
                 IImage darkImage1 = rdr.Load(lowerMasterModel.FileInfo.FullName);
                 IImage darkImage2 = rdr.Load(topMasterModel.FileInfo.FullName);
 
                 IImage lowImageScaled = addition.Multiply(darkImage1, lowerTimeMultiply);
-                IImage topImageScaled = addition.Multiply(darkImage2, topTimeMultiplgy);
+                IImage topImageScaled = addition.Multiply(darkImage2, topTimeMultiply);
 
                 imageOut = addition.AddImage(ref lowImageScaled, ref topImageScaled);
 
