@@ -195,12 +195,12 @@ namespace SELVEZA.Image
         /// <returns> maximum intensity.</returns>
         public override unsafe uint GetMaximumIntensity()
         {
-            uint uiMaximumIntegersity = 0;
+            uint uiMaximumIntensity = 0;
             uint uiData = 0;
 
             if (Scan0 == IntPtr.Zero)
             {
-                return uiMaximumIntegersity;
+                return uiMaximumIntensity;
             }
 
             // Order does not matter for a maximum. Only Width pixels per line are read, so padding
@@ -211,10 +211,10 @@ namespace SELVEZA.Image
                 for (int j = 0; j < Width; j++, ptr++)
                 {
                     uiData = *ptr;
-                    uiMaximumIntegersity = (uiData > uiMaximumIntegersity ? uiData : uiMaximumIntegersity);
+                    uiMaximumIntensity = (uiData > uiMaximumIntensity ? uiData : uiMaximumIntensity);
                 }
             }
-            return uiMaximumIntegersity;
+            return uiMaximumIntensity;
         }
         #endregion
 

@@ -157,7 +157,7 @@ namespace SELVEZA.Image
 						}
 
 						// create destination ROI
-						IImage  Image = (IImage)new Image(destROI.Width, destROI.Height, bitsPP, imageKind);
+						IImage  Image = new Image(destROI.Width, destROI.Height, bitsPP, imageKind);
 
 						// source and destination pointers
 						byte* dest = (byte*)Image.Data.Scan0;
@@ -288,7 +288,7 @@ namespace SELVEZA.Image
 							}
 
 							// create destination ROI
-							IImage  Image = (IImage)new Image(destROI.Width, destROI.Height, bitsPP, imageKind);
+							IImage  Image = new Image(destROI.Width, destROI.Height, bitsPP, imageKind);
 
 							// source and destination pointers
 							byte * dest = (byte*)Image.Data.Scan0;
@@ -386,7 +386,7 @@ namespace SELVEZA.Image
 				case 16:
 				case 24:
 				case 48:
-					IImage image = (IImage)new Image(Width, Height, BitsPerPixel, imageKind);
+					IImage image = new Image(Width, Height, BitsPerPixel, imageKind);
 
 					return image;
 			}
@@ -476,7 +476,7 @@ namespace SELVEZA.Image
 			unsafe
 			{
 				ushort* pSource = (ushort*)source.Data.Scan0.ToPointer();
-				ushort* pDestination = (ushort*)((IntPtr)Image.Data.Scan0).ToPointer();
+				ushort* pDestination = (ushort*)Image.Data.Scan0.ToPointer();
 
 				// srce & dst scan widths ...
 				int iDstStride = (int)Image.Data.BufferWidth / 2;

@@ -87,7 +87,7 @@ namespace SELVEZA.Image
 
             #region Exposure Time
 
-            string exif_Exposureexposure = acquirestate.ExposureTimeText;
+            string exif_ExposureTime = acquirestate.ExposureTimeText;
 
             #endregion
 
@@ -120,7 +120,7 @@ namespace SELVEZA.Image
 
                 // Exif data properties
                 encoderMetadata.SetQuery("/ifd/{ushort=40092}", System.Text.Encoding.Unicode.GetBytes(exif_Exposuremode.ToCharArray()));
-                encoderMetadata.SetQuery("/ifd/{ushort=33434}", System.Text.Encoding.Unicode.GetBytes(exif_Exposureexposure.ToCharArray()));
+                encoderMetadata.SetQuery("/ifd/{ushort=33434}", System.Text.Encoding.Unicode.GetBytes(exif_ExposureTime.ToCharArray()));
                 encoderMetadata.SetQuery("/ifd/exif/{uint=36867}", acquirestate.AcquisitionTime);
 
                 encoderMetadata.SetQuery("/ifd/{ushort=40091}", System.Text.Encoding.Unicode.GetBytes(exif_iptc_ImageName.ToCharArray()));
@@ -312,23 +312,23 @@ namespace SELVEZA.Image
             int w = source.Width;
             int h = source.Height;
 
-            ushort* pSrcc;
-            ushort* pDestt;
+            ushort* pSrcPixel;
+            ushort* pDestPixel;
 
             //Reverse the channel order of every pixel in each scan line
             for (int y = 0; y < h; ++y)
             {
-                pSrcc = pSrc + y * srcPitch;
-                pDestt = pDest + y * destPitch;
+                pSrcPixel = pSrc + y * srcPitch;
+                pDestPixel = pDest + y * destPitch;
 
                 for (int x = 0; x < w; ++x)
                 {
                     for (int c = 0; c < 3; ++c)
                     {
-                        pDestt[2 - c] = pSrcc[c];
+                        pDestPixel[2 - c] = pSrcPixel[c];
                     }
-                    pSrcc += 3;
-                    pDestt += 3;
+                    pSrcPixel += 3;
+                    pDestPixel += 3;
                 }
             }
 
