@@ -16,7 +16,7 @@ namespace Prinetix.GelGirl.ViewModels
         public void CreateMultiChannelCustomAppEntry(GelManApplication gmApplication)
         {
             string loginUser = UserSettings.CurrentUser.UserName;
-            string configFilePath = GetLogginUserConfigPath(loginUser) + "\\MultiChannel.xml";
+            string configFilePath = GetLoggedInUserConfigPath(loginUser) + "\\MultiChannel.xml";
 
             // Retrieve and/or create new config xml file.
             XmlDocument xmlDoc = new XmlDocument();

@@ -63,14 +63,14 @@ namespace GelGirl
         }
 
         /// <summary>
-        /// Saving stays disabled until a frame has been captured, since bntSaveImage_Click casts
+        /// Saving stays disabled until a frame has been captured, since btnSaveImage_Click casts
         /// imgCapture.Source.
         /// </summary>
         public CaptureAvatar(string _imagepath):this()
         {
 
             this._imagepath = _imagepath;
-            bntSaveImage.IsEnabled = false;
+            btnSaveImage.IsEnabled = false;
         }
         #endregion
 
@@ -87,13 +87,13 @@ namespace GelGirl
         /// Copies the current preview frame. If nothing has been shown yet, the source is null and
         /// the later save receives null.
         /// </summary>
-        private void bntCapture_Click(object sender, RoutedEventArgs e)
+        private void btnCapture_Click(object sender, RoutedEventArgs e)
         {
             imgCapture.Source = imgVideo.Source;
-            bntSaveImage.IsEnabled = true;
+            btnSaveImage.IsEnabled = true;
         }
 
-        private void bntSaveImage_Click(object sender, RoutedEventArgs e)
+        private void btnSaveImage_Click(object sender, RoutedEventArgs e)
         {
             Helper.SaveCapturedImage((System.Windows.Media.Imaging.BitmapSource)imgCapture.Source, _imagepath);
             this.Close();
@@ -104,7 +104,7 @@ namespace GelGirl
             get { return _imagepath; }
         }
 
-        private void bntOK_Click(object sender, RoutedEventArgs e)
+        private void btnOK_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
         }

@@ -28,7 +28,7 @@ namespace GelGirl
         /// </summary>
         private void CaptureAvatar_Click(object sender, RoutedEventArgs e)
         {
-            string path = Path.Combine(ViewModel.GetLogginUserConfigPath(ViewModel.UserSettings.CurrentUser.UserName), "avatar.png");
+            string path = Path.Combine(ViewModel.GetLoggedInUserConfigPath(ViewModel.UserSettings.CurrentUser.UserName), "avatar.png");
             CaptureAvatar window = new CaptureAvatar(path);
             window.Owner = this;
             window.ShowDialog();

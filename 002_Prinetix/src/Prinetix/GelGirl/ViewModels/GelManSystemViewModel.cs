@@ -536,7 +536,7 @@ namespace Prinetix.GelGirl.ViewModels
          get { return _SystemUtilitiesViewModel; }
       }
 
-      public string GetLogginUserConfigPath(string loginUser)
+      public string GetLoggedInUserConfigPath(string loginUser)
       {
          CommonApplicationData appData = new CommonApplicationData("Prinetix", ApplicationName + "\\Users\\" + loginUser, true);
          return appData.ApplicationFolderPath;
@@ -552,7 +552,7 @@ namespace Prinetix.GelGirl.ViewModels
       {
          string strLoginUserName = UserSettings.CurrentUser.UserName;
 
-         string appConfigFile = GetLogginUserConfigPath(strLoginUserName) + "\\config.xml";
+         string appConfigFile = GetLoggedInUserConfigPath(strLoginUserName) + "\\config.xml";
 
          XmlDocument xmlDoc = new XmlDocument();
          xmlDoc.XmlResolver = null;
@@ -754,7 +754,7 @@ namespace Prinetix.GelGirl.ViewModels
          _customAppList.Clear();
 
          //load the Admin user's current session custom apps
-         string AdminUserProfile = GetLogginUserConfigPath("admin") + "\\config.xml";
+         string AdminUserProfile = GetLoggedInUserConfigPath("admin") + "\\config.xml";
          if (System.IO.File.Exists(AdminUserProfile))
          {
             using (XmlReader reader = XmlReader.Create(AdminUserProfile))
@@ -773,7 +773,7 @@ namespace Prinetix.GelGirl.ViewModels
             return;
          }
 
-         string appConfigFile = GetLogginUserConfigPath( strLoginUserName ) + "\\config.xml";
+         string appConfigFile = GetLoggedInUserConfigPath( strLoginUserName ) + "\\config.xml";
 
          if (System.IO.File.Exists(appConfigFile))
          {
@@ -1052,7 +1052,7 @@ namespace Prinetix.GelGirl.ViewModels
       {
          string strLoginUserName = UserSettings.CurrentUser.UserName;
 
-         string appConfigFile = GetLogginUserConfigPath(strLoginUserName) + "\\config.xml";
+         string appConfigFile = GetLoggedInUserConfigPath(strLoginUserName) + "\\config.xml";
 
          if (!File.Exists(appConfigFile))
             return;
@@ -1084,7 +1084,7 @@ namespace Prinetix.GelGirl.ViewModels
       {
          string strLoginUserName = UserSettings.CurrentUser.UserName;
 
-         string appConfigFile = GetLogginUserConfigPath(strLoginUserName) + "\\config.xml";
+         string appConfigFile = GetLoggedInUserConfigPath(strLoginUserName) + "\\config.xml";
          bool bIsDeleted = false;
 
          if (System.IO.File.Exists(appConfigFile))

@@ -52,7 +52,7 @@ namespace Prinetix.GelGirl.ViewModels
 
         public string ImagesFolder
         {
-            get { return Owner.GetLogginUserConfigPath(Owner.UserSettings.CurrentUser.UserName) + "\\Images"; }
+            get { return Owner.GetLoggedInUserConfigPath(Owner.UserSettings.CurrentUser.UserName) + "\\Images"; }
         }
 
         /// <summary>

@@ -144,7 +144,7 @@ namespace Prinetix.GelGirl.ViewModels
         /// Gets the current date time.
         /// </summary>
         /// <returns></returns>
-        public static string GetCurrentFormatedDateTime()
+        public static string GetCurrentFormattedDateTime()
         {
             return DateTime.Now.ToString(DATE_FORMAT);            
         }  
@@ -183,8 +183,7 @@ namespace Prinetix.GelGirl.ViewModels
             BinaryFormatter binForm = new BinaryFormatter();
             memStream.Write(arrBytes, 0, arrBytes.Length);
             memStream.Seek(0, SeekOrigin.Begin);
-            object obj = binForm.Deserialize(memStream);
-            return obj;
+            return binForm.Deserialize(memStream);
         }        
 
         /// <summary>
@@ -579,8 +578,7 @@ namespace Prinetix.GelGirl.ViewModels
 
         public static string ConvertIntToHex(int value)
         {
-            string hexPrefix = value.ToString("X");
-            return hexPrefix;
+            return value.ToString("X");
         }
 
         public static string RemoveHexPrefix(string hexNumber)
