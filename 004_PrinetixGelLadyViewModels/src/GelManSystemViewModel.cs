@@ -88,7 +88,7 @@ namespace Prinetix.GelGirl.ViewModels
             _ApplyMarkerViewModel = new ApplyMarkerViewModel(this);
             _SystemUtilitiesViewModel = new SystemUtilitiesViewModel(this);
         }
-        public string GetLogginUserConfigPath(string loginUser)
+        public string GetLoggedInUserConfigPath(string loginUser)
         {
             // Each user has a separate data folder under the application's name. "admin" is one
             // such folder, and its apps are shared with every user.
@@ -100,7 +100,7 @@ namespace Prinetix.GelGirl.ViewModels
         public void CreateCustomAppEntry(GelManApplication gelManApp)
         {
             string loginUser = UserSettings.CurrentUser.UserName;
-            string configFilePath = GetLogginUserConfigPath(loginUser) + "\\config.xml";
+            string configFilePath = GetLoggedInUserConfigPath(loginUser) + "\\config.xml";
 
             // Retrieve and/or create new config xml file.
             XmlDocument xmlDoc = new XmlDocument();
@@ -277,7 +277,7 @@ namespace Prinetix.GelGirl.ViewModels
             _customAppList.Clear();
 
             // Retrieve list from Admin account
-            string configFilePath = GetLogginUserConfigPath("admin") + "\\config.xml";
+            string configFilePath = GetLoggedInUserConfigPath("admin") + "\\config.xml";
             if (File.Exists(configFilePath))
             {
                 xpathDoc = new XPathDocument(configFilePath);
@@ -285,7 +285,7 @@ namespace Prinetix.GelGirl.ViewModels
                 LoadApplicationDef(xpathNav, _customAppList, true);
             }
 
-            string multiChannelPath = GetLogginUserConfigPath("admin") + "\\MultiChannel.xml";
+            string multiChannelPath = GetLoggedInUserConfigPath("admin") + "\\MultiChannel.xml";
             if (File.Exists(multiChannelPath))
             {
                 xpathDoc = new XPathDocument(multiChannelPath);
@@ -301,7 +301,7 @@ namespace Prinetix.GelGirl.ViewModels
                 return;
 
             // Retrieve list from loin user account
-            configFilePath = GetLogginUserConfigPath(loginUser) + "\\config.xml";
+            configFilePath = GetLoggedInUserConfigPath(loginUser) + "\\config.xml";
             if (File.Exists(configFilePath))
             {
                 xpathDoc = new XPathDocument(configFilePath);
@@ -309,7 +309,7 @@ namespace Prinetix.GelGirl.ViewModels
                 LoadApplicationDef(xpathNav, _customAppList, false);
             }
 
-            multiChannelPath = GetLogginUserConfigPath(loginUser) + "\\MultiChannel.xml";
+            multiChannelPath = GetLoggedInUserConfigPath(loginUser) + "\\MultiChannel.xml";
             if (File.Exists(multiChannelPath))
             {
                 xpathDoc = new XPathDocument(multiChannelPath);
@@ -770,8 +770,7 @@ namespace Prinetix.GelGirl.ViewModels
         {
             get
             {
-                List<String> list = new List<String>(Enum.GetNames(typeof(GelManExposureType)));
-                return list;
+                return new List<String>(Enum.GetNames(typeof(GelManExposureType)));
             }
         }
 
@@ -1160,7 +1159,7 @@ namespace Prinetix.GelGirl.ViewModels
         private void GetCustomApplicationList()
         {
             string loginUser = UserSettings.CurrentUser.UserName;
-            string configFilePath = GetLogginUserConfigPath(loginUser) + "\\config.xml";
+            string configFilePath = GetLoggedInUserConfigPath(loginUser) + "\\config.xml";
             String strAppName = "undefined";
             if (File.Exists(configFilePath))
             {
@@ -1181,7 +1180,7 @@ namespace Prinetix.GelGirl.ViewModels
             }
 
             // Read MultiChannel.xml config file.
-            string multiChannelPath = GetLogginUserConfigPath(loginUser) + "\\MultiChannel.xml";
+            string multiChannelPath = GetLoggedInUserConfigPath(loginUser) + "\\MultiChannel.xml";
             if (File.Exists(multiChannelPath))
             {
                 XPathDocument xpathDoc2 = new XPathDocument(multiChannelPath);
@@ -1208,7 +1207,7 @@ namespace Prinetix.GelGirl.ViewModels
         {
             bool bFound = false;
             string loginUser = UserSettings.CurrentUser.UserName;
-            string configFilePath = GetLogginUserConfigPath(loginUser) + "\\config.xml";
+            string configFilePath = GetLoggedInUserConfigPath(loginUser) + "\\config.xml";
             if (File.Exists(configFilePath))
             {
                 XmlDocument xmlDoc = new XmlDocument();
@@ -1233,7 +1232,7 @@ namespace Prinetix.GelGirl.ViewModels
             }
             if (!bFound)
             {
-                configFilePath = GetLogginUserConfigPath(loginUser) + "\\MultiChannel.xml";
+                configFilePath = GetLoggedInUserConfigPath(loginUser) + "\\MultiChannel.xml";
                 if (File.Exists(configFilePath))
                 {
                     XmlDocument xmlDoc = new XmlDocument();
