@@ -137,7 +137,7 @@ namespace Prinetix.ImagingSystem
             ushort readoutMode = 10;
             // Only the first grab of the first frame may use fast readout; it is set false from
             // the second frame on.
-            bool useFastReadout = true;
+            bool checkTemperature = true;
 
             _OwningMediator.Logger.LogMessage("Starting Bias image capture ...");
 
@@ -232,7 +232,7 @@ namespace Prinetix.ImagingSystem
                 stopWatch.Start();
 
                 if (i > 0)
-                    useFastReadout = false;
+                    checkTemperature = false;
 
                 if (_OwningMediator.Logger != null)
                 {
@@ -266,7 +266,7 @@ namespace Prinetix.ImagingSystem
                 {
                     // Only exceptions whose message holds RX_TIMEOUT or TX_TIMEOUT get a retry;
                     // any other failure, or a failed retry, ends the command.
-                    _Camera.GrabImage(ref imageTemp, SBIGDarkFrame.DARK_FRAME, useFastReadout);
+                    _Camera.GrabImage(ref imageTemp, SBIGDarkFrame.DARK_FRAME, checkTemperature);
                 }
                 catch (Exception ex)
                 {

@@ -323,7 +323,7 @@ namespace Prinetix.ImagingSystem
             _Camera.ExposureTime = exposureTime;
             originalExpTime = exposureTime;
 
-            bool bDisableOutlineRemoval = true;
+            bool bCheckTemperature = true;
             for (int captureNum = 0; captureNum < _NumDarkCaptureFrames; captureNum++)
             {
                 ImageChannel16bpp im = new ImageChannel16bpp();
@@ -334,12 +334,12 @@ namespace Prinetix.ImagingSystem
                 // retries, passes false.
                 if (captureNum > 0)
                 {
-                    bDisableOutlineRemoval = false;
+                    bCheckTemperature = false;
                 }
 
                 try
                 {
-                    _Camera.GrabImage(ref darkFrame, SBIGDarkFrame.Open, bDisableOutlineRemoval);
+                    _Camera.GrabImage(ref darkFrame, SBIGDarkFrame.Open, bCheckTemperature);
                 }
                 catch (Exception exp)
                 {
@@ -479,7 +479,7 @@ namespace Prinetix.ImagingSystem
 
             ushort readoutMode = _Camera.ReadoutMode;
 
-            bool bDisableOutlineRemoval = true;
+            bool bCheckTemperature = true;
             // Capture all the bias images twice minexposure bias at minexposure
             //
             for (int captureNum = 0; captureNum < _NumBiasCaptureFrames; captureNum++)
@@ -494,7 +494,7 @@ namespace Prinetix.ImagingSystem
                                         (captureNum + 1), _NumBiasCaptureFrames));
                 if (captureNum > 0)
                 {
-                    bDisableOutlineRemoval = false;
+                    bCheckTemperature = false;
                     
                 }
                 // The exposure is set again on every pass because nothing else in this loop
@@ -502,7 +502,7 @@ namespace Prinetix.ImagingSystem
                 _Camera.ExposureTime = _Camera.MinExposureTime;
                 try
                 {
-                    _Camera.GrabImage(ref minExposureFrame, SBIGDarkFrame.Open, bDisableOutlineRemoval);
+                    _Camera.GrabImage(ref minExposureFrame, SBIGDarkFrame.Open, bCheckTemperature);
                 }
                 catch (Exception exp)
                 {

@@ -13,7 +13,7 @@ namespace Prinetix.ImagingSystem
     /// </summary>
     public class FilterWheelDiagnosticsCommand : BaseCommand
     {
-        private const int _NumOfPositons = 6;
+        private const int _NumOfPositions = 6;
 
         private BaseImagingSystemViewModel _ImagingSystem;
         private Dispatcher _CallingDispatcher;
@@ -31,7 +31,7 @@ namespace Prinetix.ImagingSystem
         protected override void DoTask()
         {
             double dAvgMoveTime = 0;
-            double[] dMoveTimes = new double[_NumOfPositons];
+            double[] dMoveTimes = new double[_NumOfPositions];
             Stopwatch sw = new Stopwatch();
 
             // set homing flag
@@ -53,7 +53,7 @@ namespace Prinetix.ImagingSystem
             _ImagingSystem.IsFilterWheelHoming = false;
 
             // turn the filter wheel 360 degree clockwise
-            for (int i = 0; i < _NumOfPositons; i++)
+            for (int i = 0; i < _NumOfPositions; i++)
             {
                 sw.Reset();
                 sw.Start();
@@ -83,7 +83,7 @@ namespace Prinetix.ImagingSystem
             Array.Clear(dMoveTimes, 0, dMoveTimes.Length);
 
             // turn the filter wheel 360 degree counter clockwise
-            for (int i = 0; i < _NumOfPositons; i++)
+            for (int i = 0; i < _NumOfPositions; i++)
             {
                 sw.Reset();
                 sw.Start();

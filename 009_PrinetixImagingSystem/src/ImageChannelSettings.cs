@@ -505,19 +505,19 @@ namespace Prinetix.ImagingSystem
 			}
 		}
 
-		private string _MaximumFrameNumerWaring = "";
+		private string _MaximumFrameNumberWarning = "";
 
-		public string MaximumFrameNumerWaring
+		public string MaximumFrameNumberWarning
 		{
 			get
 			{
-				return _MaximumFrameNumerWaring;
+				return _MaximumFrameNumberWarning;
 			}
 
 			set
 			{
-				_MaximumFrameNumerWaring = value;
-				OnPropertyChanged("MaximumFrameNumerWaring");
+				_MaximumFrameNumberWarning = value;
+				OnPropertyChanged("MaximumFrameNumberWarning");
 			}
 		}
 
@@ -544,12 +544,12 @@ namespace Prinetix.ImagingSystem
 				// request.
 				if (value > MAX_NUM_IMAGES)
 				{
-					MaximumFrameNumerWaring = "Maximum number of images allowed is " + MAX_NUM_IMAGES + ".";
+					MaximumFrameNumberWarning = "Maximum number of images allowed is " + MAX_NUM_IMAGES + ".";
 				}
 
 				else
 				{
-					MaximumFrameNumerWaring = "";
+					MaximumFrameNumberWarning = "";
 				}
 
 				// Clamps to 1..20, e.g. 0 gives 1 and 25 gives 20, keeping the frame list never
