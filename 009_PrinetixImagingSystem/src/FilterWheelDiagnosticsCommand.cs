@@ -45,7 +45,7 @@ namespace Prinetix.ImagingSystem
             {
                 Thread.Sleep(500);
                 iPosition = ImagingSystemHelper.GetFilterWheelPosition(_ImagingSystem, _CallingDispatcher);
-                if (iPosition == 6 | iPosition == 0)
+                if (iPosition == _NumOfPositions | iPosition == 0)
                 {
                     break;
                 }
