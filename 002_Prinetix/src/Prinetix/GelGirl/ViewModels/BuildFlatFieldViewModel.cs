@@ -435,8 +435,7 @@ namespace Prinetix.GelGirl.ViewModels
 
                 _Dispatcher = _Owner.ImagingSystemHost.HostDispatcher;
 
-                FilterWheelType emissionFilter = new FilterWheelType();
-                emissionFilter = _SelectedEmissionFilter;
+                FilterWheelType emissionFilter = _SelectedEmissionFilter;
 
                 LightingType lightingType = new LightingType();
 
@@ -453,11 +452,9 @@ namespace Prinetix.GelGirl.ViewModels
                     lightingType = _SelectedLightType;
                 }
 
-                ApertureType apertureType = new ApertureType();
-                apertureType = _SelectedApertureType;
+                ApertureType apertureType = _SelectedApertureType;
 
-                TrayType trayType = new TrayType();
-                trayType = _SelectedTrayType;
+                TrayType trayType = _SelectedTrayType;
 
                 // Binning is always forced to 1x1 for flat-field masters.
                 BinFactorType binFactorType = new BinFactorType();
