@@ -250,11 +250,9 @@ namespace Prinetix.UpdateConfig
                         string userName = user.Element("Name").Value;
                         if (string.Equals(userName, "admin", StringComparison.OrdinalIgnoreCase))
                         {
-                            XElement xUserElem = new XElement("User");
-
                             // xUserElem is the same element as user, so the edits below change the
                             // loaded document directly.
-                            xUserElem = user;
+                            XElement xUserElem = user;
                             try
                             {
                                 // Rewrites the hash only when it differs from the default, so a
