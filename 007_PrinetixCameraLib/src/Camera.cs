@@ -1295,7 +1295,6 @@ namespace Prinetix.CameraLib
         //	The method that does the actual image download
         protected void GrabMain(ref SBIGImage image, SBIGDarkFrame dark, bool checkTemp)
         {
-            CameraError readErr;
 
             // ccdTemp starts at 100 so the first grab always reads the sensor. After that it is
             // re-read only when checkTemp is set and 30 minutes have passed, so images in between
