@@ -502,7 +502,7 @@ namespace Prinetix.ImagingSystem
                                                 {
                                                     _Camera.GrabImage(ref sourceImage, SBIGDarkFrame.ExposeWithShutter, false);
                                                 }
-                                                catch (Exception ex1)
+                                                catch (Exception)
                                                 {
                                                     _OwningMediator.Logger.LogMessage("Normal image is still not grabbed after trying one more time. We are going to reinitialize the camera and try again.");
                                                     try
@@ -520,7 +520,7 @@ namespace Prinetix.ImagingSystem
                                                         _Camera.ReadoutMode = readoutMode;
                                                         _Camera.GrabImage(ref sourceImage, SBIGDarkFrame.ExposeWithShutter, false);
                                                     }
-                                                    catch (Exception ex2)
+                                                    catch (Exception)
                                                     {
                                                         _OwningMediator.Logger.LogMessage("Normal image is still not grabbed after reinitializing the camera, giving up now.");
                                                         throw;
@@ -560,7 +560,7 @@ namespace Prinetix.ImagingSystem
                                                     {
                                                         _Camera.GrabImage(ref darkFrame, SBIGDarkFrame.DarkWithoutShutter, false);
                                                     }
-                                                    catch (Exception ex1)
+                                                    catch (Exception)
                                                     {
                                                         _OwningMediator.Logger.LogMessage("Bias image is still not grabbed after trying one more time. We are going to reinitialize the camera and try again.");
                                                         try
@@ -575,7 +575,7 @@ namespace Prinetix.ImagingSystem
                                                             _Camera.ReadoutMode = readoutMode;
                                                             _Camera.GrabImage(ref darkFrame, SBIGDarkFrame.DarkWithoutShutter, false);
                                                         }
-                                                        catch (Exception ex2)
+                                                        catch (Exception)
                                                         {
                                                             _OwningMediator.Logger.LogMessage("Bias image is still not grabbed after reinitializing the camera, giving up now.");
                                                             throw;
@@ -631,7 +631,7 @@ namespace Prinetix.ImagingSystem
                                             {
                                                 _Camera.GrabImage(ref sourceImage, SBIGDarkFrame.DarkWithoutShutter, false);
                                             }
-                                            catch (Exception ex1)
+                                            catch (Exception)
                                             {
                                                 _OwningMediator.Logger.LogMessage("Dark image is still not grabbed after trying one more time. We are going to reinitialize the camera and try again.");
                                                 try
@@ -646,7 +646,7 @@ namespace Prinetix.ImagingSystem
                                                     _Camera.ReadoutMode = readoutMode;
                                                     _Camera.GrabImage(ref sourceImage, SBIGDarkFrame.DarkWithoutShutter, false);
                                                 }
-                                                catch (Exception ex2)
+                                                catch (Exception)
                                                 {
                                                     _OwningMediator.Logger.LogMessage("Dark image is still not grabbed after reinitializing the camera, giving up now.");
                                                     throw;
@@ -676,7 +676,7 @@ namespace Prinetix.ImagingSystem
                                             {
                                                 _Camera.GrabImage(ref sourceImage, SBIGDarkFrame.DarkWithoutShutter, false);
                                             }
-                                            catch (Exception ex1)
+                                            catch (Exception)
                                             {
                                                 _OwningMediator.Logger.LogMessage("Bias image is still not grabbed after trying one more time. We are going to reinitialize the camera and try again.");
                                                 try
@@ -691,7 +691,7 @@ namespace Prinetix.ImagingSystem
                                                     _Camera.ReadoutMode = readoutMode;
                                                     _Camera.GrabImage(ref sourceImage, SBIGDarkFrame.DarkWithoutShutter, false);
                                                 }
-                                                catch (Exception ex2)
+                                                catch (Exception)
                                                 {
                                                     _OwningMediator.Logger.LogMessage("Bias image is still not grabbed after reinitializing the camera, giving up now.");
                                                     throw;
@@ -791,7 +791,7 @@ namespace Prinetix.ImagingSystem
                                     // the frames captured so far stay in _CapturedImages.
                                     _iImage = _CurrentImageChannel.Owner.MasterLibrary.CalculateCorrectedImage(_iImage, _Camera.ExposureTime, _CurrentImageChannel.SelectedBinFactorType, out dMasterFileType);
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
                                     MessageBox.Show("Error occured in Darkmaster Correction.");
                                     return;
@@ -816,7 +816,7 @@ namespace Prinetix.ImagingSystem
                                     // raw data in the Simple branch of the grab.
                                     _iImage = imageArithmetic.Subtract(_iImage, bias);
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
                                     MessageBox.Show("Error occured in Dark Correction.");
                                     return;
@@ -835,7 +835,7 @@ namespace Prinetix.ImagingSystem
                                 // as "<previous> + <flat>".
                                 _iImage = _CurrentImageChannel.Owner.MasterLibrary.CalculateFlatCorrectedImage(_iImage, _CurrentImageChannel, out fMasterFileType);
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 MessageBox.Show("Error occured in Flat Field Correction.");
                                 return;
@@ -856,7 +856,7 @@ namespace Prinetix.ImagingSystem
                                 {
                                     _iImage = despeckle.Execute(_iImage, null);
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
                                     MessageBox.Show("Error occured in Despeckle filter.");
                                     return;
@@ -1380,7 +1380,7 @@ namespace Prinetix.ImagingSystem
                                 break;
                         }
                     }
-                    catch (Exception ex1)
+                    catch (Exception)
                     {
                         _OwningMediator.Logger.LogMessage("Image is still not grabbed after trying one more time. We are going to reinitialize the camera and try again.");
                         try
@@ -1407,7 +1407,7 @@ namespace Prinetix.ImagingSystem
                                     break;
                             }
                         }
-                        catch (Exception ex2)
+                        catch (Exception)
                         {
                             _OwningMediator.Logger.LogMessage("Image is still not grabbed after reinitializing the camera, giving up now.");
                             throw;

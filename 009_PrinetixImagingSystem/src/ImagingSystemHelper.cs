@@ -176,7 +176,7 @@ namespace Prinetix.ImagingSystem
                                 break;
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             break;
                         }
@@ -200,7 +200,7 @@ namespace Prinetix.ImagingSystem
                             break;
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         break;
                     }
@@ -238,7 +238,7 @@ namespace Prinetix.ImagingSystem
                             leftOver = serialPort.ReadExisting();
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
 
                     }
@@ -259,7 +259,7 @@ namespace Prinetix.ImagingSystem
                         leftOver = serialPort.ReadExisting();
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -602,7 +602,7 @@ namespace Prinetix.ImagingSystem
                         iCurrPosition = Convert.ToInt32(hexStr, 16);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -636,7 +636,7 @@ namespace Prinetix.ImagingSystem
                         resp = Convert.ToInt32(hexStr, 16);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -1027,7 +1027,7 @@ namespace Prinetix.ImagingSystem
                         resp = Convert.ToInt32(hexStr, 16);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -1060,7 +1060,7 @@ namespace Prinetix.ImagingSystem
                         resp = Convert.ToInt32(hexStr, 16);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }

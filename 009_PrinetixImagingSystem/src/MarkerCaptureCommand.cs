@@ -656,7 +656,7 @@ namespace Prinetix.ImagingSystem
                             {
                                 _Camera.GrabImage(ref baseFrame, SBIGDarkFrame.Dark, wantExtraCorrectionTasks);
                             }
-                            catch (Exception e)
+                            catch (Exception)
                             {
                                 // Unlike the other cases, every exception is retried here, not
                                 // only timeouts; the last failure is rethrown.
